@@ -1,0 +1,13 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using Newtonsoft.Json;
+using Wpf.Ui.Demo.Mvvm.Models;
+
+namespace Wpf.Ui.Demo.Mvvm.Models
+{
+    public struct EventBeam
+    {
+        public ProjectItem projectItem { get; set; }
+
+        public string path { get; set; }
+    }
+}
