@@ -69,22 +69,28 @@ namespace Wpf.Ui.Controls
             if (_tcs != null && !_tcs.Task.IsCompleted)
                 return _tcs.Task;
             _tcs = new TaskCompletionSource<ContentDialogResult>();
-            cancellationToken.Register(() => Dispatcher.Invoke(Hide));
+            cancellationToken.Register(() => Dispatcher.Invoke(() => Hide()));
             // 同一个宿主里已经打开的对话框先盖住，关闭本对话框后再恢复
             _covered = _host.Content;
             _host.Content = this;
             return _tcs.Task;
         }
 
-        public void Hide()
+        /// <summary>Closes the dialog; ShowAsync completes with the given result.</summary>
+        public void Hide(ContentDialogResult result = ContentDialogResult.None)
         {
-            Close(ContentDialogResult.None);
+            if (_tcs == null || _tcs.Task.IsCompleted)
+                return;
+            if (_host.Content == this)
+                _host.Content = _covered is ContentDialog d && d._tcs != null && !d._tcs.Task.IsCompleted ? d : null;
+            _covered = null;
+            _tcs.TrySetResult(result);
         }
 
         /// <summary>Called for every button; the base closes the dialog with that button's result.</summary>
         protected virtual void OnButtonClick(ContentDialogButton button)
         {
-            Close(button == ContentDialogButton.Primary ? ContentDialogResult.Primary
+            Hide(button == ContentDialogButton.Primary ? ContentDialogResult.Primary
                 : button == ContentDialogButton.Secondary ? ContentDialogResult.Secondary
                 : ContentDialogResult.None);
         }
@@ -101,16 +107,6 @@ namespace Wpf.Ui.Controls
         {
             if (GetTemplateChild(part) is System.Windows.Controls.Button b)
                 b.Click += (s, e) => OnButtonClick(button);
-        }
-
-        private void Close(ContentDialogResult result)
-        {
-            if (_tcs == null || _tcs.Task.IsCompleted)
-                return;
-            if (_host.Content == this)
-                _host.Content = _covered is ContentDialog d && d._tcs != null && !d._tcs.Task.IsCompleted ? d : null;
-            _covered = null;
-            _tcs.TrySetResult(result);
         }
 
         private static DependencyProperty RegisterText(string name)
