@@ -341,7 +341,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
             if (int.TryParse(DialogHelper.ShowInputDialog(Application.Current.Windows.OfType<MainWindow>().FirstOrDefault(), "请输入版本号", "上个版本：" + comfyUI.version.ToString()), out version))
             {
                 comfyUI.version = version;
-                string? result = await HttpUtils.instance().UploadComfyUI(comfyUI);
+                ComfyUI? result = await HttpUtils.instance().UploadComfyUI(comfyUI);
                 if (result != null)
                 {
                     System.Windows.MessageBox.Show("上传成功");

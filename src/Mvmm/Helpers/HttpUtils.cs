@@ -545,7 +545,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
         /// </summary>
         /// <param name="filePath"></param>
         /// <returns></returns>
-        public async Task<(bool, string,string)> UploadFile(string filePath)
+        public async Task<(bool success, string url, string compressedUrl)> UploadFile(string filePath)
         {
             try
             {
