@@ -13,7 +13,6 @@ using System.Windows.Threading;
 using Wpf.Ui.Controls;
 using Wpf.Ui.Demo.Mvvm.Helpers;
 using Wpf.Ui.Demo.Mvvm.Models;
-using Wpf.Ui.Demo.Mvvm.Services.Gens;
 using Wpf.Ui.Demo.Mvvm.ViewModels;
 using Wpf.Ui.Demo.Mvvm.Views;
 using Button = System.Windows.Controls.Button;
