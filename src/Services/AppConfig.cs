@@ -1,0 +1,11 @@
+namespace Wpf.Ui.Demo.Mvvm.Services
+{
+    /// <summary>
+    /// appsettings.json 中 AppConfig 一节
+    /// </summary>
+    public class AppConfig
+    {
+        /// <summary>服务器根地址，GlobalData 的所有地址都建立在它上面</summary>
+        public string BaseUrl { get; set; } = "http://127.0.0.1:5180";
+    }
+}
