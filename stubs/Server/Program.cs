@@ -8,8 +8,8 @@ ServerApp.Create(args).Run();
 
 public static class ServerApp
 {
-    // 项目状态，与 EProjectStatus 一致
-    const int UnderReview = 0, Online = 1, Rejected = 2, ToBeModified = 3;
+    // 项目状态，与 EProjectStatus 一致（0 为已下架）
+    const int Online = 1, UnderReview = 2, Rejected = 4;
 
     public static WebApplication Create(string[] args)
     {

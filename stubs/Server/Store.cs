@@ -49,7 +49,7 @@ public class Store
         var id = NewId();
         return Add("users", new JsonObject
         {
-            ["shortid"] = id[..6], ["nickname"] = "用户" + id[..4], ["uType"] = 0, ["member_level"] = 0, ["money"] = 0,
+            ["shortid"] = id[..6], ["nickname"] = "用户" + id[..4], ["uType"] = 0, ["member_level"] = 0, ["money"] = 0, ["createdAt"] = DateTime.UtcNow.ToString("o"),
         });
     }
 
