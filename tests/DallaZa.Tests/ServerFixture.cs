@@ -1,0 +1,94 @@
+using System.Net.Http.Headers;
+using System.Text;
+using Microsoft.AspNetCore.Builder;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Wpf.Ui.Demo.Mvvm.Helpers;
+using Xunit;
+
+namespace DallaZa.Tests
+{
+    /// <summary>
+    /// 在测试进程里起后端替身（stubs/Server，空闲回环端口），按 HttpUtils 的方式发请求、读答复。
+    /// HttpUtils 本身在 Linux 上无法构造（ProjectListMap 用到 ProjectItem，它有 WPF 的 Visibility 字段），
+    /// 所以这里照它发同样的请求，再用程序自己的 CacheManager 解密、用程序自己的模型解析。
+    /// </summary>
+    public class ServerFixture : IAsyncLifetime
+    {
+        // seed.json 里的管理员
+        public const string AdminId = "6650a1b2c3d4e5f601234567";
+
+        public WebApplication App { get; private set; }
+        public HttpClient Http { get; private set; }
+
+        // 本机的设备 id（MyUtils 不是 public，经反射调用程序自己的 CreateDeviceIdentifier）
+        public string DeviceId { get; } = DeviceIdentifier();
+
+        private static string DeviceIdentifier()
+        {
+            var myUtils = typeof(HttpUtils).Assembly.GetType("Wpf.Ui.Demo.Mvvm.Helpers.MyUtils");
+            var instance = myUtils.GetMethod("instance").Invoke(null, null);
+            return (string)myUtils.GetMethod("CreateDeviceIdentifier").Invoke(instance, null);
+        }
+
+        public async Task InitializeAsync()
+        {
+            App = ServerApp.Create(new[] { "--urls", "http://127.0.0.1:0", "--TestEndpoints=true" });
+            await App.StartAsync();
+            GlobalData.BaseUrl = App.Urls.First();
+            Http = new HttpClient { BaseAddress = new Uri(GlobalData.BaseUrl) };
+        }
+
+        public async Task DisposeAsync()
+        {
+            Http.Dispose();
+            await App.DisposeAsync();
+        }
+
+        /// <summary>
+        /// 代表手机扫码：把用户（缺省新建）绑定到设备，返回用户 _id
+        /// </summary>
+        public async Task<string> Scan(string pcid, string user = null)
+        {
+            var response = await Http.PostAsync($"/login/scan?pcid={pcid}" + (user == null ? "" : "&user=" + user), null);
+            response.EnsureSuccessStatusCode();
+            return (string)JObject.Parse(await response.Content.ReadAsStringAsync())["_id"];
+        }
+
+        /// <summary>
+        /// 以某用户身份（Bearer 用户 _id，同 HttpUtils）发请求，body 非空时以 JSON 发送
+        /// </summary>
+        public Task<HttpResponseMessage> Send(HttpMethod method, string url, object body = null, string userId = AdminId)
+        {
+            var request = new HttpRequestMessage(method, url);
+            if (body != null)
+            {
+                request.Content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
+            }
+            if (userId != null)
+            {
+                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", userId);
+            }
+            return Http.SendAsync(request);
+        }
+
+        /// <summary>
+        /// 答复里加密的 data，用程序自己的 CacheManager 解开
+        /// </summary>
+        public static async Task<T> Data<T>(HttpResponseMessage response)
+        {
+            response.EnsureSuccessStatusCode();
+            var body = JsonConvert.DeserializeObject<Dictionary<string, string>>(await response.Content.ReadAsStringAsync());
+            return JsonConvert.DeserializeObject<T>(CacheManager.instance().DecryptString(body["data"]));
+        }
+
+        /// <summary>
+        /// 不加密的答复
+        /// </summary>
+        public static async Task<T> Json<T>(HttpResponseMessage response)
+        {
+            response.EnsureSuccessStatusCode();
+            return JsonConvert.DeserializeObject<T>(await response.Content.ReadAsStringAsync());
+        }
+    }
+}

@@ -1,0 +1,202 @@
+using System.Net;
+using System.Net.Http.Headers;
+using Newtonsoft.Json.Linq;
+using Wpf.Ui.Demo.Mvvm.Helpers;
+using Wpf.Ui.Demo.Mvvm.Models;
+using Xunit;
+
+namespace DallaZa.Tests
+{
+    /// <summary>
+    /// 后端替身：GlobalData 的地址、HttpUtils 发的请求与它解析的答复
+    /// </summary>
+    public class ServerTests : IClassFixture<ServerFixture>
+    {
+        private const string AdminId = ServerFixture.AdminId;
+        private const string PaidProjectId = "6650a1b2c3d4e5f601230002";
+        private readonly ServerFixture _s;
+
+        public ServerTests(ServerFixture s)
+        {
+            _s = s;
+        }
+
+        private Task<HttpResponseMessage> Get(string url, string userId = AdminId) => _s.Send(HttpMethod.Get, url, null, userId);
+
+        // 管理员扫码登录本机，按设备取回自己的完整信息（同 HttpUtils.GetUser）
+        private async Task<User> SignIn()
+        {
+            await _s.Scan(_s.DeviceId, AdminId);
+            return await ServerFixture.Data<User>(await Get(GlobalData.PublishUserUrl + "/" + _s.DeviceId, null));
+        }
+
+        // ---------- 登录与用户 ----------
+
+        [Fact]
+        public async Task DeviceFindsItsUserOnlyAfterTheScan_AndLogoutUnbindsIt()
+        {
+            string device = GlobalData.PublishUserUrl + "/" + _s.DeviceId;
+            await _s.Scan("another-device", AdminId);
+            Assert.Equal(HttpStatusCode.NotFound, (await Get(device, null)).StatusCode);
+
+            var user = await SignIn();
+            Assert.Equal(AdminId, user._id);
+            Assert.Equal(_s.DeviceId, user.pcid);
+
+            var loggedOut = await ServerFixture.Json<User>(await Get(GlobalData.UserLogout + "/" + AdminId));
+            Assert.Null(loggedOut.pcid);
+            Assert.Equal(HttpStatusCode.NotFound, (await Get(device, null)).StatusCode);
+        }
+
+        [Fact]
+        public async Task UpdateUser_SavesTheProfile_ButNotTheBalanceOrRank()
+        {
+            var me = await SignIn();
+            int money = me.money, level = me.member_level;
+            me.nickname = "改名后的管理员";
+            me.money += 100000;
+            me.member_level = 0;
+
+            var saved = await ServerFixture.Json<User>(await _s.Send(HttpMethod.Put, GlobalData.UserUrl + "/" + AdminId, me));
+
+            Assert.Equal("改名后的管理员", saved.nickname);
+            Assert.Equal(money, saved.money);
+            Assert.Equal(level, saved.member_level);
+            var seen = await ServerFixture.Data<User>(await Get(GlobalData.PublishUserUrl + "/" + me.shortid, null));
+            Assert.Equal("改名后的管理员", seen.nickname);
+            Assert.Equal(0, seen.money);
+            var other = await _s.Scan("someone-else");
+            Assert.Equal(HttpStatusCode.Forbidden, (await _s.Send(HttpMethod.Put, GlobalData.UserUrl + "/" + AdminId, me, other)).StatusCode);
+        }
+
+        [Fact]
+        public async Task DeviceActivation_IsAlwaysRefusedWithAMessage()
+        {
+            var response = await Get(GlobalData.UserUrl + "/devices/" + _s.DeviceId, GlobalData.OrganizationID);
+
+            Assert.False(response.IsSuccessStatusCode);
+            Assert.False(string.IsNullOrEmpty((string)JObject.Parse(await response.Content.ReadAsStringAsync())["message"]));
+        }
+
+        // ---------- 项目 ----------
+
+        [Fact]
+        public async Task PublishedList_HoldsOnlineProjectsWithTheirAuthor()
+        {
+            var list = await ServerFixture.Data<JArray>(await Get(GlobalData.PublishProjectUrlsAliyun));
+
+            Assert.Contains(list, p => (string)p["name"] == "ComfyUI 整合包" && (string)p["user"]["_id"] == AdminId);
+            Assert.All(list, p => Assert.Equal(EProjectStatus.Online, (int)p["status"]));
+            Assert.All(list, p => Assert.Null(p["user"]["pcid"]));
+        }
+
+        [Fact]
+        public async Task Review_OnlyAnAdminPutsAProjectOnline()
+        {
+            string author = await _s.Scan("author-device");
+            var created = await ServerFixture.Json<JObject>(await _s.Send(HttpMethod.Post, GlobalData.Projects,
+                new { name = "待审项目", workPath = "Pending", status = EProjectStatus.UnderReview }, author));
+            string project = GlobalData.Projects + "/" + created["_id"];
+            string count = GlobalData.ProjectsNumUser + "/" + author;
+            Assert.Contains(await ServerFixture.Data<JArray>(await Get(GlobalData.ProjectsReview)), p => (string)p["_id"] == (string)created["_id"]);
+            Assert.Equal(HttpStatusCode.Forbidden, (await Get(GlobalData.ProjectsReview, author)).StatusCode);
+
+            var bySelf = await _s.Send(HttpMethod.Patch, project, new { status = EProjectStatus.Online }, author);
+            Assert.Equal(HttpStatusCode.Forbidden, bySelf.StatusCode);
+            Assert.Equal("0", (await ServerFixture.Json<Dictionary<string, string>>(await Get(count, null)))["data"]);
+
+            var passed = await ServerFixture.Json<JObject>(await _s.Send(HttpMethod.Patch, project, new { status = EProjectStatus.Online, reason = "" }));
+            Assert.Equal(EProjectStatus.Online, (int)passed["status"]);
+            Assert.Equal("1", (await ServerFixture.Json<Dictionary<string, string>>(await Get(count, null)))["data"]);
+            Assert.Contains(await ServerFixture.Data<JArray>(await Get(GlobalData.ProjectsUser + "/" + author)), p => (string)p["name"] == "待审项目");
+        }
+
+        // ---------- 文件 ----------
+
+        [Fact]
+        public async Task UploadedFile_IsServedBackFromItsAddress()
+        {
+            byte[] bytes = { 0x89, 0x50, 0x4E, 0x47, 1, 2, 3 };
+            var form = new MultipartFormDataContent();
+            var content = new ByteArrayContent(bytes);
+            content.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
+            form.Add(content, "file", "收款码.png");
+
+            var request = new HttpRequestMessage(HttpMethod.Post, GlobalData.UploadFileUrl) { Content = form };
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", AdminId);
+
+            var answer = await ServerFixture.Json<JObject>(await _s.Http.SendAsync(request));
+
+            Assert.Equal(bytes, await _s.Http.GetByteArrayAsync((string)answer["fileUrl"]));
+            Assert.Equal(bytes, await _s.Http.GetByteArrayAsync((string)answer["compressedFileUrl"]));
+        }
+
+        // ---------- 钱包 ----------
+
+        [Fact]
+        public async Task Withdrawals_ListsOwnRequests_AndRefusesMoreThanTheBalance()
+        {
+            int money = (await SignIn()).money;
+
+            var made = await ServerFixture.Json<Withdrawal>(await _s.Send(HttpMethod.Post, GlobalData.Withdrawal, new { amount = 500 }));
+            var tooMuch = await _s.Send(HttpMethod.Post, GlobalData.Withdrawal, new { amount = money });
+
+            Assert.Equal(HttpStatusCode.BadRequest, tooMuch.StatusCode);
+            var response = await ServerFixture.Json<WithdrawalResponse>(await Get(GlobalData.Withdrawal));
+            var list = Newtonsoft.Json.JsonConvert.DeserializeObject<List<Withdrawal>>(CacheManager.instance().DecryptString(response.data));
+            Assert.Contains(list, w => w._id == made._id && w.amount == 500 && w.status == 0);
+            Assert.Equal(money - 500, (await SignIn()).money);
+        }
+
+        // ---------- GPU 分享、模型服务器 ----------
+
+        [Fact]
+        public async Task GpuShare_IsFoundByWorkId_WithItsProject()
+        {
+            (await _s.Send(HttpMethod.Post, GlobalData.Gpu_Share,
+                new { workid = "work-1", domain = "https://7001.127.0.0.1", project = PaidProjectId, status = 1, category = 0 })).EnsureSuccessStatusCode();
+
+            var gpu = (await ServerFixture.Json<JObject>(await Get(GlobalData.Gpu_Share + "/work-1", null)))["data"];
+
+            Assert.Equal("https://7001.127.0.0.1", (string)gpu["domain"]);
+            Assert.Equal(PaidProjectId, (string)gpu["project"]["_id"]);
+            Assert.Equal(AdminId, (string)gpu["user"]["_id"]);
+            Assert.Equal(HttpStatusCode.NotFound, (await Get(GlobalData.Gpu_Share + "/work-unknown", null)).StatusCode);
+        }
+
+        [Fact]
+        public async Task ModelServers_AreKeptPerUser()
+        {
+            var servers = new List<ServerConfig> { new ServerConfig { ServerUrl = "http://127.0.0.1:8188", Enabled = true } };
+            var saved = await ServerFixture.Json<Dictionary<string, object>>(
+                await _s.Send(HttpMethod.Put, GlobalData.UserConfig + "/modelServer/ComfyUI", new { userId = AdminId, servers }));
+            Assert.True((bool)saved["success"]);
+
+            string url = GlobalData.UserConfig + "/modelServer?userId=" + AdminId + "&value=ComfyUI";
+            var mine = (await ServerFixture.Json<JObject>(await Get(url)))["data"].ToObject<ModelServer>();
+
+            Assert.Equal("ComfyUI 整合包", mine.Label);
+            Assert.Equal("http://127.0.0.1:8188", mine.Servers.Single().ServerUrl);
+            Assert.Equal(HttpStatusCode.NotFound, (await Get(url, await _s.Scan("other-device"))).StatusCode);
+        }
+
+        // ---------- 支付 ----------
+
+        [Fact]
+        public async Task Payment_StaysUnpaid_UntilTheOrderIsMarkedPaid()
+        {
+            var order = await ServerFixture.Data<PayResult>(await _s.Send(HttpMethod.Post, GlobalData.userpayUrl, new { projectId = PaidProjectId }));
+            var ispay = new { id = _s.DeviceId, projectId = PaidProjectId };
+            string payUrl = GlobalData.userpayUrl + "/" + order.UserPayId;
+
+            Assert.False((await ServerFixture.Json<JObject>(await _s.Send(HttpMethod.Post, GlobalData.userpay_ispay, ispay))).ContainsKey("data"));
+            Assert.Null((await ServerFixture.Data<UserPay>(await Get(payUrl))).wxOrder);
+            Assert.DoesNotContain(await ServerFixture.Data<JArray>(await Get(GlobalData.ProjectsBuy)), p => (string)p["_id"] == PaidProjectId);
+
+            (await _s.Http.PostAsync($"/test/userpay/{order.UserPayId}/paid", null)).EnsureSuccessStatusCode();
+            Assert.True((await ServerFixture.Json<JObject>(await _s.Send(HttpMethod.Post, GlobalData.userpay_ispay, ispay))).ContainsKey("data"));
+            Assert.NotNull((await ServerFixture.Data<UserPay>(await Get(payUrl))).wxOrder);
+            Assert.Contains(await ServerFixture.Data<JArray>(await Get(GlobalData.ProjectsBuy)), p => (string)p["_id"] == PaidProjectId);
+        }
+    }
+}
