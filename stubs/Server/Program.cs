@@ -183,12 +183,19 @@ public static class ServerApp
 
         // ---------- 模型、ComfyUI ----------
         app.MapGet("/publish/models", () => Enc(db.List("models")));
-        app.MapPost("/models", async (HttpContext c) => Adding(c, db, "models", await Body(c), m => Results.Json(m)));
+        app.MapPost("/models", async (HttpContext c) =>
+        {
+            var me = db.Me(c);
+            if (me == null) return Err(401, "请先登录");
+            var body = await Body(c);
+            body["user"] = Store.S(me, "_id");
+            return Results.Json(db.Add("models", body));
+        });
         app.MapGet("/publish/comfyui", () => Enc(db.List("comfyui")));
         app.MapGet("/publish/comfyui/info", () => Results.Json(db.Root["comfyui_info"]));
         app.MapPost("/comfyui", async (HttpContext c) =>
         {
-            if (!IsAdmin(db.Me(c))) return Err(403, "只有管理员可以提交环境");
+            if (((int?)db.Me(c)?["uType"] ?? 0) < 3) return Err(403, "没有提交环境的权限");
             return Results.Json(new { data = db.Add("comfyui", await Body(c)) });
         });
 
@@ -314,9 +321,6 @@ public static class ServerApp
         var me = db.Me(c);
         return me == null ? Err(401, "请先登录") : f(me);
     }
-
-    static IResult Adding(HttpContext c, Store db, string list, JsonObject body, Func<JsonObject, IResult> f) =>
-        Mine(c, db, me => { body["user"] = Store.S(me, "_id"); return f(db.Add(list, body)); });
 
     static bool IsAdmin(JsonObject? u) => u != null && ((int?)u["uType"] ?? 0) > 1;
     static bool CanEdit(JsonObject? u, JsonObject p) => u != null && (IsAdmin(u) || Store.S(p, "user") == Store.S(u, "_id"));
