@@ -13,7 +13,6 @@ using System.Windows.Threading;
 using Wpf.Ui.Controls;
 using Wpf.Ui.Demo.Mvvm.Helpers;
 using Wpf.Ui.Demo.Mvvm.Models;
-using Wpf.Ui.Demo.Mvvm.Services.Gens;
 using Wpf.Ui.Demo.Mvvm.ViewModels;
 using Wpf.Ui.Demo.Mvvm.Views;
 using Button = System.Windows.Controls.Button;
@@ -341,7 +340,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
             if (int.TryParse(DialogHelper.ShowInputDialog(Application.Current.Windows.OfType<MainWindow>().FirstOrDefault(), "请输入版本号", "上个版本：" + comfyUI.version.ToString()), out version))
             {
                 comfyUI.version = version;
-                string? result = await HttpUtils.instance().UploadComfyUI(comfyUI);
+                ComfyUI? result = await HttpUtils.instance().UploadComfyUI(comfyUI);
                 if (result != null)
                 {
                     System.Windows.MessageBox.Show("上传成功");
