@@ -1,7 +1,6 @@
 using System.Windows;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Options;
-using Wpf.Ui.Controls;
 using Wpf.Ui.Demo.Mvvm.Helpers;
 using Wpf.Ui.Demo.Mvvm.Views;
 using Wpf.Ui.Demo.Mvvm.Views.Pages;
@@ -33,6 +32,8 @@ namespace Wpf.Ui.Demo.Mvvm.Services
             if (!Application.Current.Windows.OfType<MainWindow>().Any())
             {
                 var navigationWindow = (INavigationWindow)_serviceProvider.GetService(typeof(INavigationWindow));
+                // 启动画面先创建，成了 Application.MainWindow；改为主窗口，供对话框作所有者
+                Application.Current.MainWindow = (Window)navigationWindow;
                 navigationWindow.ShowWindow();
                 navigationWindow.Navigate(typeof(DashboardPage));
             }

@@ -16,7 +16,7 @@ namespace Wpf.Ui.Demo.Mvvm.Services
 
         public T GetPage<T>() where T : class
         {
-            return (T)GetPage(typeof(T));
+            return GetPage(typeof(T)) as T;
         }
 
         public FrameworkElement GetPage(Type pageType)

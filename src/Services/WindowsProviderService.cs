@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Windows;
 using Microsoft.Extensions.DependencyInjection;
-using Wpf.Ui.Controls;
 
 namespace Wpf.Ui.Demo.Mvvm.Services
 {
@@ -35,10 +34,9 @@ namespace Wpf.Ui.Demo.Mvvm.Services
                 _windows[typeof(T)] = window;
             }
 
-            var mainWindow = _serviceProvider.GetService(typeof(INavigationWindow)) as Window;
-            if (window.Owner == null && mainWindow != null && mainWindow != window && mainWindow.IsLoaded)
+            if (window.Owner == null && Application.Current.MainWindow != window)
             {
-                window.Owner = mainWindow;
+                window.Owner = Application.Current.MainWindow;
             }
             window.Show();
             window.Activate();
