@@ -219,7 +219,7 @@ namespace Wpf.Ui.Demo.Mvvm.Converter
             }
         }
 
-        private string CreateLocalFileNameFromUrl(string imageUrl)
+        internal string CreateLocalFileNameFromUrl(string imageUrl)
         {
             // 创建SHA256实例
             using (var sha256 = SHA256.Create())
@@ -239,7 +239,7 @@ namespace Wpf.Ui.Demo.Mvvm.Converter
             }
         }
 
-        private string GetLocalCacheDirectory()
+        internal string GetLocalCacheDirectory()
         {
             string localDirectory = Path.Combine(MyUtils.instance().getCachePath(), "ImageCache");
             if (!Directory.Exists(localDirectory))
