@@ -1,7 +1,5 @@
 using AutoUpdaterDotNET;
 using CommunityToolkit.Mvvm.DependencyInjection;
-using CustomUi.messageBox;
-using CustomUi.UcMessageBox;
 using Downloader;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -16,10 +14,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using Wpf.Ui.Demo.Mvvm.Extensions;
 using Wpf.Ui.Demo.Mvvm.Helpers;
 using Wpf.Ui.Demo.Mvvm.Models;
-using Wpf.Ui.Demo.Mvvm.Resources;
 using Wpf.Ui.Demo.Mvvm.Services;
 using Wpf.Ui.Demo.Mvvm.ViewModels;
 using Wpf.Ui.Demo.Mvvm.Views;

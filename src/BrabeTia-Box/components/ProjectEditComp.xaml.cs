@@ -22,7 +22,6 @@ using TextBox = System.Windows.Controls.TextBox;
 using UserControl = System.Windows.Controls.UserControl;
 using System.Text.RegularExpressions;
 using System.Windows.Shapes;
-using Wpf.Ui.Demo.Mvvm.ViewModels.Pages;
 using Wpf.Ui.Demo.Mvvm.Views.Pages;
 using Wpf.Ui.Demo.Mvvm.CustomUi;
 using DragEventArgs = System.Windows.DragEventArgs;

@@ -18,7 +18,6 @@ using System.Net.Http.Json;
 using Newtonsoft.Json;
 using Microsoft.Win32;
 using System.Collections.ObjectModel;
-using Wpf.Ui.Demo.Mvvm.Contracts;
 using Wpf.Ui.Demo.Mvvm.Services;
 
 namespace Wpf.Ui.Demo.Mvvm.ViewModels

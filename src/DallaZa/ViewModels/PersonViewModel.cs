@@ -3,15 +3,11 @@ using Newtonsoft.Json;
 using Serilog.Core;
 using System.Threading.Tasks;
 using System.Windows;
-using Wpf.Ui.Common.Interfaces;
-using Wpf.Ui.Demo.Mvvm.Enums;
 using Wpf.Ui.Demo.Mvvm.Helpers;
 using Wpf.Ui.Demo.Mvvm.Models;
 using Wpf.Ui.Demo.Mvvm.Services;
 using Wpf.Ui.Demo.Mvvm.ViewModels;
 using Wpf.Ui.Demo.Mvvm.Views.Pages;
-using Wpf.Ui.Mvvm.Contracts;
-using Wpf.Ui.Mvvm.Services;
 
 namespace Wpf.Ui.Demo.Mvvm.ViewModels
 {

@@ -5,8 +5,6 @@ using Wpf.Ui.Demo.Mvvm.Helpers;
 using Wpf.Ui.Demo.Mvvm.Services;
 using Wpf.Ui.Demo.Mvvm.Views.Pages;
 using Wpf.Ui.Demo.Mvvm.Views.Windows;
-using Wpf.Ui.Mvvm.Contracts;
-using Wpf.Ui.Mvvm.Services;
 
 namespace Wpf.Ui.Demo.Mvvm.ViewModels
 {

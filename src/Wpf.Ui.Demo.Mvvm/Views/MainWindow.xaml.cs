@@ -1,7 +1,5 @@
 using AutoUpdaterDotNET;
 using CommunityToolkit.Mvvm.ComponentModel;
-using CustomUi.messageBox;
-using CustomUi.UcMessageBox;
 using Downloader;
 using Microsoft.Win32;
 using Newtonsoft.Json;
@@ -16,7 +14,6 @@ using Wpf.Ui.Appearance;
 using Wpf.Ui.Controls;
 using Wpf.Ui.Demo.Mvvm.Helpers;
 using Wpf.Ui.Demo.Mvvm.Models;
-using Wpf.Ui.Demo.Mvvm.Resources;
 using Wpf.Ui.Demo.Mvvm.Services;
 using Wpf.Ui.Demo.Mvvm.ViewModels;
 

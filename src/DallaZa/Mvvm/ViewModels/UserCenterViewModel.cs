@@ -10,7 +10,6 @@ using Wpf.Ui.Demo.Mvvm.CustomUi;
 using Wpf.Ui.Demo.Mvvm.Helpers;
 using Wpf.Ui.Demo.Mvvm.Models;
 using Wpf.Ui.Demo.Mvvm.Services;
-using Wpf.Ui.Demo.Mvvm.ViewModels.Pages;
 using Wpf.Ui.Demo.Mvvm.Views.Pages;
 using System.Windows;
 using Newtonsoft.Json;
@@ -20,7 +19,6 @@ using File = System.IO.File;
 using MessageBox = System.Windows.MessageBox;
 using System.Net.Mail;
 using System.Windows.Media.TextFormatting;
-using Wpf.Ui.Demo.Mvvm.Dialogs;
 using System.Diagnostics.CodeAnalysis;
 using Microsoft.Win32;
 

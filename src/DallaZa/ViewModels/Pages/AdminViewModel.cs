@@ -8,7 +8,6 @@ using Wpf.Ui.Demo.Mvvm.Models;
 using CommunityToolkit.Mvvm.Collections;
 using Wpf.Ui.Demo.Mvvm.Services;
 using Wpf.Ui.Demo.Mvvm.Views.Pages;
-using Wpf.Ui.Demo.Interfaces;
 namespace Wpf.Ui.Demo.Mvvm.ViewModels;
 
 public partial class AdminViewModel : ObservableObject 

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using CommunityToolkit.Mvvm.ComponentModel;
-using Wpf.Ui.Demo.Interfaces;
 using System.IO;
 using Wpf.Ui.Demo.Mvvm.CustomUi;
 using Wpf.Ui.Demo.Mvvm.Helpers;
@@ -12,7 +11,6 @@ using Wpf.Ui.Controls;
 using System.Collections.ObjectModel;
 using Wpf.Ui.Demo.Mvvm.Models;
 using System.Diagnostics.Metrics;
-using Wpf.Ui.Demo.Mvvm.Views.Window;
 using System.Windows;
 namespace Wpf.Ui.Demo.Mvvm.ViewModels;
 

@@ -10,7 +10,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using Wpf.Ui.Controls;
 using Wpf.Ui.Demo.Mvvm.Converter;
-using Wpf.Ui.Demo.Mvvm.Extensions;
 using Wpf.Ui.Demo.Mvvm.Helpers;
 using Wpf.Ui.Demo.Mvvm.Models;
 using Wpf.Ui.Demo.Mvvm.Views;

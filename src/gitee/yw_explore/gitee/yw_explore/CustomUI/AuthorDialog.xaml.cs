@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using Wpf.Ui.Controls;
 using Wpf.Ui.Demo.Mvvm.Helpers;
 using Wpf.Ui.Demo.Mvvm.Models;
-using Wpf.Ui.Demo.Mvvm.ViewModels.Interfaces;
 
 namespace Wpf.Ui.Demo.Mvvm.CustomUi
 {

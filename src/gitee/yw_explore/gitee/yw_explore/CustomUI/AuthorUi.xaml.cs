@@ -8,7 +8,6 @@ using Wpf.Ui.Controls;
 using Wpf.Ui.Demo.Mvvm.Helpers;
 using Wpf.Ui.Demo.Mvvm.Models;
 using Wpf.Ui.Demo.Mvvm.Services;
-using Wpf.Ui.Demo.Mvvm.ViewModels.Interfaces;
 using Wpf.Ui.Demo.Mvvm.Views.Pages;
 
 namespace Wpf.Ui.Demo.Mvvm.CustomUi
