@@ -1,6 +1,6 @@
 // Stand-in for the Autoupdater.NET.Official package: reads the update XML
 // (<item><version/><url/>...</item>), compares it with the entry assembly's version
-// and downloads/starts the installer.
+// for the CheckForUpdateEvent handler, and downloads/starts the installer.
 using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
@@ -25,7 +25,8 @@ namespace AutoUpdaterDotNET
             Task.Run(async () =>
             {
                 var args = await Check(appCast);
-                Action report = () => Report(args);
+                // 在界面线程上通知订阅者
+                Action report = () => CheckForUpdateEvent?.Invoke(args);
                 if (Application.Current != null)
                     Application.Current.Dispatcher.Invoke(report);
                 else
@@ -40,26 +41,6 @@ namespace AutoUpdaterDotNET
             string path = Task.Run(() => Download(args.DownloadURL)).GetAwaiter().GetResult();
             Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
             return true;
-        }
-
-        private static void Report(UpdateInfoEventArgs args)
-        {
-            if (CheckForUpdateEvent != null)
-            {
-                CheckForUpdateEvent(args);
-                return;
-            }
-            if (!args.IsUpdateAvailable) return;
-            if (MessageBox.Show("新版本 " + args.CurrentVersion + " 可用。要现在更新吗？", AppTitle ?? "更新可用",
-                    MessageBoxButton.YesNo, MessageBoxImage.Information) != MessageBoxResult.Yes) return;
-            try
-            {
-                if (DownloadUpdate(args)) Application.Current?.Shutdown();
-            }
-            catch (Exception ex)
-            {
-                MessageBox.Show(ex.Message, "更新失败");
-            }
         }
 
         private static async Task<UpdateInfoEventArgs> Check(string appCast)

@@ -166,6 +166,7 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
                    }
                    );
 
+                   AutoUpdater.CheckForUpdateEvent += AutoUpdaterOnCheckForUpdateEvent;
                    AutoUpdater.Start(GlobalData.UpdateXML);
 
                    AutoUpdater.AppTitle = "亦为AI";
