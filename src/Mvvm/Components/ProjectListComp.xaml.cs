@@ -478,7 +478,7 @@ public partial class ProjectListComp : System.Windows.Controls.UserControl, INot
                 case "ShenHe":
                     {
                         // 处理审核任务逻辑
-                        myProjectList = await HttpUtils.instance().GetProjects(GlobalData.ProjectsReview);
+                        myProjectList = await HttpUtils.instance().GetProjects(GlobalData.ProjectsReview, clearCache);
                         break;
                     }
                 case "MyPublish":
