@@ -36,11 +36,11 @@ namespace Wpf.Ui.Demo.Mvvm.Models
             set { _downInfo = value; OnPropertyChanged(nameof(downInfo)); }
         }
 
-        // 本地已安装的版本（缓存 "comfyui_" + name）
+        // 本地已安装的版本（缓存 "comfyui_" + name），设为 "" 即重读缓存
         [JsonIgnore]
         public string LocalVersion
         {
-            get { return _localVersion ?? CacheManager.instance().GetFromCache("comfyui_" + name)?.ToString(); }
+            get { return string.IsNullOrEmpty(_localVersion) ? CacheManager.instance().GetFromCache("comfyui_" + name)?.ToString() : _localVersion; }
             set { _localVersion = value; OnPropertyChanged(nameof(LocalVersion)); }
         }
 
