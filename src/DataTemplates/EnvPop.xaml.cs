@@ -19,7 +19,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
     /// <summary>
     /// 环境检测
     /// </summary>
-	public partial class EnvPop : ContentDialog
+	public partial class EnvPop : ContentDialog, INotifyPropertyChanged
     {
         private Visibility _visibilityC;
         private Visibility _visibilityCuda;
