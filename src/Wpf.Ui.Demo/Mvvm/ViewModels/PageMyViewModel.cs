@@ -339,8 +339,7 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
                 }
             }
             // 已下载的排序在通讯的上方，首先更新一次
-            List<ProjectItem> tempList = ProjectList.OrderByDescending(item => item.Downloaded == Visibility.Visible).ToList();  // 然后按Downloaded排序
-            tempList.Sort((x, y) => y.ZIndex.CompareTo(x.ZIndex));
+            List<ProjectItem> tempList = ProjectList.OrderByDescending(item => item.Downloaded == Visibility.Visible).ThenByDescending(item => item.ZIndex).ToList();  // 然后按Downloaded排序
 
 
             // 后台计算已下载项目的文件夹大小
