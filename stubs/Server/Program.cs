@@ -196,7 +196,12 @@ public static class ServerApp
         app.MapPost("/comfyui", async (HttpContext c) =>
         {
             if (((int?)db.Me(c)?["uType"] ?? 0) < 3) return Err(403, "没有提交环境的权限");
-            return Results.Json(new { data = db.Add("comfyui", await Body(c)) });
+            // 同名环境包的新版本替换原条目
+            var body = await Body(c);
+            var env = db.List("comfyui").OfType<JsonObject>().FirstOrDefault(o => Store.S(o, "name") == Store.S(body, "name"));
+            if (env == null) return Results.Json(new { data = db.Add("comfyui", body) });
+            Store.Merge(env, body, "_id");
+            return Results.Json(new { data = env });
         });
 
         // ---------- GPU 分享 ----------

@@ -148,6 +148,19 @@ namespace DallaZa.Tests
             Assert.Equal(money - 500, (await SignIn()).money);
         }
 
+        // ---------- ComfyUI 环境 ----------
+
+        [Fact]
+        public async Task ComfyUIUpload_ReplacesTheEnvOfThatName()
+        {
+            var env = new { name = "ComfyUI", cn = "ComfyUI 本体", descript = "ComfyUI 0.3.12", size = 2254857900L, index = 1, url = "http://127.0.0.1/ComfyUI.7z", hash = "a1b2", version = 4 };
+            var saved = await ServerFixture.Json<Dictionary<string, ComfyUI>>(await _s.Send(HttpMethod.Post, GlobalData.ComfyUI, env));
+
+            var only = Assert.Single(await ServerFixture.Data<List<ComfyUI>>(await Get(GlobalData.publish_ComfyUI, null)), e => e.name == "ComfyUI");
+            Assert.Equal(saved["data"]._id, only._id);
+            Assert.Equal(4, only.version);
+        }
+
         // ---------- GPU 分享、模型服务器 ----------
 
         [Fact]
