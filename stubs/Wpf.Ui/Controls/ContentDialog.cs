@@ -13,7 +13,8 @@ namespace Wpf.Ui.Controls
 
         public static readonly DependencyProperty SecondaryButtonTextProperty = RegisterText(nameof(SecondaryButtonText));
 
-        public static readonly DependencyProperty CloseButtonTextProperty = RegisterText(nameof(CloseButtonText));
+        // as in WPF-UI, a dialog that names no close button still has one
+        public static readonly DependencyProperty CloseButtonTextProperty = RegisterText(nameof(CloseButtonText), "Close");
 
         public static readonly DependencyProperty PrimaryButtonAppearanceProperty =
             DependencyProperty.Register(nameof(PrimaryButtonAppearance), typeof(ControlAppearance), typeof(ContentDialog),
@@ -109,9 +110,9 @@ namespace Wpf.Ui.Controls
                 b.Click += (s, e) => OnButtonClick(button);
         }
 
-        private static DependencyProperty RegisterText(string name)
+        private static DependencyProperty RegisterText(string name, string defaultValue = null)
         {
-            return DependencyProperty.Register(name, typeof(string), typeof(ContentDialog), new PropertyMetadata(null));
+            return DependencyProperty.Register(name, typeof(string), typeof(ContentDialog), new PropertyMetadata(defaultValue));
         }
     }
 }
