@@ -13,7 +13,7 @@ using MessageBox = System.Windows.MessageBox;
 
 namespace Wpf.Ui.Demo.Mvvm.CustomUi
 {
-    public partial class ServiceQr : ContentDialog
+    public partial class ServiceQr : ContentDialog, INotifyPropertyChanged
     {
         private User _curUser;
         public event PropertyChangedEventHandler PropertyChanged;
