@@ -105,7 +105,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
             }
             try
             {
-                string txt = $"🔔 点击查看作者：《{user.nickname}》分享的整合包大全\r\n---------------------\r\n{GlobalData.ShareHost}/i/{user.shortid}/u_{user.shortid}";
+                string txt = $"🔔 点击查看作者：《{CurUser.nickname}》分享的整合包大全\r\n---------------------\r\n{GlobalData.ShareHost}/i/{user.shortid}/u_{CurUser.shortid}";
                 Clipboard.SetDataObject(txt);
                 System.Windows.MessageBox.Show(txt, "链接复制成功，快去分享吧");
             }
