@@ -294,7 +294,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                 return;
             }
 
-            bool isAuthor = await MyUtils.instance().CheckAuthor(CurProjectItem);
+            bool isAuthor = await MyUtils.instance().CheckAuthor(CurProjectItem, false);
             switch (CurProjectItem.UnlockLevel)
             {
                 case 1:
