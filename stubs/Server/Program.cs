@@ -32,8 +32,8 @@ public static class ServerApp
         // ---------- 登录 ----------
         app.MapGet("/login/wx", (HttpContext c, string pcid) =>
             Results.Text(Qr($"{Base(c)}/login/scan?pcid={Uri.EscapeDataString(pcid)}")));
-        // 代表手机扫码：把用户（user 参数，缺省则新建）绑定到该设备
-        app.MapPost("/login/scan", (string pcid, string? user) =>
+        // 代表手机扫码（打开二维码里的地址，或 POST）：把用户（user 参数，缺省则新建）绑定到该设备
+        app.MapMethods("/login/scan", new[] { "GET", "POST" }, (string pcid, string? user) =>
         {
             var u = user == null ? db.NewUser() : db.FindUser(user);
             if (u == null) return Err(404, "用户不存在");
