@@ -49,6 +49,7 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
         {
             PayBean = payBean;
             MyTitle= payBean.Title;
+            PayUrl = payBean.url;
             MonitorVipStatusAsync();
         }
         // 取消退出任务
