@@ -39,6 +39,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
         async void initMe()
         {
             CurUser = await HttpUtils.instance().GetUser();
+            myMoney.Text = (CurUser.money/100.0).ToString() + "元";
             if(CurUser.money > 0)
             {
                 UserWalletQr.Visibility = Visibility.Visible;
