@@ -175,7 +175,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
             {
                 InputMoney.Text = "0";
                 CurUser.money -= money;
-                myMoney.Text = (CurUser.money/100).ToString() + "元";
+                myMoney.Text = (CurUser.money/100.0).ToString() + "元";
                 HttpUtils.instance().CurUser = CurUser;
                 initWithdrawals();
                 double doubleValue = double.Parse((money/100.0).ToString());
