@@ -78,6 +78,7 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
             _isInitialized = true;
             AppVersion = $"版本号 - {System.Reflection.Assembly.GetEntryAssembly().GetName().Version}";
             MyUtils.instance().initTheme();
+            CurrentApplicationTheme = ApplicationThemeManager.GetAppTheme();
             var index = CacheManager.instance().GetFromCache("LanguageIndex");
             if (index != null)
             {
