@@ -326,6 +326,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                 var url = GlobalData.ShareHost + "/bp";
                 QrTipsBtn.Visibility = Visibility.Collapsed;
                 QrImagePanel.Visibility = Visibility.Visible;
+                QrImage.Source = new Converter.Base64ToImageSource().Convert(await HttpUtils.instance().GetMobileDataQR(), null, null, null) as System.Windows.Media.ImageSource;
                 Clipboard.SetDataObject(url);
                 MessageBox.Show($"请在手机打开此链接：{url}", "复制成功");
             }
