@@ -48,6 +48,16 @@ namespace DallaZa.Tests
             Assert.Equal(HttpStatusCode.NotFound, (await Get(device, null)).StatusCode);
         }
 
+        // 打开登录二维码里的地址（GET）也算扫码
+        [Fact]
+        public async Task OpeningTheScanAddress_SignsTheDeviceIn()
+        {
+            (await _s.Http.GetAsync("/login/scan?pcid=qr-opened-device")).EnsureSuccessStatusCode();
+
+            var user = await ServerFixture.Data<User>(await Get(GlobalData.PublishUserUrl + "/qr-opened-device", null));
+            Assert.Equal("qr-opened-device", user.pcid);
+        }
+
         [Fact]
         public async Task UpdateUser_SavesTheProfile_ButNotTheBalanceOrRank()
         {
