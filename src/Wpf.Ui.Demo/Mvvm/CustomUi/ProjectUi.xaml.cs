@@ -294,7 +294,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                 return;
             }
 
-            bool isAuthor = await MyUtils.instance().CheckAuthor(CurProjectItem, false);
+            bool isAuthor = await MyUtils.instance().CheckAuthor(CurProjectItem);
             switch (CurProjectItem.UnlockLevel)
             {
                 case 1:
