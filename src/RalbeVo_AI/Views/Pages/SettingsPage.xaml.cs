@@ -114,6 +114,11 @@ namespace Wpf.Ui.Demo.Mvvm.Views.Pages
             Process.Start("explorer.exe", cachePath);
         }
 
+        private void OpenNetworkDebug(object sender, RoutedEventArgs e)
+        {
+            new Views.Windows.NetworkDebugWindow().Show();
+        }
+
         private void OpenPrivacy(object sender, RoutedEventArgs e)
         {
             new TermsOfUseContentDialog(MyUtils.instance().contentDialogService.GetContentPresenter()).ShowAsync();

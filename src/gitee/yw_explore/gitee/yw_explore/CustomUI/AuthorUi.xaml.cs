@@ -15,7 +15,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
     /// <summary>
     /// Interaction logic for AuthorUi.xaml
     /// </summary>
-    public partial class AuthorUi : ContentDialog
+    public partial class AuthorUi : ContentDialog, System.ComponentModel.INotifyPropertyChanged
     {
         private User _curUser;
         private User _myUser;
