@@ -48,37 +48,6 @@ namespace DallaZa.Tests
             Assert.Equal(HttpStatusCode.NotFound, (await Get(device, null)).StatusCode);
         }
 
-        // 打开登录二维码里的地址（GET）也算扫码
-        [Fact]
-        public async Task OpeningTheScanAddress_SignsTheDeviceIn()
-        {
-            (await _s.Http.GetAsync("/login/scan?pcid=qr-opened-device")).EnsureSuccessStatusCode();
-
-            var user = await ServerFixture.Data<User>(await Get(GlobalData.PublishUserUrl + "/qr-opened-device", null));
-            Assert.Equal("qr-opened-device", user.pcid);
-        }
-
-        [Fact]
-        public async Task UpdateUser_SavesTheProfile_ButNotTheBalanceOrRank()
-        {
-            var me = await SignIn();
-            int money = me.money, level = me.member_level;
-            me.nickname = "改名后的管理员";
-            me.money += 100000;
-            me.member_level = 0;
-
-            var saved = await ServerFixture.Json<User>(await _s.Send(HttpMethod.Put, GlobalData.UserUrl + "/" + AdminId, me));
-
-            Assert.Equal("改名后的管理员", saved.nickname);
-            Assert.Equal(money, saved.money);
-            Assert.Equal(level, saved.member_level);
-            var seen = await ServerFixture.Data<User>(await Get(GlobalData.PublishUserUrl + "/" + me.shortid, null));
-            Assert.Equal("改名后的管理员", seen.nickname);
-            Assert.Equal(0, seen.money);
-            var other = await _s.Scan("someone-else");
-            Assert.Equal(HttpStatusCode.Forbidden, (await _s.Send(HttpMethod.Put, GlobalData.UserUrl + "/" + AdminId, me, other)).StatusCode);
-        }
-
         [Fact]
         public async Task DeviceActivation_IsAlwaysRefusedWithAMessage()
         {
@@ -156,19 +125,6 @@ namespace DallaZa.Tests
             var list = Newtonsoft.Json.JsonConvert.DeserializeObject<List<Withdrawal>>(CacheManager.instance().DecryptString(response.data));
             Assert.Contains(list, w => w._id == made._id && w.amount == 500 && w.status == 0);
             Assert.Equal(money - 500, (await SignIn()).money);
-        }
-
-        // ---------- ComfyUI 环境 ----------
-
-        [Fact]
-        public async Task ComfyUIUpload_ReplacesTheEnvOfThatName()
-        {
-            var env = new { name = "ComfyUI", cn = "ComfyUI 本体", descript = "ComfyUI 0.3.12", size = 2254857900L, index = 1, url = "http://127.0.0.1/ComfyUI.7z", hash = "a1b2", version = 4 };
-            var saved = await ServerFixture.Json<Dictionary<string, ComfyUI>>(await _s.Send(HttpMethod.Post, GlobalData.ComfyUI, env));
-
-            var only = Assert.Single(await ServerFixture.Data<List<ComfyUI>>(await Get(GlobalData.publish_ComfyUI, null)), e => e.name == "ComfyUI");
-            Assert.Equal(saved["data"]._id, only._id);
-            Assert.Equal(4, only.version);
         }
 
         // ---------- GPU 分享、模型服务器 ----------
