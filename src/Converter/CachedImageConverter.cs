@@ -190,7 +190,7 @@ namespace Wpf.Ui.Demo.Mvvm.Converter
             }
         }
 
-        private async Task SaveImageToFileAsync(Uri imageUri, string localFilePath)
+        internal async Task SaveImageToFileAsync(Uri imageUri, string localFilePath)
         {
             string tempFilePath = localFilePath + ".downloading";
             try
