@@ -10,8 +10,6 @@ namespace Wpf.Ui.Demo.Mvvm.Models
     public class ComfyUI : INotifyPropertyChanged
     {
         private DownInfo _downInfo;
-        private bool? _newest;
-        private string _localVersion;
 
         public string? _id { get; set; }
         // 目录名，如 "ComfyUI"、"env"、python 名
@@ -36,20 +34,20 @@ namespace Wpf.Ui.Demo.Mvvm.Models
             set { _downInfo = value; OnPropertyChanged(nameof(downInfo)); }
         }
 
-        // 本地已安装的版本（缓存 "comfyui_" + name），设为 "" 即重读缓存
+        // 本地已安装的版本，取自缓存 "comfyui_" + name；赋值只通知界面重读
         [JsonIgnore]
         public string LocalVersion
         {
-            get { return string.IsNullOrEmpty(_localVersion) ? CacheManager.instance().GetFromCache("comfyui_" + name)?.ToString() : _localVersion; }
-            set { _localVersion = value; OnPropertyChanged(nameof(LocalVersion)); }
+            get { return CacheManager.instance().GetFromCache("comfyui_" + name)?.ToString(); }
+            set { OnPropertyChanged(nameof(LocalVersion)); }
         }
 
-        // 本地已安装最新版本
+        // 本地已安装最新版本，由本地版本得出；赋值只通知界面重读
         [JsonIgnore]
         public bool newest
         {
-            get { return _newest ?? (int.TryParse(LocalVersion, out int local) && local >= version); }
-            set { _newest = value; OnPropertyChanged(nameof(newest)); }
+            get { return int.TryParse(LocalVersion, out int local) && local >= version; }
+            set { OnPropertyChanged(nameof(newest)); }
         }
 
         #endregion

@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using System.IO;
 using Wpf.Ui.Demo.Mvvm.CustomUi;
+using Wpf.Ui.Demo.Mvvm.Helpers;
 
 namespace Wpf.Ui.Demo.Mvvm.Models
 {
@@ -63,9 +64,7 @@ namespace Wpf.Ui.Demo.Mvvm.Models
                     string cudaPath = Environment.GetEnvironmentVariable("CUDA_PATH");
                     return !string.IsNullOrEmpty(cudaPath) && Directory.Exists(cudaPath);
                 case "Ollama":
-                    string localOllama = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "Ollama", "ollama.exe");
-                    return File.Exists(localOllama) || (Environment.GetEnvironmentVariable("PATH") ?? "")
-                        .Split(Path.PathSeparator).Any(dir => File.Exists(Path.Combine(dir, "ollama.exe")));
+                    return MyUtils.instance().CommandExists("ollama");
                 default:
                     return true;
             }
