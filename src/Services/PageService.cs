@@ -14,11 +14,6 @@ namespace Wpf.Ui.Demo.Mvvm.Services
             _serviceProvider = serviceProvider;
         }
 
-        public T GetPage<T>() where T : class
-        {
-            return GetPage(typeof(T)) as T;
-        }
-
         public FrameworkElement GetPage(Type pageType)
         {
             if (!typeof(FrameworkElement).IsAssignableFrom(pageType))

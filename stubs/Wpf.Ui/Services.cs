@@ -8,8 +8,6 @@ namespace Wpf.Ui
     /// <summary>Resolves pages for the navigation.</summary>
     public interface IPageService
     {
-        T GetPage<T>() where T : class;
-
         FrameworkElement GetPage(Type pageType);
     }
 
