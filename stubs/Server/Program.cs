@@ -71,7 +71,7 @@ public static class ServerApp
         app.MapGet("/users/mobile_qr", (HttpContext c) =>
         {
             var me = db.Me(c);
-            return me == null ? Err(401, "请先登录") : Results.Text(Qr($"{Base(c)}/i/{Store.S(me, "shortid")}"));
+            return me == null ? Err(401, "请先登录") : Results.Text(Qr($"{Base(c)}/bp"));
         });
         app.MapGet("/inviters", (HttpContext c) => Mine(c, db, me =>
             Results.Json(new { data = Arr(db.List("users").OfType<JsonObject>().Where(o => Store.S(o, "parent_user") == Store.S(me, "_id")).Select(Public)) })));
@@ -103,7 +103,6 @@ public static class ServerApp
         // ---------- 项目 ----------
         IResult Published() => Enc(Arr(db.List("projects").OfType<JsonObject>().Where(p => Status(p) == Online).Select(db.Out)));
         app.MapGet("/cdn/projects", Published);
-        app.MapGet("/publish/projects", Published);
         app.MapGet("/publish/projects/{id}", (HttpContext c, string id) =>
         {
             var p = db.Find("projects", id);
