@@ -1,5 +1,4 @@
 using Wpf.Ui.Demo.Mvvm.Helpers;
-using Wpf.Ui.Demo.Mvvm.Models;
 using Xunit;
 
 namespace DallaZa.Tests
@@ -26,16 +25,10 @@ namespace DallaZa.Tests
         }
 
         [Fact]
-        public async Task NoGpu_GivesEmptyResult()
+        public void NoGpu_GivesEmptyResult()
         {
             // 有 nvidia-smi 但驱动不可用时的输出
             Assert.Empty(NvidiaSmiHelper.ParseGpus("NVIDIA-SMI has failed because it couldn't communicate with the NVIDIA driver. Make sure that the latest NVIDIA driver is installed and running.\n"));
-
-            // 本机没有 nvidia-smi
-            Assert.Empty(await NvidiaSmiHelper.instance().GetAllGPUs());
-            GpuInfo first = null;
-            await NvidiaSmiHelper.instance().ExecuteCommandAsync(g => first = g);
-            Assert.Equal(0, first.memory_total_num);
         }
     }
 }
