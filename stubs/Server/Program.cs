@@ -18,8 +18,10 @@ public static class ServerApp
         {
             builder.WebHost.UseUrls("http://127.0.0.1:5180");
         }
-        var app = builder.Build();
         var db = new Store(Path.Combine(AppContext.BaseDirectory, "seed.json"));
+        // 支付没有任何地址能标为已支付；只有测试在进程内经这个 Store 改订单
+        builder.Services.AddSingleton(db);
+        var app = builder.Build();
         var files = new Dictionary<string, (string name, byte[] bytes)>();
 
         // 统一加锁：内存数据只在锁内读写
@@ -300,19 +302,6 @@ public static class ServerApp
             }
             return Results.Json(new { message = "未支付" });
         });
-
-        // 只供测试：把订单标为已支付（启动参数 --TestEndpoints=true 时才有）
-        if (app.Configuration.GetValue<bool>("TestEndpoints"))
-        {
-            app.MapPost("/test/userpay/{id}/paid", (string id) =>
-            {
-                var o = db.Find("orders", id);
-                if (o == null) return Err(404, "订单不存在");
-                o["wxOrder"] = "test-" + id;
-                if ((int?)o["shop_member_level"] is int lv && db.FindUser(Store.S(o, "user")!) is JsonObject u) u["member_level"] = lv;
-                return Results.Json(new { data = id });
-            });
-        }
 
         return app;
     }

@@ -33,7 +33,7 @@ namespace DallaZa.Tests
 
         public async Task InitializeAsync()
         {
-            App = ServerApp.Create(new[] { "--urls", "http://127.0.0.1:0", "--TestEndpoints=true" });
+            App = ServerApp.Create(new[] { "--urls", "http://127.0.0.1:0" });
             await App.StartAsync();
             GlobalData.BaseUrl = App.Urls.First();
             Http = new HttpClient { BaseAddress = new Uri(GlobalData.BaseUrl) };

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http.Headers;
+using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Wpf.Ui.Demo.Mvvm.Helpers;
 using Wpf.Ui.Demo.Mvvm.Models;
@@ -172,7 +173,8 @@ namespace DallaZa.Tests
             Assert.Null((await ServerFixture.Data<UserPay>(await Get(payUrl))).wxOrder);
             Assert.DoesNotContain(await ServerFixture.Data<JArray>(await Get(GlobalData.ProjectsBuy)), p => (string)p["_id"] == PaidProjectId);
 
-            (await _s.Http.PostAsync($"/test/userpay/{order.UserPayId}/paid", null)).EnsureSuccessStatusCode();
+            // 只有测试自己在进程内把订单标为已支付
+            _s.App.Services.GetRequiredService<Store>().Find("orders", order.UserPayId)["wxOrder"] = "test-paid";
             Assert.True((await ServerFixture.Json<JObject>(await _s.Send(HttpMethod.Post, GlobalData.userpay_ispay, ispay))).ContainsKey("data"));
             Assert.NotNull((await ServerFixture.Data<UserPay>(await Get(payUrl))).wxOrder);
             Assert.Contains(await ServerFixture.Data<JArray>(await Get(GlobalData.ProjectsBuy)), p => (string)p["_id"] == PaidProjectId);
