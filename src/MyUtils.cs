@@ -664,7 +664,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                 return;
             }
 
-            if (port == null)
+            if (string.IsNullOrEmpty(port))
             {
                 if (CurProjectItem.digital_human && CurProjectItem.digital_human)
                 {
