@@ -843,6 +843,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                         if (myProcess != null)
                         {
                             CurProjectItem.LocalStatus = "运行中...";
+                            MyUtils.instance().ComfyUIPort = port;
                         }
                         else
                         {

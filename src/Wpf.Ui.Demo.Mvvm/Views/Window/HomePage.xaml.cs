@@ -1,3 +1,4 @@
+using Wpf.Ui.Demo.Mvvm.Helpers;
 using Wpf.Ui.Demo.Mvvm.ViewModels;
 
 namespace Wpf.Ui.Demo.Mvvm.Views.Windows
@@ -12,6 +13,7 @@ namespace Wpf.Ui.Demo.Mvvm.Views.Windows
         public HomePage(HomeViewModel viewModel)
         {
             ViewModel = viewModel;
+            ViewModel.ComfyUIUrl = new Uri("http://127.0.0.1:" + (MyUtils.instance().ComfyUIPort ?? "8188"));
             DataContext = this;
 
             InitializeComponent();
