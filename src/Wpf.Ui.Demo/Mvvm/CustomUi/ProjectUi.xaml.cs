@@ -844,7 +844,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                                 if (info.Status == "success")
                                 {
                                     currentDowInfo.TextInfo = "解压中...";
-                                    string fileName = Path.GetFileName(currentPath);
+                                    string fileName = MyUtils.instance().GetFileNameFromUrl(modeItem.url);
                                     string zipFileNameWithoutExt = Path.GetFileNameWithoutExtension(fileName);
                                     var zipPath = Path.Combine(workflowDirectory, fileName);
                                     NetUtils.instance().decompression(zipPath, workflowDirectory, (zipProgress) =>
