@@ -1534,9 +1534,9 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
         {
             int index = this.CurProjectItem.Buttons.ToList().FindIndex(item => item.Name.Equals(Name));
             {
-                // 中止进程
-                WorkflowHttpServer.instance.StopProcess(CurProjectItem.Buttons[index].shareProcess);
-                string workid = CurProjectItem.WorkPath + "_" + index;
+                // 中止进程：ComfyUI 工作流的分享开在引擎上，按工作流文件名登记
+                WorkflowHttpServer.instance.StopProcess(CurProjectItem.IsComfyui ? MyUtils.instance().Engines.FirstOrDefault(e => e.python == CurProjectItem.Python)?.shareProcess : CurProjectItem.Buttons[index].shareProcess);
+                string workid = CurProjectItem.IsComfyui ? Path.GetFileNameWithoutExtension(CurProjectItem.Buttons[index].CommandFile) : CurProjectItem.WorkPath + "_" + index;
                 HttpUtils.instance().UploadGpu(new Gpu { workid = workid, project = CurProjectItem, status = 0 });
             }
         }
