@@ -220,17 +220,6 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                 BootPort.Text = existingEngine.port.ToString();
             }
             modelList = await HttpUtils.instance()!.GetModels();
-            if (!string.IsNullOrEmpty(CurProjectItem.WorkPath) && CurUser != null)
-            {
-                  if (CurProjectItem.digital_human)
-                 {
-                  var servers = await HttpUtils.instance()?.GetModelServers(CurProjectItem.WorkPath)!;
-                if (servers != null && servers.Count > 0)
-                {
-                    ModelServerList.ItemsSource = servers;
-                }
-                 }
-            }
             
         }
 
