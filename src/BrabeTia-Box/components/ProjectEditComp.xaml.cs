@@ -315,6 +315,8 @@ namespace Wpf.Ui.Demo.Mvvm.Components
                 FullMode = null;
                 projectItem = new ProjectItem();
                 projectItem.Version = "1.0.0";
+                projectItem.Buttons = new ObservableCollection<ButtonInfo>();
+                projectItem.UrlList = new ObservableCollection<UrlInfo>();
             }
             else
             {
