@@ -93,8 +93,32 @@ namespace Wpf.Ui.Controls
     {
     }
 
+    /// <summary>Button that opens NavigateUri in the default browser when clicked.</summary>
     public class HyperlinkButton : ButtonBase
     {
+        public static readonly DependencyProperty NavigateUriProperty =
+            DependencyProperty.Register(nameof(NavigateUri), typeof(string), typeof(HyperlinkButton), new PropertyMetadata(null));
+
+        public string NavigateUri
+        {
+            get => (string)GetValue(NavigateUriProperty);
+            set => SetValue(NavigateUriProperty, value);
+        }
+
+        protected override void OnClick()
+        {
+            base.OnClick();
+            if (string.IsNullOrEmpty(NavigateUri))
+                return;
+            try
+            {
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(NavigateUri) { UseShellExecute = true });
+            }
+            catch (System.ComponentModel.Win32Exception)
+            {
+                // 打不开的地址不处理，和程序的 openWeb 一样
+            }
+        }
     }
 
     public class RadioButton : System.Windows.Controls.RadioButton
