@@ -648,22 +648,10 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
 
 
         /// <summary>
-        /// 启动项目
+        /// 启动 ComfyUI 用的显卡和端口：端口未给时数字人项目用其端口、其余用 8188，显卡默认 0
         /// </summary>
-        /// <param name="CurProjectItem"></param>
-        /// <param name="CurUser"></param>
-        /// <param name="Name"></param>
-        /// <param name="cuda"></param>
-        /// <param name="port"></param>
-        /// <returns></returns>
-        public async Task BootProjectAsync(ProjectItem CurProjectItem, User CurUser, string Name = null, string cuda = null, string port = null)
+        public (string cuda, string port) BootArgs(ProjectItem CurProjectItem, string cuda, string port)
         {
-
-            if (!await instance().CheckAuthor(CurProjectItem, true, true))
-            {
-                return;
-            }
-
             if (port == null)
             {
                 if (CurProjectItem.digital_human && CurProjectItem.digital_human)
@@ -683,6 +671,27 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
             {
                 cuda = "0";
             }
+            return (cuda, port);
+        }
+
+        /// <summary>
+        /// 启动项目
+        /// </summary>
+        /// <param name="CurProjectItem"></param>
+        /// <param name="CurUser"></param>
+        /// <param name="Name"></param>
+        /// <param name="cuda"></param>
+        /// <param name="port"></param>
+        /// <returns></returns>
+        public async Task BootProjectAsync(ProjectItem CurProjectItem, User CurUser, string Name = null, string cuda = null, string port = null)
+        {
+
+            if (!await instance().CheckAuthor(CurProjectItem, true, true))
+            {
+                return;
+            }
+
+            (cuda, port) = BootArgs(CurProjectItem, cuda, port);
 
             if (string.IsNullOrEmpty(Name))
             {

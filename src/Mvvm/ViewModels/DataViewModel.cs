@@ -144,6 +144,16 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
 
         public void Boot()
         {
+            // 不带工作流：用 comfyui 下默认的 python 环境、不指定 CUDA，显卡和端口按工作流项目的默认选
+            var (cuda, port) = MyUtils.instance().BootArgs(new ProjectItem(), null, null);
+            try
+            {
+                ExcuteFile.instance.RunComfyUI(myProcess => MyProcess = myProcess, null, null, cuda, port);
+            }
+            catch (Exception e)
+            {
+                MessageBox.Show(e.Message, "启动异常");
+            }
         }
 
         [RelayCommand]
