@@ -51,7 +51,7 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
         private bool _pageMyModelSwitch = false;
 
         [ObservableProperty]
-        private Visibility _myLoading = Visibility.Visible;
+        private Visibility _myLoading = Visibility.Collapsed;
 
         [ObservableProperty]
         private Visibility _showPass = Visibility.Collapsed;

@@ -82,6 +82,7 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
 
             if (ProjectList == null) //防止来回点击
             {
+                MyUtils.instance().MainWindowVM.MyLoading = Visibility.Visible;
                 ProjectList = await HttpUtils.instance().GetProjects(GlobalData.PublishProjectUrl);
                 srcProjectList = ProjectList;
                 updatePath();
