@@ -64,6 +64,7 @@ namespace Wpf.Ui.Demo.Mvvm.Views.Windows
                 {
                     request.Status = ((int)e.Response.StatusCode).ToString();
                     request.ResponseData = e.Response;
+                    RequestsGrid.Items.Refresh(); // Status 不通知变更，刷新表格显示新状态
                 }
             });
         }
