@@ -45,18 +45,18 @@ namespace AutoUpdaterDotNET
 
         private static async Task<UpdateInfoEventArgs> Check(string appCast)
         {
-            var args = new UpdateInfoEventArgs { InstalledVersion = Assembly.GetEntryAssembly()?.GetName().Version };
+            var args = new UpdateInfoEventArgs();
             try
             {
                 var item = XDocument.Parse(await _client.GetStringAsync(appCast)).Root;
                 args.CurrentVersion = ((string)item.Element("version"))?.Trim();
                 string url = ((string)item.Element("url"))?.Trim();
                 args.DownloadURL = string.IsNullOrEmpty(url) ? null : new Uri(new Uri(appCast), url).ToString();
-                args.IsUpdateAvailable = Version.TryParse(args.CurrentVersion, out var version) && version > args.InstalledVersion;
+                args.IsUpdateAvailable = Version.TryParse(args.CurrentVersion, out var version) && version > Assembly.GetEntryAssembly()?.GetName().Version;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                args.Error = ex;
+                // 取不到或读不懂更新信息：报告没有更新
             }
             return args;
         }
@@ -80,8 +80,7 @@ namespace AutoUpdaterDotNET
     {
         public bool IsUpdateAvailable { get; set; }
         public string CurrentVersion { get; set; }
-        public Version InstalledVersion { get; set; }
-        public string DownloadURL { get; set; }
-        public Exception Error { get; set; }
+        // 安装包地址，供 DownloadUpdate 使用
+        internal string DownloadURL { get; set; }
     }
 }

@@ -110,7 +110,7 @@ namespace Downloader
             if (!_started)
             {
                 _started = true;
-                DownloadStarted?.Invoke(this, new DownloadStartedEventArgs(package.FileName, total));
+                DownloadStarted?.Invoke(this, new DownloadStartedEventArgs(package.FileName));
             }
 
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(package.FileName)));

@@ -19,14 +19,12 @@ namespace Downloader
 
     public class DownloadStartedEventArgs : EventArgs
     {
-        public DownloadStartedEventArgs(string fileName, long totalBytesToReceive)
+        public DownloadStartedEventArgs(string fileName)
         {
             FileName = fileName;
-            TotalBytesToReceive = totalBytesToReceive;
         }
 
         public string FileName { get; }
-        public long TotalBytesToReceive { get; }
     }
 
     public class DownloadProgressChangedEventArgs : EventArgs

@@ -13,17 +13,9 @@ namespace Wpf.Ui
 
     public interface INavigationWindow
     {
-        INavigationView GetNavigation();
-
         bool Navigate(Type pageType);
 
-        void SetServiceProvider(IServiceProvider serviceProvider);
-
-        void SetPageService(IPageService pageService);
-
         void ShowWindow();
-
-        void CloseWindow();
     }
 
     public interface INavigationService
