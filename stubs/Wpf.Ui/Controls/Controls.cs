@@ -2,12 +2,17 @@
 using System.Windows;
 using System.Windows.Markup;
 using System.Windows.Media;
+using Wpf.Ui.Appearance;
 using Wpf.Ui.Extensions;
 
 namespace Wpf.Ui.Controls
 {
     public class FluentWindow : Window
     {
+        public FluentWindow()
+        {
+            ApplicationThemeManager.Paint(this);
+        }
     }
 
     public class TitleBar : System.Windows.Controls.Control
@@ -58,34 +63,37 @@ namespace Wpf.Ui.Controls
 
         private static void OnAppearanceChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            var button = (ButtonBase)d;
-            var brush = AppearanceBrush((ControlAppearance)e.NewValue);
-            if (brush == null)
-            {
-                button.ClearValue(BackgroundProperty);
-                button.ClearValue(ForegroundProperty);
-                return;
-            }
-            button.Background = brush;
-            button.Foreground = Brushes.White;
+            Paint((ButtonBase)d, BackgroundProperty, ForegroundProperty, (ControlAppearance)e.NewValue);
         }
 
-        internal static Brush AppearanceBrush(ControlAppearance appearance)
+        // 按外观着色：主题色（Primary、Info）引用主题画刷，Secondary 不着色并返回 false
+        internal static bool Paint(FrameworkElement element, DependencyProperty background, DependencyProperty foreground, ControlAppearance appearance)
         {
+            Color color;
             switch (appearance)
             {
                 case ControlAppearance.Primary:
                 case ControlAppearance.Info:
-                    return new SolidColorBrush(Color.FromRgb(0x00, 0x67, 0xC0));
+                    element.SetResourceReference(background, "AccentFillColorDefaultBrush");
+                    element.SetResourceReference(foreground, "TextOnAccentFillColorPrimaryBrush");
+                    return true;
                 case ControlAppearance.Success:
-                    return new SolidColorBrush(Color.FromRgb(0x0F, 0x7B, 0x0F));
+                    color = Color.FromRgb(0x0F, 0x7B, 0x0F);
+                    break;
                 case ControlAppearance.Caution:
-                    return new SolidColorBrush(Color.FromRgb(0xCA, 0x50, 0x10));
+                    color = Color.FromRgb(0xCA, 0x50, 0x10);
+                    break;
                 case ControlAppearance.Danger:
-                    return new SolidColorBrush(Color.FromRgb(0xC4, 0x2B, 0x1C));
+                    color = Color.FromRgb(0xC4, 0x2B, 0x1C);
+                    break;
                 default:
-                    return null;
+                    element.ClearValue(background);
+                    element.ClearValue(foreground);
+                    return false;
             }
+            element.SetValue(background, new SolidColorBrush(color));
+            element.SetValue(foreground, Brushes.White);
+            return true;
         }
     }
 
@@ -103,6 +111,11 @@ namespace Wpf.Ui.Controls
 
     public class ToggleSwitch : System.Windows.Controls.CheckBox
     {
+        public ToggleSwitch()
+        {
+            // 系统的 CheckBox 样式用固定的文字颜色
+            SetResourceReference(ForegroundProperty, "TextFillColorPrimaryBrush");
+        }
     }
 
     public class MenuItem : System.Windows.Controls.MenuItem

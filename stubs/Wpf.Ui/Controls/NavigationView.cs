@@ -2,6 +2,7 @@
 using System.Collections;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Documents;
 using System.Windows.Navigation;
 
 namespace Wpf.Ui.Controls
@@ -115,6 +116,8 @@ namespace Wpf.Ui.Controls
             {
                 Notify(_page, false);
                 _page = page;
+                // Frame 里的页面不继承窗口的文字颜色，直接引用主题画刷
+                page.SetResourceReference(TextElement.ForegroundProperty, "TextFillColorPrimaryBrush");
                 if (_frame != null)
                     _frame.Navigate(page);
                 Notify(page, true);

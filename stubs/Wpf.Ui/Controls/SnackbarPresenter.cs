@@ -23,7 +23,6 @@ namespace Wpf.Ui.Controls
             var bar = new Border
             {
                 Child = row,
-                Background = ButtonBase.AppearanceBrush(appearance) ?? Brushes.DimGray,
                 CornerRadius = new CornerRadius(6),
                 Padding = new Thickness(12, 8, 12, 8),
                 Margin = new Thickness(24),
@@ -31,7 +30,11 @@ namespace Wpf.Ui.Controls
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Bottom
             };
-            TextElement.SetForeground(bar, Brushes.White);
+            if (!ButtonBase.Paint(bar, Border.BackgroundProperty, TextElement.ForegroundProperty, appearance))
+            {
+                bar.Background = Brushes.DimGray;
+                TextElement.SetForeground(bar, Brushes.White);
+            }
             Content = bar;
 
             _timer?.Stop();
