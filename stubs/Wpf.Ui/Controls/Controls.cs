@@ -154,6 +154,14 @@ namespace Wpf.Ui.Controls
             get => (double)GetValue(MinimumProperty);
             set => SetValue(MinimumProperty, value);
         }
+
+        // 输入完（失去焦点）时，小于 Minimum 的数改为 Minimum
+        protected override void OnLostFocus(RoutedEventArgs e)
+        {
+            base.OnLostFocus(e);
+            if (double.TryParse(Text, out var value) && value < Minimum)
+                Text = Minimum.ToString();
+        }
     }
 
     public class AutoSuggestBoxTextChangedEventArgs : RoutedEventArgs
