@@ -196,13 +196,13 @@ public partial class App
         {
             System.Globalization.CultureInfo cultureInfo = new System.Globalization.CultureInfo((string)langName);
             // 设置当前线程的文化信息
-            Thread.CurrentThread.CurrentUICulture = cultureInfo;
+            Thread.CurrentThread.CurrentUICulture = System.Globalization.CultureInfo.DefaultThreadCurrentUICulture = cultureInfo;
         }
         else
         {
             System.Globalization.CultureInfo cultureInfo = new System.Globalization.CultureInfo("zh-CN");
             // 设置当前线程的文化信息
-            Thread.CurrentThread.CurrentUICulture = cultureInfo;
+            Thread.CurrentThread.CurrentUICulture = System.Globalization.CultureInfo.DefaultThreadCurrentUICulture = cultureInfo;
         }
 
 
