@@ -520,7 +520,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                     }
                     try
                     {
-                        uiSendData.Add("toUser", projectItem.user);
+                        uiSendData["toUser"] = projectItem.user;
                     }
                     catch (Exception e)
                     {
@@ -546,7 +546,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                         }
                         try
                         {
-                            uiSendData.Add("toUser", projectItem.user);
+                            uiSendData["toUser"] = projectItem.user;
                         }
                         catch (Exception e)
                         {

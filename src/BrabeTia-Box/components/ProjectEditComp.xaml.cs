@@ -308,7 +308,7 @@ namespace Wpf.Ui.Demo.Mvvm.Components
 
 
 
-        private async void initUi(ProjectItem projectItem = null)
+        internal async void initUi(ProjectItem projectItem = null)
         {
             if (projectItem == null)
             {

@@ -645,7 +645,7 @@ public partial class ProjectListComp : System.Windows.Controls.UserControl, INot
                 {
                     try
                     {
-                        MyUtils.instance().uiSendData.Add("projectItem", projectItem);
+                        MyUtils.instance().uiSendData["projectItem"] = projectItem;
                     }
                     catch (Exception)
                     {

@@ -107,7 +107,7 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
                     {
                         try
                         {
-                            MyUtils.instance().uiSendData.Add("toUser", user);
+                            MyUtils.instance().uiSendData["toUser"] = user;
                         }
                         catch (Exception ex) { 
                         

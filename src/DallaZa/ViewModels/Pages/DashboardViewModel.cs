@@ -101,7 +101,7 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
                     {
                         try
                         {
-                            MyUtils.instance().uiSendData.Add("toUser", tUser);
+                            MyUtils.instance().uiSendData["toUser"] = tUser;
                         }
                         catch (Exception)
                         {

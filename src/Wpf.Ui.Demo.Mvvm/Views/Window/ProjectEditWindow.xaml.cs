@@ -16,6 +16,11 @@ namespace Wpf.Ui.Demo.Mvvm.Views.Windows
             DataContext = this;
 
             InitializeComponent();
+            // 窗口已打开时再次显示：改显新送来的项目
+            Activated += (s, e) =>
+            {
+                if (Helpers.MyUtils.instance().uiSendData.Remove("projectItem", out object item)) EditComp.initUi((Models.ProjectItem)item);
+            };
         }
 
 

@@ -1022,7 +1022,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
             EventMgr.instance().onEvent -= OnEventFun;
             try
             {
-                MyUtils.instance().uiSendData.Add("toUser", this.CurProjectItem.user);
+                MyUtils.instance().uiSendData["toUser"] = this.CurProjectItem.user;
             }
             catch (Exception ex) { }
             await new AuthorUi(MyUtils.instance().contentDialogService.GetContentPresenter(), this.CurProjectItem.user).ShowAsync();
@@ -1049,7 +1049,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
         {
             try
             {
-                MyUtils.instance().uiSendData.Add("projectItem", this.CurProjectItem);
+                MyUtils.instance().uiSendData["projectItem"] = this.CurProjectItem;
             }
             catch (Exception ex) { }
             MyUtils.instance().windowsProviderService.Show<ProjectEditWindow>();

@@ -420,7 +420,7 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
             //发个数据过去用户打开后再请求
             try
             {
-                MyUtils.instance().uiSendData.Add("projectItem", itemData);
+                MyUtils.instance().uiSendData["projectItem"] = itemData;
             }
             catch (Exception ex)
             {
