@@ -194,6 +194,9 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
                 if (user != null && user.pcid == null)
                 {
                     HttpUtils.instance().CurUser = null;
+                    // 本账号的列表按地址缓存，换账号后要重新取
+                    HttpUtils.instance().ProjectListMap.Remove(GlobalData.Projects);
+                    HttpUtils.instance().ProjectListMap.Remove(GlobalData.ProjectsBuy);
                     user.openid = null;
                     user.headimgurl = GlobalData.Logo;
                     user.nickname = "游客";
@@ -236,6 +239,8 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
                 MessageBox.Show("请先登录");
                 return;
             }
+            CurUser = user;
+            CurUi.refreshUi("MyPublish", "MyBuy");
             MyUtils.instance().windowsProviderService.Show<UploadPage>();
         }
     }
