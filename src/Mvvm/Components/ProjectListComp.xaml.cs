@@ -719,6 +719,7 @@ public partial class ProjectListComp : System.Windows.Controls.UserControl, INot
             }
             else
             {
+                _projectSelectionState.Clear();
                 CacheManager.instance().SaveToCache(CACHE_KEY_SELECTED_PROJECTS,
                     JsonConvert.SerializeObject(new Dictionary<string, bool>()));
             }
