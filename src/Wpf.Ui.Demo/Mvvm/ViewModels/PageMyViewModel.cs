@@ -83,8 +83,8 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
             if (ProjectList == null) //防止来回点击
             {
                 ProjectList = await HttpUtils.instance().GetProjects(GlobalData.PublishProjectUrl);
-                srcProjectList = ProjectList;
                 updatePath();
+                srcProjectList = ProjectList;
             }
 
             // 隐藏状态栏
@@ -259,9 +259,9 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
                 }
             }
             this.ProjectList = projectListTemp;
-            srcProjectList = ProjectList;
             // 刷新本地路径
             updatePath();
+            srcProjectList = ProjectList;
 
             if (ProjectList.FirstOrDefault(item => item._id == projectId) == null)
             {
@@ -320,9 +320,9 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
             {
                 if (item.WorkPath != null)
                 {
-                    string subPath = Path.Combine(aiPath, item.WorkPath);
+                    string subPath = item.IsComfyui ? Path.Combine(aiPath, "comfyui", "workflow", item.WorkPath) : Path.Combine(aiPath, item.WorkPath);
                     // 对比
-                    item.Downloaded = allServerProject.Contains(subPath) ? Visibility.Visible : Visibility.Collapsed;
+                    item.Downloaded = (item.IsComfyui ? Directory.Exists(subPath) : allServerProject.Contains(subPath)) ? Visibility.Visible : Visibility.Collapsed;
                     if (item.Downloaded == Visibility.Collapsed && CacheManager.instance().GetFromCache("pathList") != null)
                     {
                         Dictionary<string, string> pathList = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, string>>((string)CacheManager.instance().GetFromCache("pathList"));
