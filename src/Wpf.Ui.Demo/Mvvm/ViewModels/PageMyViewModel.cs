@@ -82,7 +82,7 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
 
             if (ProjectList == null) //防止来回点击
             {
-                ProjectList = await HttpUtils.instance().GetProjects(GlobalData.PublishProjectUrl);
+                ProjectList = await LoadProjects();
                 updatePath();
                 srcProjectList = ProjectList;
             }
@@ -245,7 +245,7 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
         {
 
             MyUtils.instance().MainWindowVM.MyLoading = Visibility.Visible;
-            List<ProjectItem> projectListTemp = await HttpUtils.instance().GetProjects(GlobalData.PublishProjectUrl, true);
+            List<ProjectItem> projectListTemp = await LoadProjects(true);
             MyUtils.instance().MainWindowVM.MyLoading = Visibility.Collapsed;
             //列表更新的时候，刷新下载路径
             // 遍历对比项目列表
@@ -304,6 +304,14 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
                     }
                 }
             }
+        }
+
+        // 公开目录加上自己的项目（添加已有项目上传的草稿不在目录里，按 pathList 识别为已装）
+        private async Task<List<ProjectItem>> LoadProjects(bool clearCache = false)
+        {
+            List<ProjectItem> list = await HttpUtils.instance().GetProjects(GlobalData.PublishProjectUrl, clearCache);
+            List<ProjectItem> mine = list == null || await HttpUtils.instance().GetUser() == null ? null : await HttpUtils.instance().GetProjects(GlobalData.Projects, clearCache);
+            return mine == null ? list : list.Concat(mine.Where(m => list.All(p => p._id != m._id))).ToList();
         }
 
         private async void updatePath()
