@@ -517,6 +517,7 @@ public partial class ProjectListComp : System.Windows.Controls.UserControl, INot
             myProjectList.Sort((x, y) => y.ZIndex.CompareTo(x.ZIndex));
             var localPath = MyUtils.instance().getAiPath();
             string[] subDirectories = Directory.GetDirectories(localPath);
+            var pathList = CacheManager.instance().Get<Dictionary<string, string>>("pathList") ?? new();
             foreach (var item in myProjectList)
             {
                 if (item.IsComfyui)
@@ -537,7 +538,7 @@ public partial class ProjectListComp : System.Windows.Controls.UserControl, INot
                     if (item.WorkPath != null)
                     {
                         string fullPath = System.IO.Path.Combine(localPath, item.WorkPath);
-                        item.Downloaded = subDirectories.Any(dir => dir.Equals(fullPath)) ? Visibility.Visible : Visibility.Collapsed;
+                        item.Downloaded = subDirectories.Any(dir => dir.Equals(fullPath)) || pathList.ContainsKey(item._id) ? Visibility.Visible : Visibility.Collapsed;
                     }
                     else
                     {
