@@ -83,9 +83,9 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
             if (ProjectList == null) //防止来回点击
             {
                 MyUtils.instance().MainWindowVM.MyLoading = Visibility.Visible;
-                ProjectList = await HttpUtils.instance().GetProjects(GlobalData.PublishProjectUrl);
-                srcProjectList = ProjectList;
+                ProjectList = await LoadProjects();
                 updatePath();
+                srcProjectList = ProjectList;
             }
 
             // 隐藏状态栏
@@ -246,7 +246,7 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
         {
 
             MyUtils.instance().MainWindowVM.MyLoading = Visibility.Visible;
-            List<ProjectItem> projectListTemp = await HttpUtils.instance().GetProjects(GlobalData.PublishProjectUrl, true);
+            List<ProjectItem> projectListTemp = await LoadProjects(true);
             MyUtils.instance().MainWindowVM.MyLoading = Visibility.Collapsed;
             //列表更新的时候，刷新下载路径
             // 遍历对比项目列表
@@ -260,9 +260,9 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
                 }
             }
             this.ProjectList = projectListTemp;
-            srcProjectList = ProjectList;
             // 刷新本地路径
             updatePath();
+            srcProjectList = ProjectList;
 
             if (ProjectList.FirstOrDefault(item => item._id == projectId) == null)
             {
@@ -307,6 +307,14 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
             }
         }
 
+        // 公开目录加上自己的项目（添加已有项目上传的草稿不在目录里，按 pathList 识别为已装）
+        private async Task<List<ProjectItem>> LoadProjects(bool clearCache = false)
+        {
+            List<ProjectItem> list = await HttpUtils.instance().GetProjects(GlobalData.PublishProjectUrl, clearCache);
+            List<ProjectItem> mine = list == null || await HttpUtils.instance().GetUser() == null ? null : await HttpUtils.instance().GetProjects(GlobalData.Projects, clearCache);
+            return mine == null ? list : list.Concat(mine.Where(m => list.All(p => p._id != m._id))).ToList();
+        }
+
         private async void updatePath()
         {
             if (ProjectList == null)
@@ -321,9 +329,9 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
             {
                 if (item.WorkPath != null)
                 {
-                    string subPath = Path.Combine(aiPath, item.WorkPath);
+                    string subPath = item.IsComfyui ? Path.Combine(aiPath, "comfyui", "workflow", item.WorkPath) : Path.Combine(aiPath, item.WorkPath);
                     // 对比
-                    item.Downloaded = allServerProject.Contains(subPath) ? Visibility.Visible : Visibility.Collapsed;
+                    item.Downloaded = (item.IsComfyui ? Directory.Exists(subPath) : allServerProject.Contains(subPath)) ? Visibility.Visible : Visibility.Collapsed;
                     if (item.Downloaded == Visibility.Collapsed && CacheManager.instance().GetFromCache("pathList") != null)
                     {
                         Dictionary<string, string> pathList = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, string>>((string)CacheManager.instance().GetFromCache("pathList"));
@@ -421,7 +429,7 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
             //发个数据过去用户打开后再请求
             try
             {
-                MyUtils.instance().uiSendData.Add("projectItem", itemData);
+                MyUtils.instance().uiSendData["projectItem"] = itemData;
             }
             catch (Exception ex)
             {
