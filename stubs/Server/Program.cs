@@ -92,15 +92,6 @@ public static class ServerApp
             var w = db.Add("withdrawals", new JsonObject { ["user"] = Store.S(me, "_id"), ["amount"] = amount, ["status"] = 0, ["createdAt"] = Now() });
             return Results.Json(w);
         });
-        app.MapPatch("/withdrawal/{id}", async (HttpContext c, string id) =>
-        {
-            var me = db.Me(c);
-            var w = db.Find("withdrawals", id);
-            if (me == null) return Err(401, "请先登录");
-            if (w == null || (Store.S(w, "user") != Store.S(me, "_id") && !IsAdmin(me))) return Err(404, "提现记录不存在");
-            Store.Merge(w, await Body(c), "_id", "user");
-            return Results.Json(w);
-        });
 
         // ---------- 项目 ----------
         IResult Published() => Enc(Arr(db.List("projects").OfType<JsonObject>().Where(p => Status(p) == Online).Select(db.Out)));
@@ -184,14 +175,6 @@ public static class ServerApp
 
         // ---------- 模型、ComfyUI ----------
         app.MapGet("/publish/models", () => Enc(db.List("models")));
-        app.MapPost("/models", async (HttpContext c) =>
-        {
-            var me = db.Me(c);
-            if (me == null) return Err(401, "请先登录");
-            var body = await Body(c);
-            body["user"] = Store.S(me, "_id");
-            return Results.Json(db.Add("models", body));
-        });
         app.MapGet("/publish/comfyui", () => Enc(db.List("comfyui")));
         app.MapGet("/publish/comfyui/info", () => Results.Json(db.Root["comfyui_info"]));
         app.MapPost("/comfyui", async (HttpContext c) =>
@@ -216,11 +199,6 @@ public static class ServerApp
             if (g == null) g = db.Add("gpu_shares", new JsonObject { ["user"] = Store.S(me, "_id") });
             Store.Merge(g, body, "_id", "user");
             return Results.Json(new { data = db.OutGpu(g) });
-        });
-        app.MapGet("/gpu_share/{workid}", (string workid) =>
-        {
-            var g = db.List("gpu_shares").OfType<JsonObject>().FirstOrDefault(o => Store.S(o, "workid") == workid);
-            return g == null ? Err(404, "分享不存在") : Results.Json(new { data = db.OutGpu(g) });
         });
 
         // ---------- 用户的模型服务器 ----------

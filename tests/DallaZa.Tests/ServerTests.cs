@@ -128,21 +128,7 @@ namespace DallaZa.Tests
             Assert.Equal(money - 500, (await SignIn()).money);
         }
 
-        // ---------- GPU 分享、模型服务器 ----------
-
-        [Fact]
-        public async Task GpuShare_IsFoundByWorkId_WithItsProject()
-        {
-            (await _s.Send(HttpMethod.Post, GlobalData.Gpu_Share,
-                new { workid = "work-1", domain = "https://7001.127.0.0.1", project = PaidProjectId, status = 1, category = 0 })).EnsureSuccessStatusCode();
-
-            var gpu = (await ServerFixture.Json<JObject>(await Get(GlobalData.Gpu_Share + "/work-1", null)))["data"];
-
-            Assert.Equal("https://7001.127.0.0.1", (string)gpu["domain"]);
-            Assert.Equal(PaidProjectId, (string)gpu["project"]["_id"]);
-            Assert.Equal(AdminId, (string)gpu["user"]["_id"]);
-            Assert.Equal(HttpStatusCode.NotFound, (await Get(GlobalData.Gpu_Share + "/work-unknown", null)).StatusCode);
-        }
+        // ---------- 模型服务器 ----------
 
         [Fact]
         public async Task ModelServers_AreKeptPerUser()
