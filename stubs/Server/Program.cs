@@ -34,10 +34,13 @@ public static class ServerApp
         // ---------- 登录 ----------
         app.MapGet("/login/wx", (HttpContext c, string pcid) =>
             Results.Text(Qr($"{Base(c)}/login/scan?pcid={Uri.EscapeDataString(pcid)}")));
-        // 代表手机扫码（打开二维码里的地址，或 POST）：把用户（user 参数，缺省则新建）绑定到该设备
-        app.MapMethods("/login/scan", new[] { "GET", "POST" }, (string pcid, string? user) =>
+        // 代表手机扫码（打开二维码里的地址，或 POST）：把用户（user 参数，缺省则新建）绑定到该设备；
+        // 新用户可带邀请人（inviter 为其 shortid），代表手机是从邀请链接 {ShareHost}/i/{shortid} 进来的
+        app.MapMethods("/login/scan", new[] { "GET", "POST" }, (string pcid, string? user, string? inviter) =>
         {
-            var u = user == null ? db.NewUser() : db.FindUser(user);
+            var parent = inviter == null ? null : db.FindUser(inviter);
+            if (inviter != null && parent == null) return Err(404, "邀请人不存在");
+            var u = user == null ? db.NewUser(parent) : db.FindUser(user);
             if (u == null) return Err(404, "用户不存在");
             foreach (var o in db.List("users").OfType<JsonObject>().Where(o => Store.S(o, "pcid") == pcid)) o["pcid"] = null;
             u["pcid"] = pcid;
@@ -48,7 +51,7 @@ public static class ServerApp
         app.MapGet("/publish/users/{key}", (string key) =>
         {
             var byDevice = db.List("users").OfType<JsonObject>().FirstOrDefault(o => Store.S(o, "pcid") == key);
-            if (byDevice != null) return Enc(byDevice);
+            if (byDevice != null) return Enc(db.Self(byDevice));
             var u = db.FindUser(key);
             return u == null ? Err(404, "用户不存在") : Enc(Public(u));
         });
@@ -59,14 +62,14 @@ public static class ServerApp
             if (me == null || u == null) return Err(401, "请先登录");
             if (me != u && !IsAdmin(me)) return Err(403, "无权修改该用户");
             Store.Merge(u, await Body(c), "_id", "shortid", "uType", "member_level", "money", "pcid", "Devices", "parent_user");
-            return Results.Json(u);
+            return Results.Json(db.Self(u));
         });
         app.MapGet("/users/logout/{id}", (HttpContext c, string id) =>
         {
             var me = db.Me(c);
             if (me == null || Store.S(me, "_id") != id) return Err(401, "请先登录");
             me["pcid"] = null;
-            return Results.Json(me);
+            return Results.Json(db.Self(me));
         });
         // 机构版设备激活是授权检查：替身一律拒绝
         app.MapGet("/users/devices/{id}", () => Err(403, "设备激活不可用"));
@@ -75,8 +78,12 @@ public static class ServerApp
             var me = db.Me(c);
             return me == null ? Err(401, "请先登录") : Results.Text(Qr($"{Base(c)}/bp"));
         });
-        app.MapGet("/inviters", (HttpContext c) => Mine(c, db, me =>
-            Results.Json(new { data = Arr(db.List("users").OfType<JsonObject>().Where(o => Store.S(o, "parent_user") == Store.S(me, "_id")).Select(Public)) })));
+        // 我邀请的用户，各带其邀请的用户（subUsers）
+        IEnumerable<JsonObject> Invited(JsonObject u) => db.List("users").OfType<JsonObject>().Where(o => Store.S(o, "parent_user") == Store.S(u, "_id"));
+        app.MapGet("/inviters", (HttpContext c) => Mine(c, db, me => Results.Json(new
+        {
+            data = Arr(Invited(me).Select(o => { var p = Public(o); p["subUsers"] = Arr(Invited(o).Select(Public)); return p; }))
+        })));
         app.MapGet("/commission", (HttpContext c) => Mine(c, db, me => Enc(Arr(db.Owned("commissions", me)))));
 
         // ---------- 提现 ----------
@@ -129,7 +136,7 @@ public static class ServerApp
             if (!IsAdmin(me) && Status(body) is Online or Rejected) return Err(403, "只有管理员可以审核项目");
             body["user"] = Store.S(me, "_id");
             body["createdAt"] = Now();
-            return Results.Json(db.Out(db.Add("projects", body)));
+            return Results.Json(db.Out(db.Add("projects", Lists(body))));
         });
         app.MapPatch("/projects/{id}", async (HttpContext c, string id) =>
         {
@@ -140,7 +147,7 @@ public static class ServerApp
             var body = await Body(c);
             if (!IsAdmin(me) && Status(body) != Status(p) && Status(body) is Online or Rejected) return Err(403, "只有管理员可以审核项目");
             Store.Merge(p, body, "_id", "user");
-            return Results.Json(db.Out(p));
+            return Results.Json(db.Out(Lists(p)));
         });
         app.MapDelete("/projects/{id}", (HttpContext c, string id) =>
         {
@@ -273,7 +280,7 @@ public static class ServerApp
             if (paid != null) return Results.Json(new { data = Store.S(paid, "_id") });
             // 会员等级够的会员项目
             var p = pid == null ? null : db.Find("projects", pid);
-            var level = (int?)me["member_level"] ?? 0;
+            var level = db.MemberLevel(me);
             if (p != null && ((int?)p["unlockLevel"] ?? 0) == 3 && level > 0 && level >= ((int?)p["member_level"] ?? 0))
             {
                 return Results.Json(new { data = "member" });
@@ -296,6 +303,16 @@ public static class ServerApp
     static bool IsAdmin(JsonObject? u) => u != null && ((int?)u["uType"] ?? 0) > 1;
     static bool CanEdit(JsonObject? u, JsonObject p) => u != null && (IsAdmin(u) || Store.S(p, "user") == Store.S(u, "_id"));
     static int Status(JsonObject p) => (int?)Store.Get(p, "status") ?? UnderReview;
+
+    // 项目里缺少或为 null 的列表字段存为空列表（客户端对 buttons 直接调用 Any）
+    static JsonObject Lists(JsonObject p)
+    {
+        foreach (var key in new[] { "buttons", "urlList" })
+        {
+            if (Store.Get(p, key) == null) Store.Merge(p, new JsonObject { [key] = new JsonArray() });
+        }
+        return p;
+    }
 
     // 对外公开的用户信息（不含设备、余额）
     public static JsonObject Public(JsonObject u)

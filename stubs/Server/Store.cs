@@ -44,13 +44,25 @@ public class Store
         return auth.StartsWith("Bearer ") ? Find("users", auth[7..]) : null;
     }
 
-    public JsonObject NewUser()
+    public JsonObject NewUser(JsonObject? parent)
     {
         var id = NewId();
         return Add("users", new JsonObject
         {
-            ["shortid"] = id[..6], ["nickname"] = "用户" + id[..4], ["uType"] = 0, ["member_level"] = 0, ["money"] = 0, ["createdAt"] = DateTime.UtcNow.ToString("o"),
+            ["shortid"] = id[..6], ["nickname"] = "用户" + id[..4], ["uType"] = 0, ["money"] = 0, ["parent_user"] = parent == null ? null : S(parent, "_id"), ["createdAt"] = DateTime.UtcNow.ToString("o"),
         });
+    }
+
+    // 会员等级只来自已支付的会员订单
+    public int MemberLevel(JsonObject user) =>
+        Owned("orders", user).Where(o => S(o, "wxOrder") != null).Max(o => (int?)o["shop_member_level"]) ?? 0;
+
+    // 用户自己的完整信息，带会员等级
+    public JsonObject Self(JsonObject user)
+    {
+        var o = Clone(user);
+        o["member_level"] = MemberLevel(user);
+        return o;
     }
 
     // 项目的 user 字段展开为作者的公开信息

@@ -46,11 +46,11 @@ namespace DallaZa.Tests
         }
 
         /// <summary>
-        /// 代表手机扫码：把用户（缺省新建）绑定到设备，返回用户 _id
+        /// 代表手机扫码：把用户（缺省新建，可带邀请人 shortid）绑定到设备，返回用户 _id
         /// </summary>
-        public async Task<string> Scan(string pcid, string user = null)
+        public async Task<string> Scan(string pcid, string user = null, string inviter = null)
         {
-            var response = await Http.PostAsync($"/login/scan?pcid={pcid}" + (user == null ? "" : "&user=" + user), null);
+            var response = await Http.PostAsync($"/login/scan?pcid={pcid}" + (user == null ? "" : "&user=" + user) + (inviter == null ? "" : "&inviter=" + inviter), null);
             response.EnsureSuccessStatusCode();
             return (string)JObject.Parse(await response.Content.ReadAsStringAsync())["_id"];
         }

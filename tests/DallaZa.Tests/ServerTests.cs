@@ -15,6 +15,7 @@ namespace DallaZa.Tests
     {
         private const string AdminId = ServerFixture.AdminId;
         private const string PaidProjectId = "6650a1b2c3d4e5f601230002";
+        private const string MemberProjectId = "6650a1b2c3d4e5f601230003";
         private readonly ServerFixture _s;
 
         public ServerTests(ServerFixture s)
@@ -58,6 +59,20 @@ namespace DallaZa.Tests
             Assert.False(string.IsNullOrEmpty((string)JObject.Parse(await response.Content.ReadAsStringAsync())["message"]));
         }
 
+        [Fact]
+        public async Task Inviters_ListWhoSignedInFromMyLink_EachWithTheirOwnInvitees()
+        {
+            async Task<string> ShortId(string id) => (await ServerFixture.Data<User>(await Get(GlobalData.PublishUserUrl + "/" + id, null))).shortid;
+            string me = await _s.Scan("inviter-device");
+            string invited = await _s.Scan("invited-device", inviter: await ShortId(me));
+            string second = await _s.Scan("second-device", inviter: await ShortId(invited));
+
+            var mine = (await ServerFixture.Json<JObject>(await Get(GlobalData.inviters, me)))["data"].ToObject<List<User>>();
+
+            Assert.Equal(invited, mine.Single()._id);
+            Assert.Equal(second, mine.Single().subUsers.Single()._id);
+        }
+
         // ---------- 项目 ----------
 
         [Fact]
@@ -88,7 +103,9 @@ namespace DallaZa.Tests
             var passed = await ServerFixture.Json<JObject>(await _s.Send(HttpMethod.Patch, project, new { status = EProjectStatus.Online, reason = "" }));
             Assert.Equal(EProjectStatus.Online, (int)passed["status"]);
             Assert.Equal("1", (await ServerFixture.Json<Dictionary<string, string>>(await Get(count, null)))["data"]);
-            Assert.Contains(await ServerFixture.Data<JArray>(await Get(GlobalData.ProjectsUser + "/" + author)), p => (string)p["name"] == "待审项目");
+            // 没带 buttons、urlList 的项目也以空列表上架（商店列表对每项调用 Buttons.Any）
+            Assert.Contains(await ServerFixture.Data<JArray>(await Get(GlobalData.ProjectsUser + "/" + author)),
+                p => (string)p["name"] == "待审项目" && p["buttons"] is JArray && p["urlList"] is JArray);
         }
 
         // ---------- 文件 ----------
@@ -156,6 +173,7 @@ namespace DallaZa.Tests
             string payUrl = GlobalData.userpayUrl + "/" + order.UserPayId;
 
             Assert.False((await ServerFixture.Json<JObject>(await _s.Send(HttpMethod.Post, GlobalData.userpay_ispay, ispay))).ContainsKey("data"));
+            Assert.False((await ServerFixture.Json<JObject>(await _s.Send(HttpMethod.Post, GlobalData.userpay_ispay, new { id = _s.DeviceId, projectId = MemberProjectId }))).ContainsKey("data"));
             Assert.Null((await ServerFixture.Data<UserPay>(await Get(payUrl))).wxOrder);
             Assert.DoesNotContain(await ServerFixture.Data<JArray>(await Get(GlobalData.ProjectsBuy)), p => (string)p["_id"] == PaidProjectId);
 
