@@ -1,6 +1,7 @@
 // 程序网络后端的替身（stand-in for the program's web back end）：
 // 数据在内存里，启动时读 seed.json；地址与 src/Helpers/GlobalData.cs 一致，答复的形状与 HttpUtils 的解析一致。
 using System.Text.Json.Nodes;
+using System.Xml.Linq;
 using Microsoft.AspNetCore.StaticFiles;
 using QRCoder;
 
@@ -10,6 +11,9 @@ public static class ServerApp
 {
     // 项目状态，与 EProjectStatus 一致（0 为已下架）
     const int Online = 1, UnderReview = 2, Rejected = 4;
+
+    // 本次请求所到的地址：种子里的 {base} 在答复时换成它
+    static readonly AsyncLocal<string> Here = new();
 
     public static WebApplication Create(string[] args)
     {
@@ -23,13 +27,21 @@ public static class ServerApp
         builder.Services.AddSingleton(db);
         var app = builder.Build();
         var files = new Dictionary<string, (string name, byte[] bytes)>();
+        Packages.Load(Path.Combine(AppContext.BaseDirectory, "packages"), files);
+        Packages.Describe(db, files);
 
         // 统一加锁：内存数据只在锁内读写
         app.Use(async (ctx, next) =>
         {
             await db.Gate.WaitAsync();
+            Here.Value = Base(ctx);
             try { await next(); } finally { db.Gate.Release(); }
         });
+
+        // ---------- 更新检查：AutoUpdater 读的 XML，取自种子的 update ----------
+        app.MapGet("/update/update.xml", () => Results.Text(Expand(new XElement("item",
+            new XElement("version", (string?)db.Root["update"]?["version"]),
+            new XElement("url", (string?)db.Root["update"]?["url"])).ToString()), "application/xml"));
 
         // ---------- 登录 ----------
         app.MapGet("/login/wx", (HttpContext c, string pcid) =>
@@ -177,7 +189,8 @@ public static class ServerApp
         {
             if (!files.TryGetValue(id, out var f)) return Err(404, "文件不存在");
             if (!new FileExtensionContentTypeProvider().TryGetContentType(f.name, out var type)) type = "application/octet-stream";
-            return Results.File(f.bytes, type, f.name);
+            // 按 Range 续传；不设下载名，页面可在浏览器里直接打开
+            return Results.File(f.bytes, type, enableRangeProcessing: true);
         });
 
         // ---------- 模型、ComfyUI ----------
@@ -322,7 +335,8 @@ public static class ServerApp
         return o;
     }
 
-    static IResult Enc(JsonNode? node) => Results.Json(new { data = Crypto.Encrypt(node?.ToJsonString() ?? "null") });
+    static IResult Enc(JsonNode? node) => Results.Json(new { data = Crypto.Encrypt(Expand(node?.ToJsonString() ?? "null")) });
+    public static string Expand(string text) => text.Replace("{base}", Here.Value);
     static IResult Err(int code, string message) => Results.Json(new { message }, statusCode: code);
     static JsonArray Arr(IEnumerable<JsonNode> items) => new JsonArray(items.Select(i => i.DeepClone()).ToArray());
     static string Now() => DateTime.UtcNow.ToString("o");

@@ -65,13 +65,13 @@ public class Store
         return o;
     }
 
-    // 项目的 user 字段展开为作者的公开信息
+    // 项目的 user 字段展开为作者的公开信息，{base} 换成请求所到的地址
     public JsonObject Out(JsonObject p)
     {
         var o = Clone(p);
         var u = S(p, "user") is string uid ? Find("users", uid) : null;
         o["user"] = u == null ? null : ServerApp.Public(u);
-        return o;
+        return (JsonObject)JsonNode.Parse(ServerApp.Expand(o.ToJsonString()))!;
     }
 
     public JsonObject OutGpu(JsonObject g)

@@ -21,14 +21,18 @@ namespace DallaZa.Tests
         public WebApplication App { get; private set; }
         public HttpClient Http { get; private set; }
 
-        // 本机的设备 id（MyUtils 不是 public，经反射调用程序自己的 CreateDeviceIdentifier）
-        public string DeviceId { get; } = DeviceIdentifier();
+        // 本机的设备 id（程序自己的 CreateDeviceIdentifier）
+        public string DeviceId { get; } = (string)MyUtils("CreateDeviceIdentifier");
 
-        private static string DeviceIdentifier()
+        // 下载校验用的值（程序自己的 ComputeHashAsync）
+        public static Task<string> Hash(string path) => (Task<string>)MyUtils("ComputeHashAsync", path);
+
+        // MyUtils 不是 public，经反射调用
+        private static object MyUtils(string method, params object[] args)
         {
             var myUtils = typeof(HttpUtils).Assembly.GetType("Wpf.Ui.Demo.Mvvm.Helpers.MyUtils");
             var instance = myUtils.GetMethod("instance").Invoke(null, null);
-            return (string)myUtils.GetMethod("CreateDeviceIdentifier").Invoke(instance, null);
+            return myUtils.GetMethod(method).Invoke(instance, args);
         }
 
         public async Task InitializeAsync()

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http.Headers;
+using System.Xml.Linq;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Wpf.Ui.Demo.Mvvm.Helpers;
@@ -11,17 +12,20 @@ namespace DallaZa.Tests
     /// <summary>
     /// 后端替身：GlobalData 的地址、HttpUtils 发的请求与它解析的答复
     /// </summary>
-    public class ServerTests : IClassFixture<ServerFixture>
+    public class ServerTests : IClassFixture<ServerFixture>, IDisposable
     {
         private const string AdminId = ServerFixture.AdminId;
         private const string PaidProjectId = "6650a1b2c3d4e5f601230002";
         private const string MemberProjectId = "6650a1b2c3d4e5f601230003";
         private readonly ServerFixture _s;
+        private readonly string _dir = Directory.CreateTempSubdirectory("server").FullName;
 
         public ServerTests(ServerFixture s)
         {
             _s = s;
         }
+
+        public void Dispose() => Directory.Delete(_dir, true);
 
         private Task<HttpResponseMessage> Get(string url, string userId = AdminId) => _s.Send(HttpMethod.Get, url, null, userId);
 
@@ -126,6 +130,70 @@ namespace DallaZa.Tests
 
             Assert.Equal(bytes, await _s.Http.GetByteArrayAsync((string)answer["fileUrl"]));
             Assert.Equal(bytes, await _s.Http.GetByteArrayAsync((string)answer["compressedFileUrl"]));
+        }
+
+        // ---------- 更新检查、下载与环境 ----------
+
+        [Fact]
+        public async Task UpdateXml_OffersTheProgramsOwnVersion_AndNamesAServedInstaller()
+        {
+            var item = XDocument.Parse(await _s.Http.GetStringAsync(GlobalData.UpdateXML)).Root;
+
+            // AutoUpdater 只在新于程序自己的版本时提示更新
+            Assert.Equal(typeof(HttpUtils).Assembly.GetName().Version, Version.Parse((string)item.Element("version")));
+            Assert.NotEmpty(await _s.Http.GetByteArrayAsync((string)item.Element("url")));
+        }
+
+        // 同 NetUtils：存下地址上的文件，校验值须与条目的一致，压缩包用程序自己的 ZipHelper 解压到同一目录
+        private async Task Download(string url, string hash, string dir)
+        {
+            string file = Path.Combine(Directory.CreateDirectory(dir).FullName, Path.GetFileName(new Uri(url).LocalPath));
+            File.WriteAllBytes(file, await _s.Http.GetByteArrayAsync(url));
+            Assert.Equal(hash, await ServerFixture.Hash(file));
+            if (file.EndsWith(".zip")) ZipHelper.ExtractFile2(file, dir, _ => { });
+        }
+
+        [Fact]
+        public async Task PublishedDownloads_MatchTheirHash_HoldTheStartFile_AndResumeFromARange()
+        {
+            var projects = await ServerFixture.Data<JArray>(await Get(GlobalData.PublishProjectUrlsAliyun));
+            var models = await ServerFixture.Data<List<Model>>(await Get(GlobalData.PublishModels));
+
+            foreach (var p in projects.Where(p => p["buttons"].Any(b => b["commandFile"] != null)))
+            {
+                // 工作流项目每行是已上传模型的路径（downWorkflow 按路径的文件名解压），其余项目下 urlInfoExtras（DownLoadingProject）
+                var downloads = (bool?)p["isComfyui"] == true
+                    ? p["urlList"].SelectMany(u => ((string)u["url"]).Split(Environment.NewLine))
+                        .Select(line => models.Single(m => m.path == line && m.url.EndsWith("/" + Path.GetFileName(line)))).Select(m => (m.url, m.hash))
+                    : p["urlList"].SelectMany(u => u["urlInfoExtras"]).Select(e => ((string)e["downUrl"], (string)e["SHA256"]));
+                string dir = Path.Combine(_dir, (string)p["_id"]);
+                foreach (var (url, hash) in downloads) await Download(url, hash, dir);
+                Assert.All(p["buttons"], b => Assert.True(File.Exists(Path.Combine(dir, (string)b["commandFile"]))));
+            }
+
+            // 暂停后续传：从断点起取余下的字节
+            string zip = models[0].url;
+            var rest = await _s.Http.SendAsync(new HttpRequestMessage(HttpMethod.Get, zip) { Headers = { Range = new RangeHeaderValue(10, null) } });
+            Assert.Equal(HttpStatusCode.PartialContent, rest.StatusCode);
+            Assert.Equal((await _s.Http.GetByteArrayAsync(zip))[10..], await rest.Content.ReadAsByteArrayAsync());
+        }
+
+        [Fact]
+        public async Task ComfyUIEnvs_InstallWhatStartingAWorkflowProjectLooksFor()
+        {
+            var envs = await ServerFixture.Data<JArray>(await Get(GlobalData.publish_ComfyUI));
+            var projects = (await ServerFixture.Data<JArray>(await Get(GlobalData.PublishProjectUrlsAliyun))).Where(p => (bool?)p["isComfyui"] == true);
+            foreach (var e in envs) await Download((string)e["url"], (string)e["hash"], _dir);
+
+            // 同 MyUtils.BootProjectAsync：ComfyUI、CUDA/{CUDA}、{python} 各有环境条目和内容，python 环境不低于项目要的版本
+            Assert.Contains(envs, e => (string)e["name"] == "ComfyUI");
+            Assert.Contains(envs, e => (string)e["name"] == "env");
+            Assert.All(projects, p =>
+            {
+                foreach (var sub in new[] { "ComfyUI", Path.Combine("CUDA", (string)p["CUDA"]), (string)p["python"] })
+                    Assert.NotEmpty(Directory.GetDirectories(Path.Combine(_dir, sub)));
+                Assert.True((int)envs.Single(e => (string)e["name"] == (string)p["python"])["version"] >= (int)p["pythonVersion"]);
+            });
         }
 
         // ---------- 钱包 ----------
