@@ -172,10 +172,10 @@ namespace DallaZa.Tests
             }
 
             // 暂停后续传：从断点起取余下的字节
-            string zip = models[0].url;
-            var rest = await _s.Http.SendAsync(new HttpRequestMessage(HttpMethod.Get, zip) { Headers = { Range = new RangeHeaderValue(10, null) } });
+            string address = models[0].url;
+            var rest = await _s.Http.SendAsync(new HttpRequestMessage(HttpMethod.Get, address) { Headers = { Range = new RangeHeaderValue(10, null) } });
             Assert.Equal(HttpStatusCode.PartialContent, rest.StatusCode);
-            Assert.Equal((await _s.Http.GetByteArrayAsync(zip))[10..], await rest.Content.ReadAsByteArrayAsync());
+            Assert.Equal((await _s.Http.GetByteArrayAsync(address))[10..], await rest.Content.ReadAsByteArrayAsync());
         }
 
         [Fact]
