@@ -1,6 +1,7 @@
 // 程序网络后端的替身（stand-in for the program's web back end）：
 // 数据在内存里，启动时读 seed.json；地址与 src/Helpers/GlobalData.cs 一致，答复的形状与 HttpUtils 的解析一致。
 using System.Text.Json.Nodes;
+using System.Xml.Linq;
 using Microsoft.AspNetCore.StaticFiles;
 using QRCoder;
 
@@ -10,6 +11,9 @@ public static class ServerApp
 {
     // 项目状态，与 EProjectStatus 一致（0 为已下架）
     const int Online = 1, UnderReview = 2, Rejected = 4;
+
+    // 本次请求所到的地址：种子里的 {base} 在答复时换成它
+    static readonly AsyncLocal<string> Here = new();
 
     public static WebApplication Create(string[] args)
     {
@@ -23,21 +27,32 @@ public static class ServerApp
         builder.Services.AddSingleton(db);
         var app = builder.Build();
         var files = new Dictionary<string, (string name, byte[] bytes)>();
+        Packages.Load(Path.Combine(AppContext.BaseDirectory, "packages"), files);
+        Packages.Describe(db, files);
 
         // 统一加锁：内存数据只在锁内读写
         app.Use(async (ctx, next) =>
         {
             await db.Gate.WaitAsync();
+            Here.Value = Base(ctx);
             try { await next(); } finally { db.Gate.Release(); }
         });
+
+        // ---------- 更新检查：AutoUpdater 读的 XML，取自种子的 update ----------
+        app.MapGet("/update/update.xml", () => Results.Text(Expand(new XElement("item",
+            new XElement("version", (string?)db.Root["update"]?["version"]),
+            new XElement("url", (string?)db.Root["update"]?["url"])).ToString()), "application/xml"));
 
         // ---------- 登录 ----------
         app.MapGet("/login/wx", (HttpContext c, string pcid) =>
             Results.Text(Qr($"{Base(c)}/login/scan?pcid={Uri.EscapeDataString(pcid)}")));
-        // 代表手机扫码（打开二维码里的地址，或 POST）：把用户（user 参数，缺省则新建）绑定到该设备
-        app.MapMethods("/login/scan", new[] { "GET", "POST" }, (string pcid, string? user) =>
+        // 代表手机扫码（打开二维码里的地址，或 POST）：把用户（user 参数，缺省则新建）绑定到该设备；
+        // 新用户可带邀请人（inviter 为其 shortid），代表手机是从邀请链接 {ShareHost}/i/{shortid} 进来的
+        app.MapMethods("/login/scan", new[] { "GET", "POST" }, (string pcid, string? user, string? inviter) =>
         {
-            var u = user == null ? db.NewUser() : db.FindUser(user);
+            var parent = inviter == null ? null : db.FindUser(inviter);
+            if (inviter != null && parent == null) return Err(404, "邀请人不存在");
+            var u = user == null ? db.NewUser(parent) : db.FindUser(user);
             if (u == null) return Err(404, "用户不存在");
             foreach (var o in db.List("users").OfType<JsonObject>().Where(o => Store.S(o, "pcid") == pcid)) o["pcid"] = null;
             u["pcid"] = pcid;
@@ -48,7 +63,7 @@ public static class ServerApp
         app.MapGet("/publish/users/{key}", (string key) =>
         {
             var byDevice = db.List("users").OfType<JsonObject>().FirstOrDefault(o => Store.S(o, "pcid") == key);
-            if (byDevice != null) return Enc(byDevice);
+            if (byDevice != null) return Enc(db.Self(byDevice));
             var u = db.FindUser(key);
             return u == null ? Err(404, "用户不存在") : Enc(Public(u));
         });
@@ -59,14 +74,14 @@ public static class ServerApp
             if (me == null || u == null) return Err(401, "请先登录");
             if (me != u && !IsAdmin(me)) return Err(403, "无权修改该用户");
             Store.Merge(u, await Body(c), "_id", "shortid", "uType", "member_level", "money", "pcid", "Devices", "parent_user");
-            return Results.Json(u);
+            return Results.Json(db.Self(u));
         });
         app.MapGet("/users/logout/{id}", (HttpContext c, string id) =>
         {
             var me = db.Me(c);
             if (me == null || Store.S(me, "_id") != id) return Err(401, "请先登录");
             me["pcid"] = null;
-            return Results.Json(me);
+            return Results.Json(db.Self(me));
         });
         // 机构版设备激活是授权检查：替身一律拒绝
         app.MapGet("/users/devices/{id}", () => Err(403, "设备激活不可用"));
@@ -75,8 +90,12 @@ public static class ServerApp
             var me = db.Me(c);
             return me == null ? Err(401, "请先登录") : Results.Text(Qr($"{Base(c)}/bp"));
         });
-        app.MapGet("/inviters", (HttpContext c) => Mine(c, db, me =>
-            Results.Json(new { data = Arr(db.List("users").OfType<JsonObject>().Where(o => Store.S(o, "parent_user") == Store.S(me, "_id")).Select(Public)) })));
+        // 我邀请的用户，各带其邀请的用户（subUsers）
+        IEnumerable<JsonObject> Invited(JsonObject u) => db.List("users").OfType<JsonObject>().Where(o => Store.S(o, "parent_user") == Store.S(u, "_id"));
+        app.MapGet("/inviters", (HttpContext c) => Mine(c, db, me => Results.Json(new
+        {
+            data = Arr(Invited(me).Select(o => { var p = Public(o); p["subUsers"] = Arr(Invited(o).Select(Public)); return p; }))
+        })));
         app.MapGet("/commission", (HttpContext c) => Mine(c, db, me => Enc(Arr(db.Owned("commissions", me)))));
 
         // ---------- 提现 ----------
@@ -90,15 +109,6 @@ public static class ServerApp
             if (amount <= 0 || amount > money) return Err(400, "余额不足");
             me["money"] = money - amount;
             var w = db.Add("withdrawals", new JsonObject { ["user"] = Store.S(me, "_id"), ["amount"] = amount, ["status"] = 0, ["createdAt"] = Now() });
-            return Results.Json(w);
-        });
-        app.MapPatch("/withdrawal/{id}", async (HttpContext c, string id) =>
-        {
-            var me = db.Me(c);
-            var w = db.Find("withdrawals", id);
-            if (me == null) return Err(401, "请先登录");
-            if (w == null || (Store.S(w, "user") != Store.S(me, "_id") && !IsAdmin(me))) return Err(404, "提现记录不存在");
-            Store.Merge(w, await Body(c), "_id", "user");
             return Results.Json(w);
         });
 
@@ -138,7 +148,7 @@ public static class ServerApp
             if (!IsAdmin(me) && Status(body) is Online or Rejected) return Err(403, "只有管理员可以审核项目");
             body["user"] = Store.S(me, "_id");
             body["createdAt"] = Now();
-            return Results.Json(db.Out(db.Add("projects", body)));
+            return Results.Json(db.Out(db.Add("projects", Lists(body))));
         });
         app.MapPatch("/projects/{id}", async (HttpContext c, string id) =>
         {
@@ -149,7 +159,7 @@ public static class ServerApp
             var body = await Body(c);
             if (!IsAdmin(me) && Status(body) != Status(p) && Status(body) is Online or Rejected) return Err(403, "只有管理员可以审核项目");
             Store.Merge(p, body, "_id", "user");
-            return Results.Json(db.Out(p));
+            return Results.Json(db.Out(Lists(p)));
         });
         app.MapDelete("/projects/{id}", (HttpContext c, string id) =>
         {
@@ -179,19 +189,12 @@ public static class ServerApp
         {
             if (!files.TryGetValue(id, out var f)) return Err(404, "文件不存在");
             if (!new FileExtensionContentTypeProvider().TryGetContentType(f.name, out var type)) type = "application/octet-stream";
-            return Results.File(f.bytes, type, f.name);
+            // 按 Range 续传；不设下载名，页面可在浏览器里直接打开
+            return Results.File(f.bytes, type, enableRangeProcessing: true);
         });
 
         // ---------- 模型、ComfyUI ----------
         app.MapGet("/publish/models", () => Enc(db.List("models")));
-        app.MapPost("/models", async (HttpContext c) =>
-        {
-            var me = db.Me(c);
-            if (me == null) return Err(401, "请先登录");
-            var body = await Body(c);
-            body["user"] = Store.S(me, "_id");
-            return Results.Json(db.Add("models", body));
-        });
         app.MapGet("/publish/comfyui", () => Enc(db.List("comfyui")));
         app.MapGet("/publish/comfyui/info", () => Results.Json(db.Root["comfyui_info"]));
         app.MapPost("/comfyui", async (HttpContext c) =>
@@ -216,11 +219,6 @@ public static class ServerApp
             if (g == null) g = db.Add("gpu_shares", new JsonObject { ["user"] = Store.S(me, "_id") });
             Store.Merge(g, body, "_id", "user");
             return Results.Json(new { data = db.OutGpu(g) });
-        });
-        app.MapGet("/gpu_share/{workid}", (string workid) =>
-        {
-            var g = db.List("gpu_shares").OfType<JsonObject>().FirstOrDefault(o => Store.S(o, "workid") == workid);
-            return g == null ? Err(404, "分享不存在") : Results.Json(new { data = db.OutGpu(g) });
         });
 
         // ---------- 用户的模型服务器 ----------
@@ -295,7 +293,7 @@ public static class ServerApp
             if (paid != null) return Results.Json(new { data = Store.S(paid, "_id") });
             // 会员等级够的会员项目
             var p = pid == null ? null : db.Find("projects", pid);
-            var level = (int?)me["member_level"] ?? 0;
+            var level = db.MemberLevel(me);
             if (p != null && ((int?)p["unlockLevel"] ?? 0) == 3 && level > 0 && level >= ((int?)p["member_level"] ?? 0))
             {
                 return Results.Json(new { data = "member" });
@@ -319,6 +317,16 @@ public static class ServerApp
     static bool CanEdit(JsonObject? u, JsonObject p) => u != null && (IsAdmin(u) || Store.S(p, "user") == Store.S(u, "_id"));
     static int Status(JsonObject p) => (int?)Store.Get(p, "status") ?? UnderReview;
 
+    // 项目里缺少或为 null 的列表字段存为空列表（客户端对 buttons 直接调用 Any）
+    static JsonObject Lists(JsonObject p)
+    {
+        foreach (var key in new[] { "buttons", "urlList" })
+        {
+            if (Store.Get(p, key) == null) Store.Merge(p, new JsonObject { [key] = new JsonArray() });
+        }
+        return p;
+    }
+
     // 对外公开的用户信息（不含设备、余额）
     public static JsonObject Public(JsonObject u)
     {
@@ -327,7 +335,8 @@ public static class ServerApp
         return o;
     }
 
-    static IResult Enc(JsonNode? node) => Results.Json(new { data = Crypto.Encrypt(node?.ToJsonString() ?? "null") });
+    static IResult Enc(JsonNode? node) => Results.Json(new { data = Crypto.Encrypt(Expand(node?.ToJsonString() ?? "null")) });
+    public static string Expand(string text) => text.Replace("{base}", Here.Value);
     static IResult Err(int code, string message) => Results.Json(new { message }, statusCode: code);
     static JsonArray Arr(IEnumerable<JsonNode> items) => new JsonArray(items.Select(i => i.DeepClone()).ToArray());
     static string Now() => DateTime.UtcNow.ToString("o");
