@@ -358,7 +358,7 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
                 {
                     if (item.Downloaded == Visibility.Visible)
                     {
-                        string subPath = Path.Combine(aiPath, item.WorkPath);
+                        string subPath = item.IsComfyui ? Path.Combine(aiPath, "comfyui", "workflow", item.WorkPath) : Path.Combine(aiPath, item.WorkPath);
                         item.FoldSize = await FolderHelper.GetFormattedDirectorySizeAsync(Directory.Exists(subPath) ? subPath : item.LocalPath);
                     }
                 }
@@ -377,7 +377,7 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
             //用整合包ID查找列表整合包信息
             ProjectItem itemData = ProjectList.FirstOrDefault(item => item._id == Id);
             // 使用 Path.Combine 合并路径
-            string directoryPath = Path.Combine(MyUtils.instance().getAiPath(), itemData.WorkPath);
+            string directoryPath = itemData.IsComfyui ? Path.Combine(MyUtils.instance().getAiPath(), "comfyui", "workflow", itemData.WorkPath) : Path.Combine(MyUtils.instance().getAiPath(), itemData.WorkPath);
             // 检查路径是否存在
             if (directoryPath != null && Directory.Exists(directoryPath))
             {
@@ -403,7 +403,7 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
             //用整合包ID查找列表整合包信息
             ProjectItem itemData = ProjectList.FirstOrDefault(item => item._id == Id);
             // 使用 Path.Combine 合并路径
-            string directoryPath = Path.Combine(MyUtils.instance().getAiPath(), itemData.WorkPath);
+            string directoryPath = itemData.IsComfyui ? Path.Combine(MyUtils.instance().getAiPath(), "comfyui", "workflow", itemData.WorkPath) : Path.Combine(MyUtils.instance().getAiPath(), itemData.WorkPath);
             // 检查路径是否存在
             if (directoryPath != null && Directory.Exists(directoryPath))
             {
@@ -488,6 +488,12 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
 
             //用整合包ID查找列表整合包信息
             ProjectItem itemData = ProjectList.FirstOrDefault(item => item._id == Id);
+            if (itemData.IsComfyui)
+            {
+                //工作流项目由 ComfyUI 加载
+                await MyUtils.instance().BootProjectAsync(itemData, null, Name);
+                return;
+            }
             bool isAuthor = await MyUtils.instance().CheckAuthor(itemData, true);
             if (!isAuthor) return;
 
