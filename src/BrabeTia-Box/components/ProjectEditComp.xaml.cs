@@ -876,6 +876,7 @@ namespace Wpf.Ui.Demo.Mvvm.Components
         private async void Publish1()
         {
             CurProjectItem = new ProjectItem();
+            CurProjectItem.Buttons = new ObservableCollection<ButtonInfo>();
             CurProjectItem.UrlList = new ObservableCollection<Wpf.Ui.Demo.Mvvm.Models.UrlInfo>{new Wpf.Ui.Demo.Mvvm.Models.UrlInfo()
             {
                 Name = "普通线路",
@@ -951,7 +952,7 @@ namespace Wpf.Ui.Demo.Mvvm.Components
                 LoadingStatus = false;
                 if (res != null)
                 {
-                    CurProjectItem = new ProjectItem();
+                    initUi();
                     System.Windows.MessageBox.Show("提审成功");
                     EventMgr.instance().emitPageMy(res._id);
                     EventMgr.instance().emitEventRefreshList("");
@@ -1018,7 +1019,7 @@ namespace Wpf.Ui.Demo.Mvvm.Components
             if (res)
             {
                 EventMgr.instance().emitPageMy(CurProjectItem._id);
-                CurProjectItem = new ProjectItem();
+                initUi();
                 EventMgr.instance().emitEventRefreshList("");
                 System.Windows.MessageBox.Show("删除成功");
             }
