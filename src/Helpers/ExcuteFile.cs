@@ -81,14 +81,14 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
         }
 
         /// <summary>
-        /// 启动 ComfyUI（comfyui/ComfyUI/main.py），用 comfyui 下的 python 环境和 CUDA 版本；cuda 为显卡序号
+        /// 启动 ComfyUI（comfyui/ComfyUI/main.py），用 comfyui 下的 python 环境和 CUDA 版本，就绪后打开页面；cuda 为显卡序号
         /// </summary>
         public void RunComfyUI(Action<dynamic> callback, string python, string CUDA, string cuda, string port)
         {
             string comfyDir = Path.Combine(MyUtils.instance().getAiPath(), "comfyui");
             string pythonDir = Path.Combine(comfyDir, python ?? "");
             string pythonExe = Path.Combine(pythonDir, "python.exe");
-            var psi = new ProcessStartInfo(File.Exists(pythonExe) ? pythonExe : "python", $"main.py --port {port}")
+            var psi = new ProcessStartInfo(File.Exists(pythonExe) ? pythonExe : "python", $"main.py --port {port} --auto-launch")
             {
                 WorkingDirectory = Path.Combine(comfyDir, "ComfyUI")
             };

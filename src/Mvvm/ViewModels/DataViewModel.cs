@@ -142,13 +142,42 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
             MessageBox.Show("为了您的数据安全，请保存好数据后再关闭。", "请手动关闭命令弹窗");
         }
 
-        public void Boot()
+        public async void Boot()
         {
-            // 不带工作流：用 comfyui 下默认的 python 环境、不指定 CUDA，显卡和端口按工作流项目的默认选
+            // 不带工作流：用已安装的 python 环境和 CUDA 版本，显卡和端口按工作流项目的默认选
             var (cuda, port) = MyUtils.instance().BootArgs(new ProjectItem(), null, null);
+            if (MyUtils.instance().Engines.Any(e => e.port == port))
+            {
+                MyUtils.openWeb($"http://127.0.0.1:{port}");//打开已有
+                return;
+            }
+            var comfyUIs = await HttpUtils.instance().GetComfyUIs();
+            if (comfyUIs == null)
+            {
+                MessageBox.Show("无法获取环境数据", "网络异常");
+                return;
+            }
+            string comfyDir = Path.Combine(MyUtils.instance().getAiPath(), "comfyui");
+            string python = comfyUIs.OrderBy(c => c.index).Select(c => c.name).FirstOrDefault(name => name != "ComfyUI" && name != "env" && Directory.Exists(Path.Combine(comfyDir, name)));
+            string cudaDir = Path.Combine(comfyDir, "CUDA");
+            string CUDA = Directory.Exists(cudaDir) ? Directory.GetDirectories(cudaDir).Select(Path.GetFileName).FirstOrDefault() : null;
+            var engineItem = new Engine() { port = port, gpu = cuda, python = python };
+            MyUtils.instance().Engines.Add(engineItem);
             try
             {
-                ExcuteFile.instance.RunComfyUI(myProcess => MyProcess = myProcess, null, null, cuda, port);
+                ExcuteFile.instance.RunComfyUI(myProcess =>
+                {
+                    MyProcess = myProcess;
+                    engineItem.process = myProcess;
+                    if (myProcess == null)
+                    {
+                        if (engineItem.shareProcess != null)
+                        {
+                            WorkflowHttpServer.instance.StopProcess(engineItem.shareProcess);
+                        }
+                        MyUtils.instance().Engines.Remove(engineItem);
+                    }
+                }, python, CUDA, cuda, port);
                 MyUtils.instance().ComfyUIPort = port;
             }
             catch (Exception e)
