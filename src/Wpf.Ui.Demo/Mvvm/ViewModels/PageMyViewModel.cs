@@ -329,7 +329,7 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
             {
                 if (item.WorkPath != null)
                 {
-                    string subPath = item.IsComfyui ? Path.Combine(aiPath, "comfyui", "workflow", item.WorkPath) : Path.Combine(aiPath, item.WorkPath);
+                    string subPath = ProjectPath(aiPath, item);
                     // 对比
                     item.Downloaded = (item.IsComfyui ? Directory.Exists(subPath) : allServerProject.Contains(subPath)) ? Visibility.Visible : Visibility.Collapsed;
                     if (item.Downloaded == Visibility.Collapsed && CacheManager.instance().GetFromCache("pathList") != null)
@@ -358,7 +358,7 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
                 {
                     if (item.Downloaded == Visibility.Visible)
                     {
-                        string subPath = item.IsComfyui ? Path.Combine(aiPath, "comfyui", "workflow", item.WorkPath) : Path.Combine(aiPath, item.WorkPath);
+                        string subPath = ProjectPath(aiPath, item);
                         item.FoldSize = await FolderHelper.GetFormattedDirectorySizeAsync(Directory.Exists(subPath) ? subPath : item.LocalPath);
                     }
                 }
@@ -366,6 +366,12 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
 
             //列表赋值
             this.ProjectList = tempList;
+        }
+
+        // 项目目录：ComfyUI 工作流项目在 comfyui/workflow 下，其余在 AI 目录下
+        private static string ProjectPath(string aiPath, ProjectItem item)
+        {
+            return item.IsComfyui ? Path.Combine(aiPath, "comfyui", "workflow", item.WorkPath) : Path.Combine(aiPath, item.WorkPath);
         }
 
         /// <summary>
@@ -377,7 +383,7 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
             //用整合包ID查找列表整合包信息
             ProjectItem itemData = ProjectList.FirstOrDefault(item => item._id == Id);
             // 使用 Path.Combine 合并路径
-            string directoryPath = itemData.IsComfyui ? Path.Combine(MyUtils.instance().getAiPath(), "comfyui", "workflow", itemData.WorkPath) : Path.Combine(MyUtils.instance().getAiPath(), itemData.WorkPath);
+            string directoryPath = ProjectPath(MyUtils.instance().getAiPath(), itemData);
             // 检查路径是否存在
             if (directoryPath != null && Directory.Exists(directoryPath))
             {
@@ -403,7 +409,7 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
             //用整合包ID查找列表整合包信息
             ProjectItem itemData = ProjectList.FirstOrDefault(item => item._id == Id);
             // 使用 Path.Combine 合并路径
-            string directoryPath = itemData.IsComfyui ? Path.Combine(MyUtils.instance().getAiPath(), "comfyui", "workflow", itemData.WorkPath) : Path.Combine(MyUtils.instance().getAiPath(), itemData.WorkPath);
+            string directoryPath = ProjectPath(MyUtils.instance().getAiPath(), itemData);
             // 检查路径是否存在
             if (directoryPath != null && Directory.Exists(directoryPath))
             {
