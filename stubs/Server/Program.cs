@@ -1,5 +1,6 @@
 // 程序网络后端的替身（stand-in for the program's web back end）：
 // 数据在内存里，启动时读 seed.json；地址与 src/Helpers/GlobalData.cs 一致，答复的形状与 HttpUtils 的解析一致。
+using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 using System.Xml.Linq;
 using Microsoft.AspNetCore.StaticFiles;
@@ -46,7 +47,7 @@ public static class ServerApp
         // ---------- 登录 ----------
         app.MapGet("/login/wx", (HttpContext c, string pcid) =>
             Results.Text(Qr($"{Base(c)}/login/scan?pcid={Uri.EscapeDataString(pcid)}")));
-        // 代表手机扫码（打开二维码里的地址，或 POST）：把用户（user 参数，缺省则新建）绑定到该设备；
+        // 代表手机扫码（打开二维码里的地址，或 POST）：把用户（user 参数，缺省则新建）绑定到该设备，并发给新令牌；
         // 新用户可带邀请人（inviter 为其 shortid），代表手机是从邀请链接 {ShareHost}/i/{shortid} 进来的
         app.MapMethods("/login/scan", new[] { "GET", "POST" }, (string pcid, string? user, string? inviter) =>
         {
@@ -56,6 +57,7 @@ public static class ServerApp
             if (u == null) return Err(404, "用户不存在");
             foreach (var o in db.List("users").OfType<JsonObject>().Where(o => Store.S(o, "pcid") == pcid)) o["pcid"] = null;
             u["pcid"] = pcid;
+            u["token"] = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
             return Results.Json(new { message = "登录成功", _id = Store.S(u, "_id") });
         });
 
@@ -73,8 +75,11 @@ public static class ServerApp
             var u = db.FindUser(id);
             if (me == null || u == null) return Err(401, "请先登录");
             if (me != u && !IsAdmin(me)) return Err(403, "无权修改该用户");
-            Store.Merge(u, await Body(c), "_id", "shortid", "uType", "member_level", "money", "pcid", "Devices", "parent_user");
-            return Results.Json(db.Self(u));
+            Store.Merge(u, await Body(c), "_id", "shortid", "uType", "member_level", "money", "pcid", "token", "Devices", "parent_user");
+            var self = db.Self(u);
+            // 令牌只给本人
+            if (me != u) self.Remove("token");
+            return Results.Json(self);
         });
         app.MapGet("/users/logout/{id}", (HttpContext c, string id) =>
         {
@@ -327,11 +332,11 @@ public static class ServerApp
         return p;
     }
 
-    // 对外公开的用户信息（不含设备、余额）
+    // 对外公开的用户信息（不含设备、余额、令牌）
     public static JsonObject Public(JsonObject u)
     {
         var o = Store.Clone(u);
-        foreach (var k in new[] { "pcid", "openid", "money", "Devices", "WalletQr" }) o.Remove(k);
+        foreach (var k in new[] { "pcid", "token", "openid", "money", "Devices", "WalletQr" }) o.Remove(k);
         return o;
     }
 

@@ -37,11 +37,11 @@ public class Store
     public JsonObject? FindUser(string key) =>
         List("users").OfType<JsonObject>().FirstOrDefault(o => S(o, "_id") == key || S(o, "shortid") == key);
 
-    // 请求头 Authorization: Bearer {用户 _id}
+    // 请求头 Authorization: Bearer {登录时发的令牌}
     public JsonObject? Me(HttpContext c)
     {
         var auth = c.Request.Headers.Authorization.ToString();
-        return auth.StartsWith("Bearer ") ? Find("users", auth[7..]) : null;
+        return auth.StartsWith("Bearer ") ? List("users").OfType<JsonObject>().FirstOrDefault(o => S(o, "token") == auth[7..]) : null;
     }
 
     public JsonObject NewUser(JsonObject? parent)
@@ -57,7 +57,7 @@ public class Store
     public int MemberLevel(JsonObject user) =>
         Owned("orders", user).Where(o => S(o, "wxOrder") != null).Max(o => (int?)o["shop_member_level"]) ?? 0;
 
-    // 用户自己的完整信息，带会员等级
+    // 用户自己的完整信息（含令牌），带会员等级
     public JsonObject Self(JsonObject user)
     {
         var o = Clone(user);

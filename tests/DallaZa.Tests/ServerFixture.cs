@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Builder;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Wpf.Ui.Demo.Mvvm.Helpers;
+using Wpf.Ui.Demo.Mvvm.Models;
 using Xunit;
 
 namespace DallaZa.Tests
@@ -20,6 +21,11 @@ namespace DallaZa.Tests
 
         public WebApplication App { get; private set; }
         public HttpClient Http { get; private set; }
+
+        // 各用户最近一次扫码登录得到的令牌（按用户 _id）
+        private readonly Dictionary<string, string> _tokens = new();
+
+        public string Token(string userId) => _tokens.GetValueOrDefault(userId);
 
         // 本机的设备 id（程序自己的 CreateDeviceIdentifier）
         public string DeviceId { get; } = (string)MyUtils("CreateDeviceIdentifier");
@@ -41,6 +47,8 @@ namespace DallaZa.Tests
             await App.StartAsync();
             GlobalData.BaseUrl = App.Urls.First();
             Http = new HttpClient { BaseAddress = new Uri(GlobalData.BaseUrl) };
+            // 管理员先在本机登录，取得令牌
+            await Scan(DeviceId, AdminId);
         }
 
         public async Task DisposeAsync()
@@ -50,17 +58,20 @@ namespace DallaZa.Tests
         }
 
         /// <summary>
-        /// 代表手机扫码：把用户（缺省新建，可带邀请人 shortid）绑定到设备，返回用户 _id
+        /// 代表手机扫码：把用户（缺省新建，可带邀请人 shortid）绑定到设备，
+        /// 再像 HttpUtils.GetUser 那样按设备取回本人信息、记下令牌，返回用户 _id
         /// </summary>
         public async Task<string> Scan(string pcid, string user = null, string inviter = null)
         {
             var response = await Http.PostAsync($"/login/scan?pcid={pcid}" + (user == null ? "" : "&user=" + user) + (inviter == null ? "" : "&inviter=" + inviter), null);
             response.EnsureSuccessStatusCode();
-            return (string)JObject.Parse(await response.Content.ReadAsStringAsync())["_id"];
+            string id = (string)JObject.Parse(await response.Content.ReadAsStringAsync())["_id"];
+            _tokens[id] = (await Data<User>(await Http.GetAsync(GlobalData.PublishUserUrl + "/" + pcid))).token;
+            return id;
         }
 
         /// <summary>
-        /// 以某用户身份（Bearer 用户 _id，同 HttpUtils）发请求，body 非空时以 JSON 发送
+        /// 以某用户身份（Bearer 其登录令牌，同 HttpUtils；未登录的用户只带 Bearer）发请求，body 非空时以 JSON 发送
         /// </summary>
         public Task<HttpResponseMessage> Send(HttpMethod method, string url, object body = null, string userId = AdminId)
         {
@@ -71,7 +82,7 @@ namespace DallaZa.Tests
             }
             if (userId != null)
             {
-                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", userId);
+                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", Token(userId));
             }
             return Http.SendAsync(request);
         }

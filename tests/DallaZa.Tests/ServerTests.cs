@@ -55,6 +55,19 @@ namespace DallaZa.Tests
         }
 
         [Fact]
+        public async Task OnlyTheSignInToken_ActsForTheUser_NotTheUserId()
+        {
+            var user = await SignIn();
+            var byId = new HttpRequestMessage(HttpMethod.Get, GlobalData.Withdrawal) { Headers = { Authorization = new AuthenticationHeaderValue("Bearer", AdminId) } };
+
+            Assert.Equal(HttpStatusCode.Unauthorized, (await _s.Http.SendAsync(byId)).StatusCode);
+            Assert.Equal(_s.Token(AdminId), user.token);
+            Assert.Equal(HttpStatusCode.OK, (await Get(GlobalData.Withdrawal)).StatusCode);
+            // 公开的用户信息不带令牌
+            Assert.Null((await ServerFixture.Data<User>(await Get(GlobalData.PublishUserUrl + "/" + AdminId, null))).token);
+        }
+
+        [Fact]
         public async Task DeviceActivation_IsAlwaysRefusedWithAMessage()
         {
             var response = await Get(GlobalData.UserUrl + "/devices/" + _s.DeviceId, GlobalData.OrganizationID);
@@ -124,7 +137,7 @@ namespace DallaZa.Tests
             form.Add(content, "file", "收款码.png");
 
             var request = new HttpRequestMessage(HttpMethod.Post, GlobalData.UploadFileUrl) { Content = form };
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", AdminId);
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _s.Token(AdminId));
 
             var answer = await ServerFixture.Json<JObject>(await _s.Http.SendAsync(request));
 

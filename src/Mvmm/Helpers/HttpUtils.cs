@@ -73,7 +73,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
 
                         if (await instance().GetUser() != null)
                         {
-                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser._id);
+                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser.token);
                         }
                         var response =url;
                         if (response.Equals(GlobalData.PublishProjectUrl))
@@ -138,7 +138,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                         
                         using (var httpClient = new HttpClient(handler))
                         {
-                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser._id);
+                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser.token);
                             string responseBody = await httpClient.GetStringAsync(GlobalData.PublishProjectUrl+"/"+projectItem._id);
                             var responseObject =
                                 JsonConvert.DeserializeObject<Dictionary<string, string>>(responseBody);
@@ -302,7 +302,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                         handler.InnerHandler = clientHandler;
                         using (var httpClient = new HttpClient(handler))
                         {
-                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser._id);
+                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser.token);
                             // 将对象序列化为JSON
                             string jsonContent = JsonConvert.SerializeObject(user);
                             var content = new StringContent(jsonContent, Encoding.UTF8, "application/json");
@@ -345,7 +345,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                         handler.InnerHandler = clientHandler;
                         using (var httpClient = new HttpClient(handler))
                         {
-                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser._id);
+                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser.token);
 
                             // 发送GET请求
                             HttpResponseMessage response = await httpClient.GetAsync(GlobalData.UserUrl + "/devices/" + MyUtils.instance().CreateDeviceIdentifier());
@@ -426,7 +426,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                         handler.InnerHandler = clientHandler;
                         using (var httpClient = new HttpClient(handler))
                         {
-                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser._id);
+                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser.token);
 
                             // 发送GET请求
                             HttpResponseMessage response = await httpClient.GetAsync(GlobalData.UserLogout + "/" + instance().CurUser._id);
@@ -470,7 +470,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                         handler.InnerHandler = clientHandler;
                         using (var httpClient = new HttpClient(handler))
                         {
-                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser._id);
+                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser.token);
                             // 将对象序列化为JSON
                             string jsonContent = JsonConvert.SerializeObject(new
                             {
@@ -561,7 +561,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                         handler.InnerHandler = clientHandler;
                         using (var httpClient = new HttpClient(handler))
                         {
-                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser._id);
+                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser.token);
                             using (var form = new MultipartFormDataContent())
                             {
                                 var content = new StreamContent(new FileStream(filePath, FileMode.Open));
@@ -616,7 +616,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                         handler.InnerHandler = clientHandler;
                         using (var httpClient = new HttpClient(handler))
                         {
-                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser._id);
+                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser.token);
                             // 将对象序列化为JSON
                             string jsonContent="";
                             if (toProject != null)
@@ -683,7 +683,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                         handler.InnerHandler = clientHandler;
                         using (var httpClient = new HttpClient(handler))
                         {
-                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser._id);
+                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser.token);
                             string responseBody = await httpClient.GetStringAsync(GlobalData.userpayUrl + "/" + _id);
                             var responseObject = JsonConvert.DeserializeObject<Dictionary<string, string>>(responseBody);
                             if (responseObject != null && responseObject.TryGetValue("data", out string data))
@@ -721,7 +721,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                         handler.InnerHandler = clientHandler;
                         using (var httpClient = new HttpClient(handler))
                         {
-                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser._id);
+                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser.token);
                             // 将对象序列化为JSON
                             string jsonContent = "";
                             if (toProject != null)
@@ -825,7 +825,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                         handler.InnerHandler = clientHandler;
                         using (var httpClient = new HttpClient(handler))
                         {
-                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser._id);
+                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser.token);
                             var response = await httpClient.DeleteAsync(GlobalData.Projects + "/" + projectId);
                             string body = await response.Content.ReadAsStringAsync();
                             if (response.IsSuccessStatusCode)
@@ -872,7 +872,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                         handler.InnerHandler = clientHandler;
                         using (var httpClient = new HttpClient(handler))
                         {
-                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser._id);
+                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser.token);
                             // 将对象序列化为JSON
                             string jsonContent = JsonConvert.SerializeObject(new
                             {
@@ -1022,7 +1022,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                         handler.InnerHandler = clientHandler;
                         using (var httpClient = new HttpClient(handler))
                         {
-                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser._id);
+                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser.token);
                             // 将对象序列化为JSON
                             string jsonContent = JsonConvert.SerializeObject(new
                             {
@@ -1077,7 +1077,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                         handler.InnerHandler = clientHandler;
                         using (var httpClient = new HttpClient(handler))
                         {
-                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser._id);
+                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser.token);
                             string body = await httpClient.GetStringAsync(GlobalData.Commission);
                             var responseObject =
                                 JsonConvert.DeserializeObject<Dictionary<string, string>>(body);
@@ -1114,7 +1114,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                         handler.InnerHandler = clientHandler;
                         using (var httpClient = new HttpClient(handler))
                         {
-                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser._id);
+                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser.token);
                             string responseBody = await httpClient.GetStringAsync(GlobalData.inviters);
                             var responseObject =
                                 JsonConvert.DeserializeObject<Dictionary<string, object>>(responseBody);
@@ -1151,7 +1151,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                         handler.InnerHandler = clientHandler;
                         using (var httpClient = new HttpClient(handler))
                         {
-                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser._id);
+                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser.token);
                             // 将对象序列化为JSON
                             string jsonContent = JsonConvert.SerializeObject(new
                             {
@@ -1207,7 +1207,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                         handler.InnerHandler = clientHandler;
                         using (var httpClient = new HttpClient(handler))
                         {
-                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser._id);
+                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser.token);
                             string responseBody = await httpClient.GetStringAsync(GlobalData.Withdrawal);
                             try
                             {
@@ -1258,7 +1258,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                         handler.InnerHandler = clientHandler;
                         using (var httpClient = new HttpClient(handler))
                         {
-                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser._id);
+                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser.token);
                             // 发送GET请求
                             HttpResponseMessage response = await httpClient.GetAsync(GlobalData.UserUrl + "/mobile_qr");
                             if (!response.IsSuccessStatusCode)
@@ -1355,7 +1355,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                         handler.InnerHandler = clientHandler;
                         using (var httpClient = new HttpClient(handler))
                         {
-                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser._id);
+                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser.token);
                             // 将对象序列化为JSON
                             string jsonContent = JsonConvert.SerializeObject(new
                             {
@@ -1413,7 +1413,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                         handler.InnerHandler = clientHandler;
                         using (var httpClient = new HttpClient(handler))
                         {
-                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser._id);
+                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser.token);
                             // 将对象序列化为JSON
                             string jsonContent = JsonConvert.SerializeObject(new
                             {
@@ -1514,7 +1514,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                         handler.InnerHandler = clientHandler;
                         using (var httpClient = new HttpClient(handler))
                         {
-                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", CurUser._id);
+                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", CurUser.token);
                             
                             string url = GlobalData.UserConfig + "/modelServer?userId=" + CurUser._id;
                             if (!string.IsNullOrEmpty(value))
@@ -1578,7 +1578,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                         handler.InnerHandler = clientHandler;
                         using (var httpClient = new HttpClient(handler))
                         {
-                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", CurUser._id);
+                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", CurUser.token);
                             
                             var payload = new
                             {

@@ -9,6 +9,8 @@ namespace Wpf.Ui.Demo.Mvvm.Models
         public string? openid { get; set; }
         // 当前登录的设备 id，退出登录后为空
         public string? pcid { get; set; }
+        // 登录时发给本人的令牌，请求头 Authorization: Bearer {token}
+        public string? token { get; set; }
         public string? nickname { get; set; }
         public string? headimgurl { get; set; }
         // 用户类型：0 普通，1 机构，2 及以上可审核，3 及以上可上传环境
