@@ -241,7 +241,8 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
             catch (Exception e)
             {
             }
-            if (GlobalData.UseUserCache)
+            // 缓存只在没有取到用户时顶上，不盖掉内存里更新过的用户
+            if (GlobalData.UseUserCache && CurUser == null)
             {
                 var  data = (string)CacheManager.instance().GetFromCache("CurUser");
                 if (!string.IsNullOrEmpty(data))
