@@ -1529,7 +1529,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                             if (responseObject != null && responseObject.TryGetValue("data", out object data))
                             {
                                 // 如果是多个服务器返回
-                                if (value == null)
+                                if (string.IsNullOrEmpty(value))
                                 {
                                     return JsonConvert.DeserializeObject<List<ModelServer>>(data.ToString());
                                 }
