@@ -108,7 +108,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                         dowInfo.TextInfo = "正在校验文件完整性...";
                         ProgressFun.Invoke(dowInfo);
                         string hash = await MyUtils.instance().ComputeHashAsync(localFilePath);
-                        if (hash != null && fileHash!=null && !hash.Equals(fileHash))
+                        if (hash != null && fileHash!=null && !hash.Equals(fileHash, StringComparison.OrdinalIgnoreCase))
                         {
                             dowInfo.Status = "fail";
                             dowInfo.TextInfo = "下载异常：文件不完整，请重新下载。";
