@@ -116,7 +116,9 @@ namespace Wpf.Ui.Demo.Mvvm.Converter
                             }
                             else
                             {
-                                throw;
+                                // 目标已存在（同一视频已由另一次下载缓存）等：放弃这次缓存，不在事件里抛出
+                                File.Delete(tempFilePath);
+                                break;
                             }
                         }
                     }
