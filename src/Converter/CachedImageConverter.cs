@@ -51,7 +51,7 @@ namespace Wpf.Ui.Demo.Mvvm.Converter
         {
             if (mediaUrl != null)
             {
-                string extension = Path.GetExtension(mediaUrl).ToLowerInvariant();
+                string extension = Path.GetExtension(mediaUrl.Split('?', '#')[0]).ToLowerInvariant();
                 return extension == ".mp4" || extension == ".avi" || extension == ".mov" || extension == ".mkv" || extension == ".gif";
             }
 
@@ -237,7 +237,7 @@ namespace Wpf.Ui.Demo.Mvvm.Converter
                 }
 
                 // 拼接散列值和文件扩展名
-                return hashString.ToString() + Path.GetExtension(imageUrl);
+                return hashString.ToString() + Path.GetExtension(imageUrl.Split('?', '#')[0]);
             }
         }
 
