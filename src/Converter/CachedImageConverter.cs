@@ -195,6 +195,7 @@ namespace Wpf.Ui.Demo.Mvvm.Converter
         internal async Task SaveImageToFileAsync(Uri imageUri, string localFilePath)
         {
             string tempFilePath = localFilePath + ".downloading";
+            bool created = false;
             try
             {
                 // 创建临时文件以标记下载进行中
@@ -202,8 +203,10 @@ namespace Wpf.Ui.Demo.Mvvm.Converter
                 {
                     HttpResponseMessage response = await client.GetAsync(imageUri);
                     response.EnsureSuccessStatusCode();
-                    using (FileStream fileStream = new FileStream(tempFilePath, FileMode.Create, FileAccess.Write, FileShare.None))
+                    // 同一地址已有下载在写临时文件时不再新建，也不删它的文件
+                    using (FileStream fileStream = new FileStream(tempFilePath, FileMode.CreateNew, FileAccess.Write, FileShare.None))
                     {
+                        created = true;
                         await response.Content.CopyToAsync(fileStream);
                     }
                     File.Move(tempFilePath, localFilePath);
@@ -214,7 +217,7 @@ namespace Wpf.Ui.Demo.Mvvm.Converter
             }
             finally
             {
-                if (File.Exists(tempFilePath))
+                if (created && File.Exists(tempFilePath))
                 {
                     File.Delete(tempFilePath);
                 }
