@@ -31,7 +31,7 @@ namespace Wpf.Ui.Demo.Mvvm.Converter
                     }
                     else
                     {
-                        return LoadImageWithDiskCache(mediaUrl);
+                        return (object)LoadImageWithDiskCache(mediaUrl) ?? GlobalData.Logo;
                     }
                 }
             }
@@ -169,8 +169,9 @@ namespace Wpf.Ui.Demo.Mvvm.Converter
 
                 return imageFromUrl;
             }
-            catch(Exception)
+            catch(Exception e)
             {
+                MyLogger.Instance.Error(e,"图片读缓存出错");
             }
             
             return null;
