@@ -62,7 +62,8 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                 RequestData = request
             };
 
-            _requests.Add(networkRequest);
+            // 请求来自多个线程，列表只在锁内读写
+            lock (_requests) _requests.Add(networkRequest);
 
             RequestStarted?.Invoke(this, new NetworkRequestEventArgs
             {
@@ -74,7 +75,8 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
         {
             if (!_isEnabled) return;
 
-            var networkRequest = _requests.FirstOrDefault(r => r.RequestData == request);
+            NetworkRequest? networkRequest;
+            lock (_requests) networkRequest = _requests.FirstOrDefault(r => r.RequestData == request);
             if (networkRequest != null)
             {
                 networkRequest.Status = ((int)response.StatusCode).ToString();
@@ -90,12 +92,12 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
 
         public IReadOnlyList<NetworkRequest> GetRequests()
         {
-            return _requests.AsReadOnly();
+            lock (_requests) return _requests.ToList().AsReadOnly();
         }
 
         public void ClearRequests()
         {
-            _requests.Clear();
+            lock (_requests) _requests.Clear();
         }
     }
 }
