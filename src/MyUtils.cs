@@ -612,6 +612,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                         var resourceStreamInfo = System.Windows.Application.GetResourceStream(new Uri(resourcePath, UriKind.RelativeOrAbsolute));
                         if (resourceStreamInfo != null)
                         {
+                            using (resourceStreamInfo.Stream)
                             using (var fileStream = new FileStream(finalFilePath, FileMode.Create, FileAccess.Write))
                             {
                                 resourceStreamInfo.Stream.CopyTo(fileStream);
