@@ -129,6 +129,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                     return (process, remotePort);
                 }
                 StopProcess(process);
+                process.Dispose();
                 if (!result.Task.IsCompleted || result.Task.Result == null)
                 {
                     break;
