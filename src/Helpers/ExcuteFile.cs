@@ -162,6 +162,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
             {
                 await process.WaitForExitAsync();
                 callback(null);
+                process.Dispose();
             }
         }
 
