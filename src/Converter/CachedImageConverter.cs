@@ -31,7 +31,7 @@ namespace Wpf.Ui.Demo.Mvvm.Converter
                     }
                     else
                     {
-                        return LoadImageWithDiskCache(mediaUrl);
+                        return (object)LoadImageWithDiskCache(mediaUrl) ?? GlobalData.Logo;
                     }
                 }
             }
@@ -51,7 +51,7 @@ namespace Wpf.Ui.Demo.Mvvm.Converter
         {
             if (mediaUrl != null)
             {
-                string extension = Path.GetExtension(mediaUrl).ToLowerInvariant();
+                string extension = Path.GetExtension(mediaUrl.Split('?', '#')[0]).ToLowerInvariant();
                 return extension == ".mp4" || extension == ".avi" || extension == ".mov" || extension == ".mkv" || extension == ".gif";
             }
 
@@ -116,7 +116,9 @@ namespace Wpf.Ui.Demo.Mvvm.Converter
                             }
                             else
                             {
-                                throw;
+                                // 目标已存在（同一视频已由另一次下载缓存）等：放弃这次缓存，不在事件里抛出
+                                File.Delete(tempFilePath);
+                                break;
                             }
                         }
                     }
@@ -167,8 +169,9 @@ namespace Wpf.Ui.Demo.Mvvm.Converter
 
                 return imageFromUrl;
             }
-            catch(Exception)
+            catch(Exception e)
             {
+                MyLogger.Instance.Error(e,"图片读缓存出错");
             }
             
             return null;
@@ -193,6 +196,7 @@ namespace Wpf.Ui.Demo.Mvvm.Converter
         internal async Task SaveImageToFileAsync(Uri imageUri, string localFilePath)
         {
             string tempFilePath = localFilePath + ".downloading";
+            bool created = false;
             try
             {
                 // 创建临时文件以标记下载进行中
@@ -200,8 +204,10 @@ namespace Wpf.Ui.Demo.Mvvm.Converter
                 {
                     HttpResponseMessage response = await client.GetAsync(imageUri);
                     response.EnsureSuccessStatusCode();
-                    using (FileStream fileStream = new FileStream(tempFilePath, FileMode.Create, FileAccess.Write, FileShare.None))
+                    // 同一地址已有下载在写临时文件时不再新建，也不删它的文件
+                    using (FileStream fileStream = new FileStream(tempFilePath, FileMode.CreateNew, FileAccess.Write, FileShare.None))
                     {
+                        created = true;
                         await response.Content.CopyToAsync(fileStream);
                     }
                     File.Move(tempFilePath, localFilePath);
@@ -212,7 +218,7 @@ namespace Wpf.Ui.Demo.Mvvm.Converter
             }
             finally
             {
-                if (File.Exists(tempFilePath))
+                if (created && File.Exists(tempFilePath))
                 {
                     File.Delete(tempFilePath);
                 }
@@ -235,7 +241,7 @@ namespace Wpf.Ui.Demo.Mvvm.Converter
                 }
 
                 // 拼接散列值和文件扩展名
-                return hashString.ToString() + Path.GetExtension(imageUrl);
+                return hashString.ToString() + Path.GetExtension(imageUrl.Split('?', '#')[0]);
             }
         }
 

@@ -73,7 +73,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
 
                         if (await instance().GetUser() != null)
                         {
-                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser._id);
+                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser.token);
                         }
                         var response =url;
                         if (response.Equals(GlobalData.PublishProjectUrl))
@@ -138,7 +138,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                         
                         using (var httpClient = new HttpClient(handler))
                         {
-                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser._id);
+                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser.token);
                             string responseBody = await httpClient.GetStringAsync(GlobalData.PublishProjectUrl+"/"+projectItem._id);
                             var responseObject =
                                 JsonConvert.DeserializeObject<Dictionary<string, string>>(responseBody);
@@ -241,7 +241,8 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
             catch (Exception e)
             {
             }
-            if (GlobalData.UseUserCache)
+            // 缓存只在没有取到用户时顶上，不盖掉内存里更新过的用户
+            if (GlobalData.UseUserCache && CurUser == null)
             {
                 var  data = (string)CacheManager.instance().GetFromCache("CurUser");
                 if (!string.IsNullOrEmpty(data))
@@ -302,7 +303,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                         handler.InnerHandler = clientHandler;
                         using (var httpClient = new HttpClient(handler))
                         {
-                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser._id);
+                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser.token);
                             // 将对象序列化为JSON
                             string jsonContent = JsonConvert.SerializeObject(user);
                             var content = new StringContent(jsonContent, Encoding.UTF8, "application/json");
@@ -345,7 +346,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                         handler.InnerHandler = clientHandler;
                         using (var httpClient = new HttpClient(handler))
                         {
-                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser._id);
+                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser.token);
 
                             // 发送GET请求
                             HttpResponseMessage response = await httpClient.GetAsync(GlobalData.UserUrl + "/devices/" + MyUtils.instance().CreateDeviceIdentifier());
@@ -426,7 +427,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                         handler.InnerHandler = clientHandler;
                         using (var httpClient = new HttpClient(handler))
                         {
-                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser._id);
+                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser.token);
 
                             // 发送GET请求
                             HttpResponseMessage response = await httpClient.GetAsync(GlobalData.UserLogout + "/" + instance().CurUser._id);
@@ -470,7 +471,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                         handler.InnerHandler = clientHandler;
                         using (var httpClient = new HttpClient(handler))
                         {
-                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser._id);
+                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser.token);
                             // 将对象序列化为JSON
                             string jsonContent = JsonConvert.SerializeObject(new
                             {
@@ -561,7 +562,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                         handler.InnerHandler = clientHandler;
                         using (var httpClient = new HttpClient(handler))
                         {
-                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser._id);
+                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser.token);
                             using (var form = new MultipartFormDataContent())
                             {
                                 var content = new StreamContent(new FileStream(filePath, FileMode.Open));
@@ -616,7 +617,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                         handler.InnerHandler = clientHandler;
                         using (var httpClient = new HttpClient(handler))
                         {
-                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser._id);
+                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser.token);
                             // 将对象序列化为JSON
                             string jsonContent="";
                             if (toProject != null)
@@ -683,7 +684,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                         handler.InnerHandler = clientHandler;
                         using (var httpClient = new HttpClient(handler))
                         {
-                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser._id);
+                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser.token);
                             string responseBody = await httpClient.GetStringAsync(GlobalData.userpayUrl + "/" + _id);
                             var responseObject = JsonConvert.DeserializeObject<Dictionary<string, string>>(responseBody);
                             if (responseObject != null && responseObject.TryGetValue("data", out string data))
@@ -721,7 +722,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                         handler.InnerHandler = clientHandler;
                         using (var httpClient = new HttpClient(handler))
                         {
-                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser._id);
+                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser.token);
                             // 将对象序列化为JSON
                             string jsonContent = "";
                             if (toProject != null)
@@ -825,7 +826,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                         handler.InnerHandler = clientHandler;
                         using (var httpClient = new HttpClient(handler))
                         {
-                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser._id);
+                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser.token);
                             var response = await httpClient.DeleteAsync(GlobalData.Projects + "/" + projectId);
                             string body = await response.Content.ReadAsStringAsync();
                             if (response.IsSuccessStatusCode)
@@ -872,7 +873,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                         handler.InnerHandler = clientHandler;
                         using (var httpClient = new HttpClient(handler))
                         {
-                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser._id);
+                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser.token);
                             // 将对象序列化为JSON
                             string jsonContent = JsonConvert.SerializeObject(new
                             {
@@ -1022,7 +1023,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                         handler.InnerHandler = clientHandler;
                         using (var httpClient = new HttpClient(handler))
                         {
-                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser._id);
+                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser.token);
                             // 将对象序列化为JSON
                             string jsonContent = JsonConvert.SerializeObject(new
                             {
@@ -1077,7 +1078,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                         handler.InnerHandler = clientHandler;
                         using (var httpClient = new HttpClient(handler))
                         {
-                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser._id);
+                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser.token);
                             string body = await httpClient.GetStringAsync(GlobalData.Commission);
                             var responseObject =
                                 JsonConvert.DeserializeObject<Dictionary<string, string>>(body);
@@ -1114,7 +1115,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                         handler.InnerHandler = clientHandler;
                         using (var httpClient = new HttpClient(handler))
                         {
-                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser._id);
+                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser.token);
                             string responseBody = await httpClient.GetStringAsync(GlobalData.inviters);
                             var responseObject =
                                 JsonConvert.DeserializeObject<Dictionary<string, object>>(responseBody);
@@ -1151,7 +1152,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                         handler.InnerHandler = clientHandler;
                         using (var httpClient = new HttpClient(handler))
                         {
-                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser._id);
+                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser.token);
                             // 将对象序列化为JSON
                             string jsonContent = JsonConvert.SerializeObject(new
                             {
@@ -1207,7 +1208,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                         handler.InnerHandler = clientHandler;
                         using (var httpClient = new HttpClient(handler))
                         {
-                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser._id);
+                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser.token);
                             string responseBody = await httpClient.GetStringAsync(GlobalData.Withdrawal);
                             try
                             {
@@ -1258,7 +1259,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                         handler.InnerHandler = clientHandler;
                         using (var httpClient = new HttpClient(handler))
                         {
-                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser._id);
+                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser.token);
                             // 发送GET请求
                             HttpResponseMessage response = await httpClient.GetAsync(GlobalData.UserUrl + "/mobile_qr");
                             if (!response.IsSuccessStatusCode)
@@ -1355,7 +1356,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                         handler.InnerHandler = clientHandler;
                         using (var httpClient = new HttpClient(handler))
                         {
-                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser._id);
+                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser.token);
                             // 将对象序列化为JSON
                             string jsonContent = JsonConvert.SerializeObject(new
                             {
@@ -1413,7 +1414,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                         handler.InnerHandler = clientHandler;
                         using (var httpClient = new HttpClient(handler))
                         {
-                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser._id);
+                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser.token);
                             // 将对象序列化为JSON
                             string jsonContent = JsonConvert.SerializeObject(new
                             {
@@ -1514,7 +1515,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                         handler.InnerHandler = clientHandler;
                         using (var httpClient = new HttpClient(handler))
                         {
-                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", CurUser._id);
+                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", CurUser.token);
                             
                             string url = GlobalData.UserConfig + "/modelServer?userId=" + CurUser._id;
                             if (!string.IsNullOrEmpty(value))
@@ -1528,7 +1529,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                             if (responseObject != null && responseObject.TryGetValue("data", out object data))
                             {
                                 // 如果是多个服务器返回
-                                if (value == null)
+                                if (string.IsNullOrEmpty(value))
                                 {
                                     return JsonConvert.DeserializeObject<List<ModelServer>>(data.ToString());
                                 }
@@ -1578,7 +1579,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                         handler.InnerHandler = clientHandler;
                         using (var httpClient = new HttpClient(handler))
                         {
-                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", CurUser._id);
+                            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", CurUser.token);
                             
                             var payload = new
                             {
