@@ -128,7 +128,9 @@ namespace Wpf.Ui.Demo.Mvvm.Components
                 string[] files = e.Data.GetData(DataFormats.FileDrop) as string[];
                 if (files != null)
                 {
-                    foreach (var file in files)
+                    // 只取第一个压缩包
+                    var file = files.FirstOrDefault(IsCompressedFile);
+                    if (file != null)
                     {
                         HandleFile(file);
                     }
@@ -141,8 +143,14 @@ namespace Wpf.Ui.Demo.Mvvm.Components
         public async void HandleFile(string filePath)
         {
             FileName = System.IO.Path.GetFileName(filePath);
-            FileSHA256 = await MyUtils.instance().ComputeHashAsync(filePath);
+            FileSHA256 = string.Empty;
+            _filePath = filePath;
+            string hash = await MyUtils.instance().ComputeHashAsync(filePath);
+            // 期间又选了别的文件时，不用旧文件的哈希
+            if (_filePath == filePath)
+                FileSHA256 = hash;
         }
+        private string _filePath;
 
         private void Button_Click(object sender, MouseButtonEventArgs e)
         {
