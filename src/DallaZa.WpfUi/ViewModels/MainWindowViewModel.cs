@@ -204,7 +204,8 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
 
                             if (AutoUpdater.DownloadUpdate(args))
                             {
-                                App.Current.Shutdown();
+                                // 更新事件可能不在界面线程上触发
+                                App.Current.Dispatcher.Invoke(() => App.Current.Shutdown());
                             }
                         }
                         catch (Exception exception)
