@@ -251,7 +251,7 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
             MessageBox.Show("请选择整合包所在文件夹");
             OpenFolderDialog openFolderDialog = new OpenFolderDialog()
             {
-                Multiselect = true,
+                Multiselect = false,
                 InitialDirectory = lastFolder != null ? lastFolder : Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments)
             };
             if (!openFolderDialog.ShowDialog().GetValueOrDefault())

@@ -60,7 +60,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
             }
             catch (System.Exception)
             {
-                
+                MessageBox.Show("复制ID失败，请稍后再试");
             }
         }
 
@@ -70,7 +70,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
             string selectedPath;
             var folderDialog = new OpenFolderDialog
             {
-                Multiselect = true,
+                Multiselect = false,
                 InitialDirectory = curPath ?? Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments)
             };
 
@@ -96,7 +96,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
             string selectedPath;
             var folderDialog = new OpenFolderDialog
             {
-                Multiselect = true,
+                Multiselect = false,
                 InitialDirectory = curPath ?? Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments)
             };
 
@@ -133,7 +133,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
             }
             catch (System.Exception)
             {
-                
+                MessageBox.Show("复制设备ID失败，请稍后再试");
             }
         }
     }

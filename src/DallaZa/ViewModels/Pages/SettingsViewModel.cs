@@ -186,7 +186,7 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
             }
             catch (Exception e)
             {
-
+                MessageBox.Show("复制失败，请稍后再试");
             }
             
             
@@ -249,7 +249,7 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
             }
             catch (Exception e)
             {
-                
+                MessageBox.Show("复制ID失败，请稍后再试");
             }
             
            

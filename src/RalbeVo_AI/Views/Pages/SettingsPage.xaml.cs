@@ -54,7 +54,7 @@ namespace Wpf.Ui.Demo.Mvvm.Views.Pages
                     MessageBox.Show("我的ID：" + CurUser._id, "复制成功");
                 }
             }
-            catch (System.Exception) { }
+            catch (System.Exception) { MessageBox.Show("复制ID失败，请稍后再试"); }
         }
 
         private void SetAiPath(object sender, RoutedEventArgs e)
@@ -62,7 +62,7 @@ namespace Wpf.Ui.Demo.Mvvm.Views.Pages
             string path = MyUtils.instance().getAiPath();
             OpenFolderDialog openFolderDialog = new OpenFolderDialog
             {
-                Multiselect = true,
+                Multiselect = false,
                 InitialDirectory = path ?? System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments)
             };
 
@@ -87,7 +87,7 @@ namespace Wpf.Ui.Demo.Mvvm.Views.Pages
             string path = MyUtils.instance().getDownLoadPath();
             OpenFolderDialog openFolderDialog = new OpenFolderDialog
             {
-                Multiselect = true,
+                Multiselect = false,
                 InitialDirectory = path ?? System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments)
             };
 
@@ -132,7 +132,7 @@ namespace Wpf.Ui.Demo.Mvvm.Views.Pages
                 Clipboard.SetText(did);
                 MessageBox.Show(did, "复制设备ID成功");
             }
-            catch (System.Exception) { }
+            catch (System.Exception) { MessageBox.Show("复制设备ID失败，请稍后再试"); }
         }
     }
 }
