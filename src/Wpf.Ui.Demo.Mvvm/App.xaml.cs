@@ -331,7 +331,7 @@ public partial class App
         // 关闭 Loading 窗口
         if (_loadingWindow != null)
         {
-            _loadingWindow.Hide();
+            _loadingWindow.Close();
             _loadingWindow = null;
         }
     }

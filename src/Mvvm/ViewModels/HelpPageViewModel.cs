@@ -50,9 +50,19 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
         private async Task InitializeViewModelAsync() {
             _isInitialized = true;
             EventMgr.instance().OnShow += onShow;
-            CurUser = await HttpUtils.instance().GetUser();
-            ServiceQr = await MyUtils.instance().GetServiceQr();
-            HelpQr = true;
+            try
+            {
+                CurUser = await HttpUtils.instance().GetUser();
+                ServiceQr = await MyUtils.instance().GetServiceQr();
+                HelpQr = true;
+            }
+            catch (Exception ex)
+            {
+                // 下次进入页面时重新加载
+                MyLogger.Instance.Error(ex, "加载帮助页数据出错");
+                EventMgr.instance().OnShow -= onShow;
+                _isInitialized = false;
+            }
         }
 
         private async void onShow(object obj) {
@@ -67,7 +77,7 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
                 _snackbarService.Show("复制成功", "请以powershell管理员执行此命令", ControlAppearance.Secondary, new SymbolIcon(SymbolRegular.Checkmark24, 14), TimeSpan.FromSeconds(3));
             }
             catch (Exception) {
-            
+                MessageBox.Show("复制失败，请稍后再试");
             }
         }
 
