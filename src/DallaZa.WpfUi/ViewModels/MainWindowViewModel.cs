@@ -204,7 +204,8 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
 
                             if (AutoUpdater.DownloadUpdate(args))
                             {
-                                App.Current.Shutdown();
+                                // 更新事件可能不在界面线程上触发
+                                App.Current.Dispatcher.Invoke(() => App.Current.Shutdown());
                             }
                         }
                         catch (Exception exception)
@@ -250,7 +251,7 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
             MessageBox.Show("请选择整合包所在文件夹");
             OpenFolderDialog openFolderDialog = new OpenFolderDialog()
             {
-                Multiselect = true,
+                Multiselect = false,
                 InitialDirectory = lastFolder != null ? lastFolder : Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments)
             };
             if (!openFolderDialog.ShowDialog().GetValueOrDefault())
