@@ -119,7 +119,8 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                 var files = e.Data.GetData(System.Windows.DataFormats.FileDrop) as string[];
                 if (files != null)
                 {
-                    foreach (var file in files)
+                    // 只上传第一张图片
+                    foreach (var file in files.Where(IsCompressedFile).Take(1))
                     {
                         HandleFile(file);
                     }
@@ -157,6 +158,13 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
             {
                 var fileUrl = uploadResult.Item2;
                 var user = await HttpUtils.instance().GetUser();
+                if (user == null)
+                {
+                    myProgressRing.Visibility = Visibility.Collapsed;
+                    dragDropBorder.Visibility = Visibility.Visible;
+                    var _ = MessageBox.Show("请先登录");
+                    return;
+                }
                 user.ServiceQr = fileUrl;
                 var _user = await HttpUtils.instance().UpdateUser(user);
                 myProgressRing.Visibility = Visibility.Collapsed;
@@ -164,6 +172,11 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                 {
                     CurUser = _user;
                     var _ = MessageBox.Show("更新成功，重启生效");
+                }
+                else
+                {
+                    dragDropBorder.Visibility = Visibility.Visible;
+                    var _ = MessageBox.Show("更新失败，请稍后再试");
                 }
             }
             else
@@ -188,6 +201,12 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
         {
            myProgressRing.Visibility = Visibility.Visible;
             var user = await HttpUtils.instance().GetUser();
+            if (user == null)
+            {
+                myProgressRing.Visibility = Visibility.Collapsed;
+                var _ = MessageBox.Show("请先登录");
+                return;
+            }
             user.ServiceQr = "";
             var _user = await HttpUtils.instance().UpdateUser(user);
             myProgressRing.Visibility = Visibility.Collapsed;
@@ -195,6 +214,10 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
             {
                 CurUser = _user;
                 var _ = MessageBox.Show("更新成功，重启生效");
+            }
+            else
+            {
+                var _ = MessageBox.Show("更新失败，请稍后再试");
             }
         }
     }

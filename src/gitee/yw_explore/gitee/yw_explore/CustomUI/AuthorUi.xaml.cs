@@ -227,7 +227,8 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                 string[] files = e.Data.GetData(System.Windows.DataFormats.FileDrop) as string[];
                 if (files != null)
                 {
-                    foreach (string file in files)
+                    // 只上传第一张图片
+                    foreach (string file in files.Where(IsCompressedFile).Take(1))
                     {
                         HandleFile(file);
                     }
@@ -267,12 +268,24 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
             {
                 string fileUrl = r.fileUrl;
                 User user = await HttpUtils.instance().GetUser();
+                if (user == null)
+                {
+                    myProgressRing.Visibility = Visibility.Collapsed;
+                    dragDropBorder.Visibility = Visibility.Visible;
+                    System.Windows.MessageBox.Show("请先登录");
+                    return;
+                }
                 user.AuthorQr = fileUrl;
                 User upUser = await HttpUtils.instance().UpdateUser(user);
                 myProgressRing.Visibility = Visibility.Collapsed;
                 if (upUser != null)
                 {
                     System.Windows.MessageBox.Show("更新成功，重启生效");
+                }
+                else
+                {
+                    dragDropBorder.Visibility = Visibility.Visible;
+                    System.Windows.MessageBox.Show("更新失败，请稍后再试");
                 }
             }
             else
