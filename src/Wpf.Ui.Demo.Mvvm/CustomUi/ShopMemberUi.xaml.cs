@@ -62,8 +62,8 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
         private async Task initUiAsync()
         {
             CurUser = await HttpUtils.instance().GetUser();
-            member_level_Text.Text = $"当前会员等级：{CurUser.MemberLevel}";
-            InviteUrl.Text = GlobalData.ShareHost + "/i/" + CurUser.shortid;
+            member_level_Text.Text = $"当前会员等级：{CurUser?.MemberLevel}";
+            InviteUrl.Text = GlobalData.ShareHost + "/i/" + CurUser?.shortid;
             var start = 0;
             if (CurUser != null)
             {
@@ -83,7 +83,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                 {
                     Index = indexs[i],
                     Title = titles[i],
-                    Money = MoneyArry[i + 1] - MoneyArry[CurUser.member_level],
+                    Money = MoneyArry[i + 1] - MoneyArry[start],
                     Percent = percents[i],
                     Benefit = benefits[i]
                 });
@@ -179,6 +179,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
 
         protected override void OnButtonClick(ContentDialogButton button)
         {
+            EventMgr.instance().onEvent -= OnEventFun;
             base.OnButtonClick(button);
         }
 
