@@ -39,12 +39,16 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
         async void initMe()
         {
             CurUser = await HttpUtils.instance().GetUser();
+            if(CurUser == null)
+            {
+                return;
+            }
             myMoney.Text = (CurUser.money/100.0).ToString() + "元";
             if(CurUser.money > 0)
             {
                 UserWalletQr.Visibility = Visibility.Visible;
             }
-            initWithdrawals();
+            await initWithdrawals();
         }
 
         protected override void OnButtonClick(ContentDialogButton button)
@@ -92,7 +96,8 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                 var files = e.Data.GetData(DataFormats.FileDrop) as string[];
                 if (files != null)
                 {
-                    foreach (var file in files)
+                    // 只上传第一张图片
+                    foreach (var file in files.Where(IsCompressedFile).Take(1))
                     {
                         HandleFile(file);
                     }
@@ -146,9 +151,19 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                 MessageBox.Show("请输入提现金额","提示");
                 return;
             }
-            if(double.Parse(InputMoney.Text) <= 0)
+            if(!double.TryParse(InputMoney.Text, out var inputMoney))
+            {
+                MessageBox.Show("请输入正确的提现金额","提示");
+                return;
+            }
+            if(inputMoney <= 0)
             {
                 MessageBox.Show("提现金额不能为0","提示");
+                return;
+            }
+            if(CurUser == null)
+            {
+                MessageBox.Show("请先登录","提示");
                 return;
             }
             if(CurUser.money <= 0)
@@ -161,7 +176,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                 MessageBox.Show("请先上传收款码","提示");
                 return;
             }
-            var money = (int)(double.Parse(InputMoney.Text)*100);
+            var money = (int)Math.Round(inputMoney*100);
             if(money > CurUser.money)
             {
                 money = CurUser.money;
@@ -177,7 +192,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                 CurUser.money -= money;
                 myMoney.Text = (CurUser.money/100.0).ToString() + "元";
                 HttpUtils.instance().CurUser = CurUser;
-                initWithdrawals();
+                await initWithdrawals();
                 double doubleValue = double.Parse((money/100.0).ToString());
                 MessageBox.Show($"提现金额：{doubleValue}元","提现成功");
             }
@@ -188,7 +203,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
             }
         }
 
-        public async void initWithdrawals()
+        public async Task initWithdrawals()
         {
             myProgressRing2.Visibility = Visibility.Visible;
             tips2.Visibility = Visibility.Collapsed;
