@@ -72,13 +72,13 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
 
         private async void Save_Click(object sender, RoutedEventArgs e)
         {
-            if (!VipPrice[0].IsChecked && !VipPrice[1].IsChecked && !VipPrice[2].IsChecked)
+            if (VipPrice == null || !VipPrice.Any(v => v.IsChecked))
             {
                 MessageBox.Show("必须勾选一项", "保存失败");
                 return;
             }
 
-            if ((VipPrice[0].IsChecked && VipPrice[0].Price <= 0) || (VipPrice[1].IsChecked && VipPrice[1].Price <= 0) || (VipPrice[2].IsChecked && VipPrice[2].Price <= 0))
+            if (VipPrice.Any(v => v.IsChecked && v.Price <= 0))
             {
                 MessageBox.Show("勾选项价格不能小于0", "保存失败");
                 return;
