@@ -642,10 +642,11 @@ namespace Wpf.Ui.Demo.Mvvm.Components
         }
 
         [RelayCommand]
-        private void ClickSelectUrl(string Name)
+        private void ClickSelectUrl(UrlInfo url)
         {
 
-            int index = CurProjectItem.UrlList.ToList().FindIndex(u => u.Name == Name);
+            // 按对象查找，同名链接也能选中被点的那条
+            int index = CurProjectItem.UrlList.IndexOf(url);
             SelectUrl = index.ToString();
             InputUrl = CurProjectItem.UrlList[index];
             SwitcEditUrl();
@@ -772,10 +773,11 @@ namespace Wpf.Ui.Demo.Mvvm.Components
         }
 
         [RelayCommand]
-        private void ClickSelectButtonInfo(string Name)
+        private void ClickSelectButtonInfo(Wpf.Ui.Demo.Mvvm.Models.ButtonInfo button)
         {
 
-            int index = CurProjectItem.Buttons.ToList().FindIndex(u => u.Name == Name);
+            // 按对象查找，同名按钮也能选中被点的那个
+            int index = CurProjectItem.Buttons.IndexOf(button);
             SelectButtonInfo = index.ToString();
             InputButtonInfo = CurProjectItem.Buttons[index];
             SwitchButtonInfo();
@@ -809,7 +811,9 @@ namespace Wpf.Ui.Demo.Mvvm.Components
         {
             if (SelectTag != null)
             {
-                CurProjectItem.Tags[int.Parse(SelectTag)] = InputTag;
+                // 与添加时相同：不存空标签或重复标签
+                if (!string.IsNullOrWhiteSpace(InputTag) && !CurProjectItem.Tags.Contains(InputTag))
+                    CurProjectItem.Tags[int.Parse(SelectTag)] = InputTag;
             }
             else
             {
