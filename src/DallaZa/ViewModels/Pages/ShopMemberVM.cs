@@ -80,6 +80,7 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
             }
             catch (Exception e)
             {
+                System.Windows.MessageBox.Show("复制失败，请稍后再试");
             }
         }
 
