@@ -126,7 +126,7 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
 
             OpenFolderDialog folderBrowserDialog = new OpenFolderDialog
             {
-                Multiselect = true,
+                Multiselect = false,
                 InitialDirectory = lastFolder != null ? lastFolder : Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
             };
 
