@@ -101,7 +101,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
 
         private int CurCount;
         private int TotalCount;
-        private Stack<string> downStack;
+        private System.Collections.Concurrent.ConcurrentStack<string> downStack;
 
         // 更新标签页显示
         private void UpdateConsoleTabs()
@@ -480,7 +480,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
             return button;
         }
 
-        private async void StartDown(ProjectItem projectItem)
+        private async Task StartDown(ProjectItem projectItem)
         {
             if (!await MyUtils.instance().CheckAuthor(projectItem, true))
             {
@@ -536,27 +536,24 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                 Title = CurProjectItem.Name + "（下载中...）";
                 //下载模型
                 CurCount = 0;
-                TotalCount = 0;
+                // 先数齐各部分，先完成的部分不会提前报完成
+                TotalCount = projectItem.UrlList.Count(urlInfo => urlInfo.Name is "custom_nodes" or "models" or "workflow" or "hf");
                 foreach (var urlInfo in projectItem.UrlList)
                 {
                     if (urlInfo.Name.Equals("custom_nodes"))
                     {
-                        TotalCount++;
                         downNodes(urlInfo.Url);
                     }
                     else if (urlInfo.Name.Equals("models"))
                     {
-                    TotalCount++;
                         downModels(urlInfo.Url);
                     }
                     else if (urlInfo.Name.Equals("workflow"))
                     {
-                    TotalCount++;
                         downWorkflow(urlInfo.Url);
                     }
                     else if (urlInfo.Name.Equals("hf"))
                     {
-                    TotalCount++;
                         downHF(urlInfo.Url);
                     }
                 }
@@ -595,17 +592,23 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
             var modelsDirectory = Path.Combine(MyUtils.instance().getAiPath(), "comfyui", "ComfyUI", "models");
 
             string[] lines = Url.Split(Environment.NewLine);
-            downStack = new Stack<string>(lines);//放入栈
+            downStack = new System.Collections.Concurrent.ConcurrentStack<string>(lines);//放入栈，两路下载同时取
+            int chains = 2;
 
             void updateDown()
             {
-                if (downStack.Count == 0)
+                if (!downStack.TryPop(out string currentPath))
                 {
-                    Interlocked.Increment(ref CurCount);
+                    // 两路都走完，模型部分才算完成一次
+                    if (Interlocked.Decrement(ref chains) > 0)
+                    {
+                        return;
+                    }
+                    int curCount = Interlocked.Increment(ref CurCount);
                     Application.Current.Dispatcher.Invoke(() =>
                     {
                         DownText.Visibility = Visibility.Collapsed;
-                        if (CurCount >= TotalCount)
+                        if (curCount >= TotalCount)
                         {
                             DownSP1.Visibility = Visibility.Collapsed;
                             Title = CurProjectItem.Name ?? "";
@@ -619,7 +622,6 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                     });
                     return;
                 }
-                string currentPath = downStack.Pop();
                 Model? modeItem = modelList.Find(item => item.path.Equals(currentPath));
                 if (modeItem == null)
                 {
@@ -686,11 +688,9 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
             string[] lines = Url.Split(Environment.NewLine);
             Action finish = () =>
             {
-                Interlocked.Increment(ref finisCount);
-                if (finisCount == lines.Length)
+                if (Interlocked.Increment(ref finisCount) == lines.Length)
                 {
-                    Interlocked.Increment(ref CurCount);
-                    if (CurCount >= TotalCount && NetUtils.instance().dowingDic.ContainsKey(CurProjectItem._id))
+                    if (Interlocked.Increment(ref CurCount) >= TotalCount)
                     {
                         Application.Current.Dispatcher.Invoke(() =>
                         {
@@ -711,7 +711,8 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                 if (modeItem == null)
                 {
                     MessageBox.Show("请联系客服解决", currentPath + "节点丢失");
-                    break;
+                    finish();
+                    continue;
                 }
                 DownInfo currentDowInfo = new DownInfo
                 {
@@ -757,9 +758,10 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                 catch (Exception ex)
                 {
                     MessageBox.Show(ex.Message, "下载失败");
+                    finish();
                 }
             }
-            if (!NetUtils.instance().dowingDic.ContainsKey(CurProjectItem._id))
+            if (CurCount < TotalCount && !NetUtils.instance().dowingDic.ContainsKey(CurProjectItem._id))
             {
                 NetUtils.instance().dowingDic.Add(CurProjectItem._id, DownInfoList);
             }
@@ -784,11 +786,9 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
             Action finish = () =>
             {
                 //增加已下载数量
-                Interlocked.Increment(ref finisCount);
-                if (finisCount == lines.Length)
+                if (Interlocked.Increment(ref finisCount) == lines.Length)
                 {
-                    Interlocked.Increment(ref CurCount);
-                    if (CurCount >= TotalCount && NetUtils.instance().dowingDic.ContainsKey(CurProjectItem._id))
+                    if (Interlocked.Increment(ref CurCount) >= TotalCount)
                     {
                         Application.Current.Dispatcher.Invoke(() =>
                         {
@@ -823,7 +823,8 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                     if (modeItem == null)
                     {
                         MessageBox.Show(currentPath, "工作流未上传");
-                        break;
+                        finish();
+                        continue;
                     }
                     NetUtils.instance().downFile(modeItem.url, workflowDirectory, modeItem.hash, currentDowInfo, (info) =>
                         {
@@ -856,9 +857,10 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                 catch (Exception ex)
                 {
                     MessageBox.Show(ex.Message, "下载异常");
+                    finish();
                 }
             }
-            if (!NetUtils.instance().dowingDic.ContainsKey(CurProjectItem._id))
+            if (CurCount < TotalCount && !NetUtils.instance().dowingDic.ContainsKey(CurProjectItem._id))
             {
                 NetUtils.instance().dowingDic.Add(CurProjectItem._id, DownInfoList);
             }
@@ -875,11 +877,9 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
             string[] lines = Url.Split(Environment.NewLine);
             Action finish = () =>
             {
-                Interlocked.Increment(ref finisCount);
-                if (finisCount == lines.Length)
+                if (Interlocked.Increment(ref finisCount) == lines.Length)
                 {
-                    Interlocked.Increment(ref CurCount);
-                    if (CurCount >= TotalCount && NetUtils.instance().dowingDic.ContainsKey(CurProjectItem._id))
+                    if (Interlocked.Increment(ref CurCount) >= TotalCount)
                     {
                         Application.Current.Dispatcher.Invoke(() =>
                         {
@@ -900,7 +900,8 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                 if (modeItem == null)
                 {
                     MessageBox.Show("请联系客服解决", currentPath + "模型丢失");
-                    break;
+                    finish();
+                    continue;
                 }
                 DownInfo currentDowInfo = new DownInfo
                 {
@@ -945,9 +946,10 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                 catch (Exception ex)
                 {
                     MessageBox.Show(ex.Message, "下载失败");
+                    finish();
                 }
             }
-            if (!NetUtils.instance().dowingDic.ContainsKey(CurProjectItem._id))
+            if (CurCount < TotalCount && !NetUtils.instance().dowingDic.ContainsKey(CurProjectItem._id))
             {
                 NetUtils.instance().dowingDic.Add(CurProjectItem._id, DownInfoList);
             }
@@ -958,13 +960,13 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
             });
         }
 
-        protected override void OnButtonClick(ContentDialogButton button)
+        protected override async void OnButtonClick(ContentDialogButton button)
         {
             if (button == ContentDialogButton.Primary)
             {
                 try
                 {
-                    StartDown(this.CurProjectItem);
+                    await StartDown(this.CurProjectItem);
                 }
                 catch (Exception ex)
                 {
@@ -1110,6 +1112,8 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
             }
             catch (Exception ex)
             {
+                MessageBox.Show(ex.Message, "创建项目文件夹失败");
+                return;
             }
 
             if (_urlInfo.UrlInfoExtras.Count <= 0)
@@ -1117,20 +1121,23 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                 _urlInfo.UrlInfoExtras.Add(new UrlInfoExtra { Name = _urlInfo.Name, DownUrl = _urlInfo.Url });
             }
             int finisCount = 0;
+            bool failed = false;
             for (int i = 0; i < _urlInfo.UrlInfoExtras.Count; i++)
             {
                 UrlInfoExtra urlInfoExtraItem = _urlInfo.UrlInfoExtras[i];
                 //执行下载
                 NetUtils.instance().downFileAsync(urlInfoExtraItem, CurProjectItem.WorkPath, code =>
                  {
-                     //增加已下载数量
-                     Interlocked.Increment(ref finisCount);
-                     //完成处理
-                     if (finisCount >= _urlInfo.UrlInfoExtras.Count)
+                     if (code != 100)
                      {
-                         urlInfoExtraItem.DownProcess = null;
-                         urlInfoExtraItem.DownStatus = null;
-                         if (code == 100)
+                         failed = true;
+                     }
+                     urlInfoExtraItem.DownProcess = null;
+                     urlInfoExtraItem.DownStatus = null;
+                     //增加已下载数量，全部结束才完成处理
+                     if (Interlocked.Increment(ref finisCount) >= _urlInfo.UrlInfoExtras.Count)
+                     {
+                         // 成功与否都移出下载中；任一部分失败即为安装失败
                          {
                              Dispatcher.Invoke(() =>
                              {
@@ -1144,7 +1151,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                                  }
                                  MyUtils.instance().refreshInstalled = true;
                                  refreshDownloaded();
-                                 MessageBox.Show(CurProjectItem.Name + "安装完成", "安装完成");
+                                 MessageBox.Show(CurProjectItem.Name + (failed ? "安装失败，请重新下载" : "安装完成"), failed ? "安装失败" : "安装完成");
                              });
                          }
                      }
