@@ -174,8 +174,8 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
                 return;
             }
 
-            // 使用 Path.Combine 合并路径
-            string directoryPath = Path.Combine(MyUtils.instance().getAiPath(), _projectItem.WorkPath);
+            // 项目目录（ComfyUI 工作流项目在 comfyui/workflow 下）
+            string directoryPath = ProjectPath(MyUtils.instance().getAiPath(), _projectItem);
             try
             {
                 if (Directory.Exists(directoryPath))
@@ -207,6 +207,7 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
                 });
             }
             int finisCount = 0;
+            bool failed = false;
             //整合包下任选一个版本下载
             for (int i = 0; i < selectProject.urlInfo.UrlInfoExtras.Count; i++)
             {
@@ -214,13 +215,14 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
                 UrlInfoExtra currentUrlInfoExtra = urlInfoExtra;
                 NetUtils.instance().downFileAsync(urlInfoExtra, selectProject.projectItem.WorkPath, (code) =>
                 {
-                    finisCount++;
-                    if (finisCount >= selectProject.urlInfo.UrlInfoExtras.Count)
+                    if (code != 100) failed = true;
+                    currentUrlInfoExtra.DownProcess = null;
+                    currentUrlInfoExtra.DownStatus = null;
+                    if (Interlocked.Increment(ref finisCount) >= selectProject.urlInfo.UrlInfoExtras.Count)
                     {
                         _projectItem.MySelectDownUrl = null;
-                        currentUrlInfoExtra.DownProcess = null;
-                        currentUrlInfoExtra.DownStatus = null;
-                        if (code == 100) System.Windows.MessageBox.Show(_projectItem.Name + "安装成功", "安装成功");
+                        // 任一部分失败都不算安装成功
+                        if (!failed) System.Windows.MessageBox.Show(_projectItem.Name + "安装成功", "安装成功");
                     }
                 });
             }
@@ -248,6 +250,11 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
             MyUtils.instance().MainWindowVM.MyLoading = Visibility.Visible;
             List<ProjectItem> projectListTemp = await LoadProjects(true);
             MyUtils.instance().MainWindowVM.MyLoading = Visibility.Collapsed;
+            if (projectListTemp == null)
+            {
+                System.Windows.MessageBox.Show("刷新失败，请检查网络后重试", "网络异常");
+                return;
+            }
             //列表更新的时候，刷新下载路径
             // 遍历对比项目列表
             foreach (ProjectItem itemA in projectListTemp)
@@ -634,6 +641,7 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
                     // 强制退出
                     _myProcess.Kill();
                     _myProcess.WaitForExit();
+                    _myProcess.Dispose();
                     _myProcess = null;
                 }
                 catch (Exception ex)
