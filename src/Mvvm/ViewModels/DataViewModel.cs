@@ -182,6 +182,8 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
             }
             catch (Exception e)
             {
+                // 没启动成功，不留登记，下次还能启动
+                MyUtils.instance().Engines.Remove(engineItem);
                 MessageBox.Show(e.Message, "启动异常");
             }
         }

@@ -73,10 +73,10 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
             {
                 if (args.Data != null)
                 {
-                    outputBuilder.AppendLine(args.Data); // 添加输出
+                    lock (outputBuilder) outputBuilder.AppendLine(args.Data); // 添加输出
                     Application.Current.Dispatcher.Invoke(() =>
                     {
-                        OutText = outputBuilder.ToString(); // 更新绑定
+                        lock (outputBuilder) OutText = outputBuilder.ToString(); // 更新绑定
                     });
                 }
             };
@@ -85,10 +85,10 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
             {
                 if (args.Data != null)
                 {
-                    outputBuilder.AppendLine(args.Data); // 添加错误
+                    lock (outputBuilder) outputBuilder.AppendLine(args.Data); // 添加错误
                     Application.Current.Dispatcher.Invoke(() =>
                     {
-                        OutText = outputBuilder.ToString(); // 更新绑定
+                        lock (outputBuilder) OutText = outputBuilder.ToString(); // 更新绑定
                     });
                 }
             };
@@ -104,8 +104,8 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
             if (string.IsNullOrEmpty(command))
                 return;
             _persistentPowershellProcess.StandardInput.WriteLine(command);
-            outputBuilder.AppendLine($"> {command}");
-            OutText = outputBuilder.ToString(); // 立即更新显示
+            lock (outputBuilder) outputBuilder.AppendLine($"> {command}");
+            lock (outputBuilder) OutText = outputBuilder.ToString(); // 立即更新显示
         }
         public void OnWindowLoaded()
         {
@@ -116,14 +116,14 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
 
         public void ClosePowerShellProcess()
         {
-            if (_persistentPowershellProcess != null && !_persistentPowershellProcess.HasExited)
+            if (_persistentPowershellProcess != null)
             {
-                _persistentPowershellProcess.StandardInput.WriteLine("exit"); // 发送退出命令
+                if (!_persistentPowershellProcess.HasExited) _persistentPowershellProcess.StandardInput.WriteLine("exit"); // 发送退出命令（已退出的不再写）
                 _persistentPowershellProcess.Kill();
                 _persistentPowershellProcess.Dispose();
                 _persistentPowershellProcess = null;
-                outputBuilder.Clear();
-                OutText = outputBuilder.ToString();
+                lock (outputBuilder) outputBuilder.Clear();
+                lock (outputBuilder) OutText = outputBuilder.ToString();
             }
         }
     }
