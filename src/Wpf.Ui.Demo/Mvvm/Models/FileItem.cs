@@ -3,7 +3,7 @@ using System.ComponentModel;
 
 namespace Wpf.Ui.Demo.Mvvm.Models
 {
-    public class FileItem
+    public class FileItem : INotifyPropertyChanged
     {
         private bool _isChecked;
         private bool _isExpanded;
