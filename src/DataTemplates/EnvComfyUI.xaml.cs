@@ -129,9 +129,9 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                     }
                 });
             }
-            catch (System.Exception)
+            catch (System.Exception ex)
             {
-
+                System.Windows.MessageBox.Show(ex.Message, ComfyUIBean.cn + " 下载失败");
             }
         }
 

@@ -70,21 +70,21 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
         {
             string url = "https://visualstudio.microsoft.com/zh-hans/visual-cpp-build-tools/";
             System.Diagnostics.ProcessStartInfo startInfo = new System.Diagnostics.ProcessStartInfo("cmd", "/c start " + url) { CreateNoWindow = true };
-            System.Diagnostics.Process.Start(startInfo);
+            System.Diagnostics.Process.Start(startInfo)?.Dispose();
         }
 
         private void CheckCUDA(object sender, RoutedEventArgs e)
         {
             string url = "https://guides.example/article/details/134940429";
             System.Diagnostics.ProcessStartInfo startInfo = new System.Diagnostics.ProcessStartInfo("cmd", "/c start " + url) { CreateNoWindow = true };
-            System.Diagnostics.Process.Start(startInfo);
+            System.Diagnostics.Process.Start(startInfo)?.Dispose();
         }
 
         private void Check_ollama(object sender, RoutedEventArgs e)
         {
             string url = "https://ollama.com/download";
             System.Diagnostics.ProcessStartInfo startInfo = new System.Diagnostics.ProcessStartInfo("cmd", "/c start " + url) { CreateNoWindow = true };
-            System.Diagnostics.Process.Start(startInfo);
+            System.Diagnostics.Process.Start(startInfo)?.Dispose();
         }
 
         private void Image_MouseUp(object sender, MouseButtonEventArgs e)

@@ -126,8 +126,9 @@ namespace Wpf.Ui.Demo.Mvvm.Views.Pages
                     await projectUi.ShowAsync();
                 }
             }
-            catch (System.Exception)
+            catch (System.Exception ex)
             {
+                MessageBox.Show(ex.Message, "打开项目失败");
             }
         }
     }

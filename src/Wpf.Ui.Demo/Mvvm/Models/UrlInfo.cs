@@ -48,7 +48,7 @@ namespace Wpf.Ui.Demo.Mvvm.Models
         }
 
 
-        public string ToString()
+        public override string ToString()
         {
             var sb = new System.Text.StringBuilder();
             sb.AppendLine($"UrlInfo - Name: {Name}");
