@@ -89,6 +89,7 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
                 ThemeSwitch = false;
             else
                 ThemeSwitch = true;
+            CurrentApplicationTheme = ApplicationThemeManager.GetAppTheme();
             HttpUtils.instance().GetComfyUIs();
         }
 

@@ -81,6 +81,7 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels;
 	private async Task InitializeViewModel()
 	{
 		_isInitialized = true;
+		CurrentApplicationTheme = ApplicationThemeManager.GetAppTheme();
 	}
 
 	[RelayCommand]

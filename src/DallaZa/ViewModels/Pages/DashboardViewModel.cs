@@ -81,6 +81,7 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
                 {
                     ThemeSwitch = true;
                 }
+                CurrentApplicationTheme = ApplicationThemeManager.GetAppTheme();
                 User curUser = await HttpUtils.instance().GetUser();
 
                 if (curUser != null && curUser.uType > 1)
