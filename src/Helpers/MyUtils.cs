@@ -22,7 +22,7 @@ using Microsoft.Win32;
 using Wpf.Ui.Appearance;
 using Wpf.Ui.Extensions;
 
-using CustomUi.Extensions;
+using Wpf.Ui.Demo.Mvvm.Extensions;
 using System.Windows.Controls;
 using Application = System.Windows.Application;
 namespace Wpf.Ui.Demo.Mvvm.Helpers

@@ -3,7 +3,7 @@ using  System.ComponentModel ;
 using  System.Diagnostics ;
 using  System.Runtime.InteropServices ;
 
-namespace CustomUi.Extensions;
+namespace Wpf.Ui.Demo.Mvvm.Extensions;
 
 public static class ProcessExtensions
 {
