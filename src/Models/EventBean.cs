@@ -4,7 +4,7 @@ using Wpf.Ui.Demo.Mvvm.Models;
 
 namespace Wpf.Ui.Demo.Mvvm.Models
 {
-    public struct EventBeam
+    public struct EventBean
     {
         public ProjectItem projectItem { get; set; }
 
