@@ -88,7 +88,6 @@ namespace Wpf.Ui.Demo.Mvvm.Models
         public string? CommandStr { get; set; } //组合命令
 
         #region 外部启动使用
-        // 添加 RunProcess 属性
         public object RunProcess
         {
             get { return _runProcess; }

@@ -15,7 +15,6 @@ namespace Wpf.Ui.Demo.Mvvm.Models
         public required HttpResponseMessage Response { get; set; }
     }
 
-    // 添加请求信息类
     public class NetworkRequest
     {
         public required string Time { get; set; }

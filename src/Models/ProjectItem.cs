@@ -18,7 +18,7 @@ namespace Wpf.Ui.Demo.Mvvm.Models
         private string _digital_port;
         private int _unlockLevel;
         public int member_level;
-        private string? _memberLevel; // 添加一个私有字段用于存储 MemberLevel
+        private string? _memberLevel;
         private string? _poster;
         private string? _posterSrc;
         private string? _posterGif;
