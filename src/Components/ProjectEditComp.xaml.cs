@@ -597,7 +597,7 @@ namespace Wpf.Ui.Demo.Mvvm.Components
 
 
         [RelayCommand]
-        private void SwitcEditUrl()
+        private void SwitchEditUrl()
         {
             if (EditUrl != null)
             {
@@ -638,7 +638,7 @@ namespace Wpf.Ui.Demo.Mvvm.Components
             }
 
 
-            SwitcEditUrl();
+            SwitchEditUrl();
         }
 
         [RelayCommand]
@@ -649,14 +649,14 @@ namespace Wpf.Ui.Demo.Mvvm.Components
             int index = CurProjectItem.UrlList.IndexOf(url);
             SelectUrl = index.ToString();
             InputUrl = CurProjectItem.UrlList[index];
-            SwitcEditUrl();
+            SwitchEditUrl();
         }
 
         [RelayCommand]
         private void DeleteUrl(string Name)
         {
             CurProjectItem.UrlList.Remove(CurProjectItem.UrlList[int.Parse(SelectUrl)]);
-            SwitcEditUrl();
+            SwitchEditUrl();
         }
 
         [RelayCommand]
@@ -791,7 +791,7 @@ namespace Wpf.Ui.Demo.Mvvm.Components
         }
 
         [RelayCommand]
-        private void SwitcEditTag()
+        private void SwitchEditTag()
         {
             if (EditTag != null)
             {
@@ -832,7 +832,7 @@ namespace Wpf.Ui.Demo.Mvvm.Components
             }
 
 
-            SwitcEditTag();
+            SwitchEditTag();
         }
 
         [RelayCommand]
@@ -842,14 +842,14 @@ namespace Wpf.Ui.Demo.Mvvm.Components
             int index = CurProjectItem.Tags.ToList().FindIndex(u => u == Name);
             SelectTag = index.ToString();
             InputTag = CurProjectItem.Tags[index];
-            SwitcEditTag();
+            SwitchEditTag();
         }
 
         [RelayCommand]
         private void DeleteTag(string Name)
         {
             CurProjectItem.Tags.Remove(CurProjectItem.Tags[int.Parse(SelectTag)]);
-            SwitcEditTag();
+            SwitchEditTag();
         }
 
 
