@@ -877,7 +877,7 @@ namespace Wpf.Ui.Demo.Mvvm.Components
         }
 
         [RelayCommand]
-        private async void Publish1()
+        private async void PublishLink()
         {
             CurProjectItem = new ProjectItem();
             CurProjectItem.Buttons = new ObservableCollection<ButtonInfo>();
@@ -893,7 +893,7 @@ namespace Wpf.Ui.Demo.Mvvm.Components
         }
 
         [RelayCommand]
-        private async void Publish2()
+        private async void PublishProject()
         {
             Publish();
         }
