@@ -530,21 +530,21 @@ namespace Wpf.Ui.Demo.Mvvm.Components
 
                 if (res.Item1 == true)
                 {
-                    string res5 = res.Item3;
+                    string compressedUrl = res.Item3;
                     if (fileExtension == ".mp4" || fileExtension == ".avi" || fileExtension == ".mov")
                     {
                         mediaElementBorder.Visibility = Visibility.Hidden;
-                        CurProjectItem.PosterVideo = res5;
+                        CurProjectItem.PosterVideo = compressedUrl;
                     }
                     else if (fileExtension == ".gif")
                     {
 
                         gifBorder.Visibility = Visibility.Hidden;
-                        CurProjectItem.PosterGif = res5;
+                        CurProjectItem.PosterGif = compressedUrl;
                     }
                     else
                     {
-                        CurProjectItem.Poster = res5;
+                        CurProjectItem.Poster = compressedUrl;
                     }
                 }
                 else
