@@ -901,23 +901,23 @@ namespace Wpf.Ui.Demo.Mvvm.Components
         private async void Publish()
         {
             bool isValid = ValidateUrlList(CurProjectItem.UrlList);
-            bool c2 = true;
+            bool linkOk = true;
 
             if (!CurProjectItem.IsComfyui && !isValid)
             {
                 //只有非comfyui需要上传链接
-                c2 = false;
+                linkOk = false;
                 foreach (var item in CurProjectItem.Buttons)
                 {
                     if(!string.IsNullOrEmpty(item.CloudUrl))
                     {
-                        c2 = true;
+                        linkOk = true;
                         break;
                     }
                 }
             }
 
-            if (!c2)
+            if (!linkOk)
             {
                 MessageBox.Show("请输入有效的整合包链接", "整合包链接无效");
                 return;
