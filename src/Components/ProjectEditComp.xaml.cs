@@ -358,7 +358,7 @@ namespace Wpf.Ui.Demo.Mvvm.Components
 
 
 
-        private bool IsCompressedFile(string filePath)
+        private bool IsPosterFile(string filePath)
         {
             string extension = Path.GetExtension(filePath).ToLower();
             return extension == ".jpg" || extension == ".jpeg" || extension == ".png" || extension == ".webp" || extension == ".gif" || extension == ".mp4" || extension == ".avi" || extension == ".mov";
@@ -375,7 +375,7 @@ namespace Wpf.Ui.Demo.Mvvm.Components
             if (e.Data.GetDataPresent(System.Windows.DataFormats.FileDrop))
             {
                 var filePaths = e.Data.GetData(System.Windows.DataFormats.FileDrop) as string[];
-                if (filePaths != null && filePaths.Any(IsCompressedFile))
+                if (filePaths != null && filePaths.Any(IsPosterFile))
                 {
                     // 获取文件路径和扩展名
                     string extension = Path.GetExtension(filePaths[0]).ToLower();
@@ -437,7 +437,7 @@ namespace Wpf.Ui.Demo.Mvvm.Components
                 if (openFileDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                 {
                     var filePath = openFileDialog.FileName;
-                    if (IsCompressedFile(filePath))
+                    if (IsPosterFile(filePath))
                     {
                         HandleFile(filePath);
                     }
