@@ -324,7 +324,7 @@ public partial class ProjectListComp : System.Windows.Controls.UserControl, INot
                         if (_projectList == null) break;
                         OpenSharedProject(_projectList);
                         // 先过滤数据
-                        myProjectList = _projectList.Where(p => p.Status == 1 && !p.digital_human && !p.IsComfyui && p.Buttons.Any(b => !string.IsNullOrEmpty(b.CloudUrl))).ToList();
+                        myProjectList = _projectList.Where(p => p.Status == EProjectStatus.Online && !p.digital_human && !p.IsComfyui && p.Buttons.Any(b => !string.IsNullOrEmpty(b.CloudUrl))).ToList();
                         break;
                     }
                 case "ZhuYe":
@@ -373,7 +373,7 @@ public partial class ProjectListComp : System.Windows.Controls.UserControl, INot
                         if (_projectList == null) break;
                         OpenSharedProject(_projectList);
                         // 先过滤数据
-                        myProjectList = _projectList.Where(p => p.Status == 1 && !p.digital_human && !p.IsComfyui && p.Buttons.Any(b => string.IsNullOrEmpty(b.CloudUrl))).ToList();
+                        myProjectList = _projectList.Where(p => p.Status == EProjectStatus.Online && !p.digital_human && !p.IsComfyui && p.Buttons.Any(b => string.IsNullOrEmpty(b.CloudUrl))).ToList();
                         break;
                     }
                 case "comfyui":
@@ -422,7 +422,7 @@ public partial class ProjectListComp : System.Windows.Controls.UserControl, INot
                         if (_projectList == null) break;
                         OpenSharedProject(_projectList);
                         // 先过滤数据
-                        myProjectList = _projectList.Where(p => p.Status == 1 && !p.digital_human && p.IsComfyui && p.Buttons.Any(b => string.IsNullOrEmpty(b.CloudUrl))).ToList();
+                        myProjectList = _projectList.Where(p => p.Status == EProjectStatus.Online && !p.digital_human && p.IsComfyui && p.Buttons.Any(b => string.IsNullOrEmpty(b.CloudUrl))).ToList();
                         break;
                     }
                 case "Human":
@@ -472,7 +472,7 @@ public partial class ProjectListComp : System.Windows.Controls.UserControl, INot
                         if (_projectList == null) break;
                         OpenSharedProject(_projectList);
                         // 先过滤数据
-                        myProjectList = _projectList.Where(p => p.Status == 1 && p.digital_human).ToList();
+                        myProjectList = _projectList.Where(p => p.Status == EProjectStatus.Online && p.digital_human).ToList();
                         break;
                     }
                 case "ShenHe":
