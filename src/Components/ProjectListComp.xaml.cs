@@ -632,7 +632,7 @@ public partial class ProjectListComp : System.Windows.Controls.UserControl, INot
     private async void AutoSuggestBox_TextChanged(AutoSuggestBox sender, AutoSuggestBoxTextChangedEventArgs args)
     {
         var searchText = args.Text;
-        await _debounceHelper.Debounce((Action)(() => { filterByTxt(searchText); }));
+        await _debounceHelper.Debounce(() => { filterByTxt(searchText); });
     }
 
     private async void toPageMy(object sender, RoutedEventArgs e)
