@@ -358,7 +358,7 @@ namespace Wpf.Ui.Demo.Mvvm.Components
 
 
 
-        private bool IsCompressedFile(string filePath)
+        private bool IsPosterFile(string filePath)
         {
             string extension = Path.GetExtension(filePath).ToLower();
             return extension == ".jpg" || extension == ".jpeg" || extension == ".png" || extension == ".webp" || extension == ".gif" || extension == ".mp4" || extension == ".avi" || extension == ".mov";
@@ -375,7 +375,7 @@ namespace Wpf.Ui.Demo.Mvvm.Components
             if (e.Data.GetDataPresent(System.Windows.DataFormats.FileDrop))
             {
                 var filePaths = e.Data.GetData(System.Windows.DataFormats.FileDrop) as string[];
-                if (filePaths != null && filePaths.Any(IsCompressedFile))
+                if (filePaths != null && filePaths.Any(IsPosterFile))
                 {
                     // 获取文件路径和扩展名
                     string extension = Path.GetExtension(filePaths[0]).ToLower();
@@ -437,7 +437,7 @@ namespace Wpf.Ui.Demo.Mvvm.Components
                 if (openFileDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                 {
                     var filePath = openFileDialog.FileName;
-                    if (IsCompressedFile(filePath))
+                    if (IsPosterFile(filePath))
                     {
                         HandleFile(filePath);
                     }
@@ -530,21 +530,21 @@ namespace Wpf.Ui.Demo.Mvvm.Components
 
                 if (res.Item1 == true)
                 {
-                    string res5 = res.Item3;
+                    string compressedUrl = res.Item3;
                     if (fileExtension == ".mp4" || fileExtension == ".avi" || fileExtension == ".mov")
                     {
                         mediaElementBorder.Visibility = Visibility.Hidden;
-                        CurProjectItem.PosterVideo = res5;
+                        CurProjectItem.PosterVideo = compressedUrl;
                     }
                     else if (fileExtension == ".gif")
                     {
 
                         gifBorder.Visibility = Visibility.Hidden;
-                        CurProjectItem.PosterGif = res5;
+                        CurProjectItem.PosterGif = compressedUrl;
                     }
                     else
                     {
-                        CurProjectItem.Poster = res5;
+                        CurProjectItem.Poster = compressedUrl;
                     }
                 }
                 else
@@ -597,7 +597,7 @@ namespace Wpf.Ui.Demo.Mvvm.Components
 
 
         [RelayCommand]
-        private void SwitcEditUrl()
+        private void SwitchEditUrl()
         {
             if (EditUrl != null)
             {
@@ -638,7 +638,7 @@ namespace Wpf.Ui.Demo.Mvvm.Components
             }
 
 
-            SwitcEditUrl();
+            SwitchEditUrl();
         }
 
         [RelayCommand]
@@ -649,14 +649,14 @@ namespace Wpf.Ui.Demo.Mvvm.Components
             int index = CurProjectItem.UrlList.IndexOf(url);
             SelectUrl = index.ToString();
             InputUrl = CurProjectItem.UrlList[index];
-            SwitcEditUrl();
+            SwitchEditUrl();
         }
 
         [RelayCommand]
         private void DeleteUrl(string Name)
         {
             CurProjectItem.UrlList.Remove(CurProjectItem.UrlList[int.Parse(SelectUrl)]);
-            SwitcEditUrl();
+            SwitchEditUrl();
         }
 
         [RelayCommand]
@@ -791,7 +791,7 @@ namespace Wpf.Ui.Demo.Mvvm.Components
         }
 
         [RelayCommand]
-        private void SwitcEditTag()
+        private void SwitchEditTag()
         {
             if (EditTag != null)
             {
@@ -832,7 +832,7 @@ namespace Wpf.Ui.Demo.Mvvm.Components
             }
 
 
-            SwitcEditTag();
+            SwitchEditTag();
         }
 
         [RelayCommand]
@@ -842,14 +842,14 @@ namespace Wpf.Ui.Demo.Mvvm.Components
             int index = CurProjectItem.Tags.ToList().FindIndex(u => u == Name);
             SelectTag = index.ToString();
             InputTag = CurProjectItem.Tags[index];
-            SwitcEditTag();
+            SwitchEditTag();
         }
 
         [RelayCommand]
         private void DeleteTag(string Name)
         {
             CurProjectItem.Tags.Remove(CurProjectItem.Tags[int.Parse(SelectTag)]);
-            SwitcEditTag();
+            SwitchEditTag();
         }
 
 
@@ -877,7 +877,7 @@ namespace Wpf.Ui.Demo.Mvvm.Components
         }
 
         [RelayCommand]
-        private async void Publish1()
+        private async void PublishLink()
         {
             CurProjectItem = new ProjectItem();
             CurProjectItem.Buttons = new ObservableCollection<ButtonInfo>();
@@ -893,7 +893,7 @@ namespace Wpf.Ui.Demo.Mvvm.Components
         }
 
         [RelayCommand]
-        private async void Publish2()
+        private async void PublishProject()
         {
             Publish();
         }
@@ -901,23 +901,23 @@ namespace Wpf.Ui.Demo.Mvvm.Components
         private async void Publish()
         {
             bool isValid = ValidateUrlList(CurProjectItem.UrlList);
-            bool c2 = true;
+            bool linkOk = true;
 
             if (!CurProjectItem.IsComfyui && !isValid)
             {
                 //只有非comfyui需要上传链接
-                c2 = false;
+                linkOk = false;
                 foreach (var item in CurProjectItem.Buttons)
                 {
                     if(!string.IsNullOrEmpty(item.CloudUrl))
                     {
-                        c2 = true;
+                        linkOk = true;
                         break;
                     }
                 }
             }
 
-            if (!c2)
+            if (!linkOk)
             {
                 MessageBox.Show("请输入有效的整合包链接", "整合包链接无效");
                 return;
