@@ -15,7 +15,7 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
         public string myText { get; private set; }
 
         [ObservableProperty]
-        private bool _isWordWrapEnbaled;
+        private bool _isWordWrapEnabled;
 
         [ObservableProperty]
         private bool _isStatusBarVisible = true;

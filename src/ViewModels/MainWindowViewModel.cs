@@ -220,14 +220,14 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
         [RelayCommand]
         private async Task ShareInstalled()
         {
-            User currenUser = await HttpUtils.instance().OpenLoginUi(MyUtils.instance().contentDialogService.GetContentPresenter());
-            if (currenUser == null)
+            User currentUser = await HttpUtils.instance().OpenLoginUi(MyUtils.instance().contentDialogService.GetContentPresenter());
+            if (currentUser == null)
                 MessageBox.Show("请先登录");
             else
             {
                 try
                 {
-                    String message = $"🔔 我的全部已装AI项目\r\n---------------------\u200B\r\n🚀 下载链接：{GlobalData.ShareHost}/i/{currenUser.shortid}?installed=1";
+                    String message = $"🔔 我的全部已装AI项目\r\n---------------------\u200B\r\n🚀 下载链接：{GlobalData.ShareHost}/i/{currentUser.shortid}?installed=1";
                     System.Windows.Clipboard.SetDataObject(message);
                     System.Windows.MessageBox.Show(message, "专属链接复制成功，快去分享吧");
                 }
@@ -242,8 +242,8 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
         [RelayCommand]
         public async void OnAddProject()
         {
-            User currenUser = await HttpUtils.instance().OpenLoginUi(MyUtils.instance().contentDialogService.GetContentPresenter());
-            if (currenUser == null)
+            User currentUser = await HttpUtils.instance().OpenLoginUi(MyUtils.instance().contentDialogService.GetContentPresenter());
+            if (currentUser == null)
             {
                 MessageBox.Show("请先登录");
                 return;

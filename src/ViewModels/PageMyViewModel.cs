@@ -206,7 +206,7 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
                     DownUrl = selectProject.urlInfo.Url
                 });
             }
-            int finisCount = 0;
+            int finishCount = 0;
             bool failed = false;
             //整合包下任选一个版本下载
             for (int i = 0; i < selectProject.urlInfo.UrlInfoExtras.Count; i++)
@@ -218,7 +218,7 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
                     if (code != 100) failed = true;
                     currentUrlInfoExtra.DownProcess = null;
                     currentUrlInfoExtra.DownStatus = null;
-                    if (Interlocked.Increment(ref finisCount) >= selectProject.urlInfo.UrlInfoExtras.Count)
+                    if (Interlocked.Increment(ref finishCount) >= selectProject.urlInfo.UrlInfoExtras.Count)
                     {
                         _projectItem.MySelectDownUrl = null;
                         // 任一部分失败都不算安装成功

@@ -87,15 +87,15 @@ namespace Wpf.Ui.Demo.Mvvm.Views.Pages
         {
             try
             {
-                var sharUrl = GlobalData.h5Url;
+                var shareUrl = GlobalData.h5Url;
                 if ((HttpUtils.instance().CurUser != null) && (HttpUtils.instance().CurUser.shortid != null))
                 {
-                    sharUrl = GlobalData.ShareHost + "/i/" + HttpUtils.instance().CurUser.shortid;
+                    shareUrl = GlobalData.ShareHost + "/i/" + HttpUtils.instance().CurUser.shortid;
                 }
 
-                Clipboard.SetDataObject(sharUrl);
+                Clipboard.SetDataObject(shareUrl);
 
-                MyUtils.openWeb(sharUrl);
+                MyUtils.openWeb(shareUrl);
             }
             catch (Exception)
             {
