@@ -234,12 +234,12 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
         [RelayCommand]
         public void InstallEnvs()
         {
-            var schemes = new ObservableCollection<EnvItem>()
+            var envs = new ObservableCollection<EnvItem>()
             {
                 new EnvItem() { Content = "Cpp", IsChecked = true },
                 new EnvItem() { Content = "Ollama", IsChecked = true },
             };
-            EnvRequire.instance().ShowEnvs(MyUtils.instance().contentDialogService,schemes);
+            EnvRequire.instance().ShowEnvs(MyUtils.instance().contentDialogService,envs);
         }
     }
 }

@@ -113,15 +113,15 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
                         catch (Exception ex) { 
                         
                         }
-                        AuthorUi termsUi = new AuthorUi(MyUtils.instance().contentDialogService.GetContentPresenter(), user);
-                        await termsUi.ShowAsync();
+                        AuthorUi authorUi = new AuthorUi(MyUtils.instance().contentDialogService.GetContentPresenter(), user);
+                        await authorUi.ShowAsync();
                     }
                 }
          
                 if (GlobalData.AppType == 1)
                 {
-                    PasswordDialog termsUi = new PasswordDialog(MyUtils.instance().contentDialogService.GetContentPresenter());
-                    _ = termsUi.ShowAsync();
+                    PasswordDialog passwordDialog = new PasswordDialog(MyUtils.instance().contentDialogService.GetContentPresenter());
+                    _ = passwordDialog.ShowAsync();
                 }
                 else
                 {
@@ -176,8 +176,8 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
         public async Task OpenSetting()
         {
             
-            SettingUi termsUi = new SettingUi(_contentDialogService.GetContentPresenter());
-            await termsUi.ShowAsync();
+            SettingUi settingUi = new SettingUi(_contentDialogService.GetContentPresenter());
+            await settingUi.ShowAsync();
         }
 
         [ObservableProperty]
