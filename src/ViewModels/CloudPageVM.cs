@@ -173,10 +173,10 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels;
 
     [RelayCommand]
     public void OnOpenDownloadPath() {
-        var aiPathStr = MyUtils.instance().getDownLoadPath();
-        if (Directory.Exists(aiPathStr))
+        var downloadPath = MyUtils.instance().getDownLoadPath();
+        if (Directory.Exists(downloadPath))
         {
-            Process.Start("explorer.exe", aiPathStr);
+            Process.Start("explorer.exe", downloadPath);
         }
         else
         {

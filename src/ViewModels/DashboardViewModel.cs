@@ -221,13 +221,13 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
         [RelayCommand]
         public void OnOpenDownloadPath()
         {
-            string curAiPath=  MyUtils.instance().getDownLoadPath(null);
-            if (!Directory.Exists(curAiPath))
+            string downloadPath=  MyUtils.instance().getDownLoadPath(null);
+            if (!Directory.Exists(downloadPath))
             {
                 System.Windows.MessageBox.Show("未下载任何项目");
                 return;
             }
-            Process.Start("explorer.exe",curAiPath);
+            Process.Start("explorer.exe",downloadPath);
 
         }
         
