@@ -136,10 +136,10 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
                 {
                     return;
                 }
-                string filePath = string.Join("\n", folderBrowserDialog.FolderNames);
-                lastFolder = filePath;
-                string[] fs = MyUtils.instance().FindFileTypeInDirectory(filePath, 0);
-                AddProjectUi addProjectUi = new AddProjectUi(MyUtils.instance().contentDialogService.GetContentPresenter(), filePath, fs, lastFolder);
+                string folderPath = string.Join("\n", folderBrowserDialog.FolderNames);
+                lastFolder = folderPath;
+                string[] files = MyUtils.instance().FindFileTypeInDirectory(folderPath, 0);
+                AddProjectUi addProjectUi = new AddProjectUi(MyUtils.instance().contentDialogService.GetContentPresenter(), folderPath, files, lastFolder);
                 var r = await addProjectUi.ShowAsync();
             }
 
