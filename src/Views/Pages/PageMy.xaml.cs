@@ -79,10 +79,10 @@ namespace Wpf.Ui.Demo.Mvvm.Views.Pages
 
         private void Hyperlink_Click(object sender, RoutedEventArgs e)
         {
-            var menuItem = sender as Hyperlink;
-            if (menuItem != null)
+            var hyperlink = sender as Hyperlink;
+            if (hyperlink != null)
             {
-                ViewModel.CheckEnvs((string)menuItem.Tag);
+                ViewModel.CheckEnvs((string)hyperlink.Tag);
             }
         }
 
@@ -96,13 +96,13 @@ namespace Wpf.Ui.Demo.Mvvm.Views.Pages
         }
 
 
-        private void Button_MouseDown(object sender, RoutedEventArgs e)
+        private void Button_Click(object sender, RoutedEventArgs e)
         {
-            var menuItem = sender as Button;
-            if (menuItem != null)
+            var button = sender as Button;
+            if (button != null)
             {
-                object tag = menuItem.Tag;
-                object pare = menuItem.CommandParameter;
+                object tag = button.Tag;
+                object pare = button.CommandParameter;
 
                 ViewModel.OnRun((string)pare, (string)tag);
             }
