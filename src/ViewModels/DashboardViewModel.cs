@@ -96,20 +96,20 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
 
                 if (MyUtils.instance().shareUserId != null)
                 {
-                    var tUser = await HttpUtils.instance().GetUserById(MyUtils.instance().shareUserId);
+                    var toUser = await HttpUtils.instance().GetUserById(MyUtils.instance().shareUserId);
                     MyUtils.instance().shareUserId = null;
-                    if (tUser != null)
+                    if (toUser != null)
                     {
                         try
                         {
-                            MyUtils.instance().uiSendData["toUser"] = tUser;
+                            MyUtils.instance().uiSendData["toUser"] = toUser;
                         }
                         catch (Exception)
                         {
                         }
 
                         var contentDialog = new AuthorUi(
-                            MyUtils.instance().contentDialogService.GetContentPresenter(), tUser);
+                            MyUtils.instance().contentDialogService.GetContentPresenter(), toUser);
 
                         await contentDialog.ShowAsync();
                     }

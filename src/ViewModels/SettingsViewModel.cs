@@ -158,9 +158,9 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
             this.CurUser = user;
             try
             {
-                var s = "专属邀请链接：" +GlobalData.ShareHost+"/i/" + CurUser.shortid;
+                var message = "专属邀请链接：" +GlobalData.ShareHost+"/i/" + CurUser.shortid;
                 System.Windows.Clipboard.SetDataObject(GlobalData.ShareHost + "/i/"+ CurUser.shortid);
-                MessageBox.Show(s,"复制成功，快去分享吧");
+                MessageBox.Show(message,"复制成功，快去分享吧");
                 
             }
             catch (Exception ex)

@@ -26,23 +26,23 @@ namespace Wpf.Ui.Demo.Mvvm.Views.Pages
             ViewModel.initUi();
 
         }
-        public void refreshUi(string tabName1, string tabName2) {
-           this.myProjectListComp.TabName = tabName1;
-            this.MyProjectsBuy.TabName = tabName2;
+        public void refreshUi(string publishTabName, string buyTabName) {
+           this.myProjectListComp.TabName = publishTabName;
+            this.MyProjectsBuy.TabName = buyTabName;
         }
 
         private void ToDownload(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
-            if(sender is FrameworkElement vib)
+            if(sender is FrameworkElement element)
             {
-                ProjectItem item = (ProjectItem)vib.Tag;
+                ProjectItem item = (ProjectItem)element.Tag;
             }
         }
         private void ToTutorial(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
-            if (sender is FrameworkElement vib)
+            if (sender is FrameworkElement element)
             {
-                ProjectItem item = (ProjectItem)vib.Tag;
+                ProjectItem item = (ProjectItem)element.Tag;
 
                 if (string.IsNullOrEmpty( item.Tutorial))
                 {
@@ -54,9 +54,9 @@ namespace Wpf.Ui.Demo.Mvvm.Views.Pages
 
         private void CancelDownload(object sender, RoutedEventArgs e)
         {
-            if (sender is FrameworkElement vib)
+            if (sender is FrameworkElement element)
             {
-                ProjectItem item = (ProjectItem)vib.Tag;
+                ProjectItem item = (ProjectItem)element.Tag;
             }
         }
 
