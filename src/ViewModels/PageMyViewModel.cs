@@ -212,12 +212,11 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
             for (int i = 0; i < selectProject.urlInfo.UrlInfoExtras.Count; i++)
             {
                 UrlInfoExtra urlInfoExtra = selectProject.urlInfo.UrlInfoExtras[i];
-                UrlInfoExtra currentUrlInfoExtra = urlInfoExtra;
                 NetUtils.instance().downFileAsync(urlInfoExtra, selectProject.projectItem.WorkPath, (code) =>
                 {
                     if (code != 100) failed = true;
-                    currentUrlInfoExtra.DownProcess = null;
-                    currentUrlInfoExtra.DownStatus = null;
+                    urlInfoExtra.DownProcess = null;
+                    urlInfoExtra.DownStatus = null;
                     if (Interlocked.Increment(ref finishCount) >= selectProject.urlInfo.UrlInfoExtras.Count)
                     {
                         _projectItem.MySelectDownUrl = null;

@@ -110,7 +110,7 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
         public async void OnOpenSettingUi()
         {
             SettingUi settingUi = new SettingUi(_contentDialogService.GetContentPresenter());
-            var result = await settingUi.ShowAsync();
+            await settingUi.ShowAsync();
         }
 
         [RelayCommand]
@@ -140,7 +140,7 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
                 lastFolder = folderPath;
                 string[] files = MyUtils.instance().FindFileTypeInDirectory(folderPath, 0);
                 AddProjectUi addProjectUi = new AddProjectUi(MyUtils.instance().contentDialogService.GetContentPresenter(), folderPath, files, lastFolder);
-                var r = await addProjectUi.ShowAsync();
+                await addProjectUi.ShowAsync();
             }
 
         }
@@ -151,7 +151,7 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
         private async Task OpenPrivacy()
         {
             TermsOfUseContentDialog contentDialog = new TermsOfUseContentDialog(MyUtils.instance().contentDialogService.GetContentPresenter());
-            ContentDialogResult result = await contentDialog.ShowAsync();
+            await contentDialog.ShowAsync();
         }
 
         [RelayCommand]
@@ -165,7 +165,7 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
             CurUser = user;
             CurUi.refreshUi("MyPublish", "MyBuy");
             WalletUi walletUi = new WalletUi(_contentDialogService.GetContentPresenter());
-            var result = await walletUi.ShowAsync();
+            await walletUi.ShowAsync();
         }
 
         [RelayCommand]
@@ -179,7 +179,7 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
             }
             CurUser = user;
             ShopMemberUi shopMemberUi = new ShopMemberUi(MyUtils.instance().contentDialogService.GetContentPresenter());
-            var result = await shopMemberUi.ShowAsync();
+            await shopMemberUi.ShowAsync();
         }
 
 

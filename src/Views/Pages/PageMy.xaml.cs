@@ -101,10 +101,7 @@ namespace Wpf.Ui.Demo.Mvvm.Views.Pages
             var button = sender as Button;
             if (button != null)
             {
-                object tag = button.Tag;
-                object pare = button.CommandParameter;
-
-                ViewModel.OnRun((string)pare, (string)tag);
+                ViewModel.OnRun((string)button.CommandParameter, (string)button.Tag);
             }
         }
 
