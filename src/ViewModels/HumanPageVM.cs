@@ -196,7 +196,7 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
         /// <param name="parameter"></param>
         public void OnChangeTheme(string parameter)
         {
-            switch ((string)parameter)
+            switch (parameter)
             {
                 case "Dark":
                     if (CurrentApplicationTheme == ApplicationTheme.Dark) break;
