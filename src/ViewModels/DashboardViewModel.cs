@@ -96,20 +96,20 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
 
                 if (MyUtils.instance().shareUserId != null)
                 {
-                    var tUser = await HttpUtils.instance().GetUserById(MyUtils.instance().shareUserId);
+                    var toUser = await HttpUtils.instance().GetUserById(MyUtils.instance().shareUserId);
                     MyUtils.instance().shareUserId = null;
-                    if (tUser != null)
+                    if (toUser != null)
                     {
                         try
                         {
-                            MyUtils.instance().uiSendData["toUser"] = tUser;
+                            MyUtils.instance().uiSendData["toUser"] = toUser;
                         }
                         catch (Exception)
                         {
                         }
 
                         var contentDialog = new AuthorUi(
-                            MyUtils.instance().contentDialogService.GetContentPresenter(), tUser);
+                            MyUtils.instance().contentDialogService.GetContentPresenter(), toUser);
 
                         await contentDialog.ShowAsync();
                     }
@@ -221,25 +221,25 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
         [RelayCommand]
         public void OnOpenDownloadPath()
         {
-            string curAiPath=  MyUtils.instance().getDownLoadPath(null);
-            if (!Directory.Exists(curAiPath))
+            string downloadPath=  MyUtils.instance().getDownLoadPath(null);
+            if (!Directory.Exists(downloadPath))
             {
                 System.Windows.MessageBox.Show("未下载任何项目");
                 return;
             }
-            Process.Start("explorer.exe",curAiPath);
+            Process.Start("explorer.exe",downloadPath);
 
         }
         
         [RelayCommand]
         public void InstallEnvs()
         {
-            var schemes = new ObservableCollection<EnvItem>()
+            var envs = new ObservableCollection<EnvItem>()
             {
                 new EnvItem() { Content = "Cpp", IsChecked = true },
                 new EnvItem() { Content = "Ollama", IsChecked = true },
             };
-            EnvRequire.instance().ShowEnvs(MyUtils.instance().contentDialogService,schemes);
+            EnvRequire.instance().ShowEnvs(MyUtils.instance().contentDialogService,envs);
         }
     }
 }

@@ -206,19 +206,18 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
                     DownUrl = selectProject.urlInfo.Url
                 });
             }
-            int finisCount = 0;
+            int finishCount = 0;
             bool failed = false;
             //整合包下任选一个版本下载
             for (int i = 0; i < selectProject.urlInfo.UrlInfoExtras.Count; i++)
             {
                 UrlInfoExtra urlInfoExtra = selectProject.urlInfo.UrlInfoExtras[i];
-                UrlInfoExtra currentUrlInfoExtra = urlInfoExtra;
                 NetUtils.instance().downFileAsync(urlInfoExtra, selectProject.projectItem.WorkPath, (code) =>
                 {
                     if (code != 100) failed = true;
-                    currentUrlInfoExtra.DownProcess = null;
-                    currentUrlInfoExtra.DownStatus = null;
-                    if (Interlocked.Increment(ref finisCount) >= selectProject.urlInfo.UrlInfoExtras.Count)
+                    urlInfoExtra.DownProcess = null;
+                    urlInfoExtra.DownStatus = null;
+                    if (Interlocked.Increment(ref finishCount) >= selectProject.urlInfo.UrlInfoExtras.Count)
                     {
                         _projectItem.MySelectDownUrl = null;
                         // 任一部分失败都不算安装成功

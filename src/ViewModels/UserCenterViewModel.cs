@@ -110,7 +110,7 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
         public async void OnOpenSettingUi()
         {
             SettingUi settingUi = new SettingUi(_contentDialogService.GetContentPresenter());
-            var result = await settingUi.ShowAsync();
+            await settingUi.ShowAsync();
         }
 
         [RelayCommand]
@@ -136,11 +136,11 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
                 {
                     return;
                 }
-                string filePath = string.Join("\n", folderBrowserDialog.FolderNames);
-                lastFolder = filePath;
-                string[] fs = MyUtils.instance().FindFileTypeInDirectory(filePath, 0);
-                AddProjectUi addProjectUi = new AddProjectUi(MyUtils.instance().contentDialogService.GetContentPresenter(), filePath, fs, lastFolder);
-                var r = await addProjectUi.ShowAsync();
+                string folderPath = string.Join("\n", folderBrowserDialog.FolderNames);
+                lastFolder = folderPath;
+                string[] files = MyUtils.instance().FindFileTypeInDirectory(folderPath, 0);
+                AddProjectUi addProjectUi = new AddProjectUi(MyUtils.instance().contentDialogService.GetContentPresenter(), folderPath, files, lastFolder);
+                await addProjectUi.ShowAsync();
             }
 
         }
@@ -151,7 +151,7 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
         private async Task OpenPrivacy()
         {
             TermsOfUseContentDialog contentDialog = new TermsOfUseContentDialog(MyUtils.instance().contentDialogService.GetContentPresenter());
-            ContentDialogResult result = await contentDialog.ShowAsync();
+            await contentDialog.ShowAsync();
         }
 
         [RelayCommand]
@@ -165,7 +165,7 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
             CurUser = user;
             CurUi.refreshUi("MyPublish", "MyBuy");
             WalletUi walletUi = new WalletUi(_contentDialogService.GetContentPresenter());
-            var result = await walletUi.ShowAsync();
+            await walletUi.ShowAsync();
         }
 
         [RelayCommand]
@@ -179,7 +179,7 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
             }
             CurUser = user;
             ShopMemberUi shopMemberUi = new ShopMemberUi(MyUtils.instance().contentDialogService.GetContentPresenter());
-            var result = await shopMemberUi.ShowAsync();
+            await shopMemberUi.ShowAsync();
         }
 
 
