@@ -41,7 +41,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
 
         private void ClearCacheCommand(object sender, RoutedEventArgs e){
             if(MessageBox.Show("清除后您需要重新设置安装目录 以识别历史安装项目。","提示",MessageBoxButton.OKCancel) == MessageBoxResult.OK){
-                CacheManager.cleaCache();
+                CacheManager.clearCache();
             }
         }
 

@@ -48,7 +48,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
         /// <summary>
         /// 清空缓存（安装路径等记录都会丢失）
         /// </summary>
-        public static void cleaCache()
+        public static void clearCache()
         {
             instance().Clear();
         }

@@ -115,7 +115,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
             }
             catch (Exception e)
             {
-                CacheManager.cleaCache();
+                CacheManager.clearCache();
             }
             return ProjectListMap.ContainsKey(url) ? ProjectListMap[url] : null;
             

@@ -39,7 +39,7 @@ namespace Wpf.Ui.Demo.Mvvm.Views.Pages
         {
             if (MessageBox.Show("不建议清除，除非你知道自己在干什么！清除后安装记录将丢失，你需要重设安装路径来扫描历史安装项目。", "警告", System.Windows.MessageBoxButton.OKCancel) == System.Windows.MessageBoxResult.OK)
             {
-                CacheManager.cleaCache();
+                CacheManager.clearCache();
             }
         }
 
