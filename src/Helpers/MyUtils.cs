@@ -846,7 +846,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                     }
 
 
-                    ExcuteFile.instance.RunComfyUI(new Action<dynamic>((myProcess) =>
+                    ExecuteFile.instance.RunComfyUI(new Action<dynamic>((myProcess) =>
                     {
                         // 进程结束时执行的方法
                         engineItem.process = myProcess;
@@ -882,7 +882,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
             {
                 if (btnInfo.RunProcess == null)
                 {
-                    ExcuteFile.RunScriptOrBatchFileAsync(CurProjectItem, btnInfo, new Action<dynamic>(async (myProcess) =>
+                    ExecuteFile.RunScriptOrBatchFileAsync(CurProjectItem, btnInfo, new Action<dynamic>(async (myProcess) =>
                     {
                         // 进程结束时执行的方法
                         btnInfo.RunProcess = myProcess;

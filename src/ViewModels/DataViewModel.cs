@@ -166,7 +166,7 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
             MyUtils.instance().Engines.Add(engineItem);
             try
             {
-                ExcuteFile.instance.RunComfyUI(myProcess =>
+                ExecuteFile.instance.RunComfyUI(myProcess =>
                 {
                     MyProcess = myProcess;
                     engineItem.process = myProcess;

@@ -516,7 +516,7 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
             //如果没有运行过，则执行执行
             if (btnInfo.RunProcess == null)
             {
-                ExcuteFile.RunScriptOrBatchFileAsync(itemData, btnInfo, _myProcess =>
+                ExecuteFile.RunScriptOrBatchFileAsync(itemData, btnInfo, _myProcess =>
                 //在代码中启动一个新的进程并执行外部命令 
                 {
                     btnInfo.RunProcess = _myProcess;
@@ -681,7 +681,7 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
                 {
                 }
 
-                ExcuteFile.instance.RunComfyUI(myProcess =>
+                ExecuteFile.instance.RunComfyUI(myProcess =>
                   {
                       _myProcess = (System.Diagnostics.Process)myProcess;
                   }, "0", "8188", "0", "8188");

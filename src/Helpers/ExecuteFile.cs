@@ -9,12 +9,12 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
     /// 启动项目：按钮的启动文件（输出写进按钮的控制台）和 ComfyUI 引擎（自带命令行窗口）；
     /// 回调在进程启动后收到 Process，进程结束（或启动失败）时收到 null
     /// </summary>
-    public class ExcuteFile
+    public class ExecuteFile
     {
-        private static ExcuteFile _instance;
+        private static ExecuteFile _instance;
         private static readonly object _lock = new object();
 
-        public static ExcuteFile instance
+        public static ExecuteFile instance
         {
             get
             {
@@ -24,7 +24,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                     {
                         if (_instance == null)
                         {
-                            _instance = new ExcuteFile();
+                            _instance = new ExecuteFile();
                         }
                     }
                 }
