@@ -343,7 +343,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
             Task.Run(() =>
             {
                 // 调用解压函数
-                ZipHelper.ExtractFile2(zipPath, extractPath, progress =>
+                ZipHelper.ExtractFile(zipPath, extractPath, progress =>
                 {
                     if (progress == 100 || progress == -1)
                     {

@@ -9,7 +9,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
         /// <summary>
         /// 解压 zip/7z/rar/tar 到目录，完成时回调 100，失败回调 -1
         /// </summary>
-        public static void ExtractFile2(string archivePath, string extractPath, Action<double> progress)
+        public static void ExtractFile(string archivePath, string extractPath, Action<double> progress)
         {
             bool ok;
             try

@@ -163,7 +163,7 @@ namespace DallaZa.Tests
             string file = Path.Combine(Directory.CreateDirectory(dir).FullName, Path.GetFileName(new Uri(url).LocalPath));
             File.WriteAllBytes(file, await _s.Http.GetByteArrayAsync(url));
             Assert.Equal(hash, await ServerFixture.Hash(file));
-            if (file.EndsWith(".zip")) ZipHelper.ExtractFile2(file, dir, _ => { });
+            if (file.EndsWith(".zip")) ZipHelper.ExtractFile(file, dir, _ => { });
         }
 
         [Fact]

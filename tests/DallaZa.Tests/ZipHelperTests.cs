@@ -11,7 +11,7 @@ namespace DallaZa.Tests
         public void Dispose() => Directory.Delete(_dir, true);
 
         [Fact]
-        public void ExtractFile2_ExtractsAllFiles()
+        public void ExtractFile_ExtractsAllFiles()
         {
             string zipPath = Path.Combine(_dir, "project.zip");
             using (var zip = ZipFile.Open(zipPath, ZipArchiveMode.Create))
@@ -21,7 +21,7 @@ namespace DallaZa.Tests
             }
             var reports = new List<double>();
 
-            ZipHelper.ExtractFile2(zipPath, Path.Combine(_dir, "out"), reports.Add);
+            ZipHelper.ExtractFile(zipPath, Path.Combine(_dir, "out"), reports.Add);
 
             Assert.Equal(new[] { 100.0 }, reports);
             Assert.Equal("python app.py", File.ReadAllText(Path.Combine(_dir, "out", "run.bat")));
@@ -29,13 +29,13 @@ namespace DallaZa.Tests
         }
 
         [Fact]
-        public void ExtractFile2_ReportsFailureForBrokenArchive()
+        public void ExtractFile_ReportsFailureForBrokenArchive()
         {
             string badPath = Path.Combine(_dir, "broken.zip");
             File.WriteAllText(badPath, "not an archive");
             var reports = new List<double>();
 
-            ZipHelper.ExtractFile2(badPath, Path.Combine(_dir, "out"), reports.Add);
+            ZipHelper.ExtractFile(badPath, Path.Combine(_dir, "out"), reports.Add);
 
             Assert.Equal(new[] { -1.0 }, reports);
         }
