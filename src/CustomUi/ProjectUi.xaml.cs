@@ -187,15 +187,15 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                 this.mediaElement.Play();
             }
 
-            SelectDownUrl? selectDownUrl = MyUtils.instance().dowingProject.FirstOrDefault(item => item.projectItem._id.Equals(CurProjectItem._id));
+            SelectDownUrl? selectDownUrl = MyUtils.instance().downloadingProject.FirstOrDefault(item => item.projectItem._id.Equals(CurProjectItem._id));
             if (selectDownUrl != null)
             {
                 DownList.ItemsSource = selectDownUrl.urlInfo.UrlInfoExtras;
                 DownSP2.Visibility = Visibility.Visible;
             }
-            if (NetUtils.instance().dowingDic.ContainsKey(CurProjectItem._id))
+            if (NetUtils.instance().downloadingDic.ContainsKey(CurProjectItem._id))
             {
-                DownList1.ItemsSource = (System.Collections.IEnumerable)NetUtils.instance().dowingDic[CurProjectItem._id];
+                DownList1.ItemsSource = (System.Collections.IEnumerable)NetUtils.instance().downloadingDic[CurProjectItem._id];
                 DownSP1.Visibility = Visibility.Visible;
             }
 
@@ -513,7 +513,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
             }
             if (projectItem.IsComfyui)
             {
-                if (NetUtils.instance().dowingDic.ContainsKey(CurProjectItem._id))
+                if (NetUtils.instance().downloadingDic.ContainsKey(CurProjectItem._id))
                 {
                     MessageBox.Show("下载中，请耐心等待");
                     return;
@@ -570,7 +570,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                         _urlInfo = ShowCustomDialog(projectItem.UrlList.ToList());
                         if (_urlInfo != null && !string.IsNullOrEmpty(_urlInfo.Url))
                         {
-                            if (MyUtils.instance().dowingProject.Count > 0 && System.Windows.MessageBox.Show("同时下载多个项目，需要消耗大量内存，建议一个个下载", "内存不足警告！", MessageBoxButton.OKCancel) == MessageBoxResult.Cancel)
+                            if (MyUtils.instance().downloadingProject.Count > 0 && System.Windows.MessageBox.Show("同时下载多个项目，需要消耗大量内存，建议一个个下载", "内存不足警告！", MessageBoxButton.OKCancel) == MessageBoxResult.Cancel)
                             {
                                 return;
                             }
@@ -612,9 +612,9 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                         {
                             DownSP1.Visibility = Visibility.Collapsed;
                             Title = CurProjectItem.Name ?? "";
-                            if (NetUtils.instance().dowingDic.ContainsKey(CurProjectItem._id))
+                            if (NetUtils.instance().downloadingDic.ContainsKey(CurProjectItem._id))
                             {
-                                NetUtils.instance().dowingDic.Remove(CurProjectItem._id);
+                                NetUtils.instance().downloadingDic.Remove(CurProjectItem._id);
                             }
                             refreshDownloaded();
                             MessageBox.Show("下载完成");
@@ -696,9 +696,9 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                         {
                             Title = CurProjectItem.Name ?? "";
                         });
-                        if (NetUtils.instance().dowingDic.ContainsKey(CurProjectItem._id))
+                        if (NetUtils.instance().downloadingDic.ContainsKey(CurProjectItem._id))
                         {
-                            NetUtils.instance().dowingDic.Remove(CurProjectItem._id);
+                            NetUtils.instance().downloadingDic.Remove(CurProjectItem._id);
                         }
                         refreshDownloaded();
                         MessageBox.Show("下载完成");
@@ -761,9 +761,9 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                     finish();
                 }
             }
-            if (CurCount < TotalCount && !NetUtils.instance().dowingDic.ContainsKey(CurProjectItem._id))
+            if (CurCount < TotalCount && !NetUtils.instance().downloadingDic.ContainsKey(CurProjectItem._id))
             {
-                NetUtils.instance().dowingDic.Add(CurProjectItem._id, DownInfoList);
+                NetUtils.instance().downloadingDic.Add(CurProjectItem._id, DownInfoList);
             }
             //绑定数据
             Application.Current.Dispatcher.Invoke(() =>
@@ -794,9 +794,9 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                         {
                             Title = CurProjectItem.Name ?? "";
                         });
-                        if (NetUtils.instance().dowingDic.ContainsKey(CurProjectItem._id))
+                        if (NetUtils.instance().downloadingDic.ContainsKey(CurProjectItem._id))
                         {
-                            NetUtils.instance().dowingDic.Remove(CurProjectItem._id);
+                            NetUtils.instance().downloadingDic.Remove(CurProjectItem._id);
                         }
                         refreshDownloaded();
                         MessageBox.Show("下载完成");
@@ -860,9 +860,9 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                     finish();
                 }
             }
-            if (CurCount < TotalCount && !NetUtils.instance().dowingDic.ContainsKey(CurProjectItem._id))
+            if (CurCount < TotalCount && !NetUtils.instance().downloadingDic.ContainsKey(CurProjectItem._id))
             {
-                NetUtils.instance().dowingDic.Add(CurProjectItem._id, DownInfoList);
+                NetUtils.instance().downloadingDic.Add(CurProjectItem._id, DownInfoList);
             }
             //绑定数据
             Application.Current.Dispatcher.Invoke(() =>
@@ -885,9 +885,9 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                         {
                             Title = CurProjectItem.Name ?? "";
                         });
-                        if (NetUtils.instance().dowingDic.ContainsKey(CurProjectItem._id))
+                        if (NetUtils.instance().downloadingDic.ContainsKey(CurProjectItem._id))
                         {
-                            NetUtils.instance().dowingDic.Remove(CurProjectItem._id);
+                            NetUtils.instance().downloadingDic.Remove(CurProjectItem._id);
                         }
                         refreshDownloaded();
                         MessageBox.Show("下载完成");
@@ -949,9 +949,9 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                     finish();
                 }
             }
-            if (CurCount < TotalCount && !NetUtils.instance().dowingDic.ContainsKey(CurProjectItem._id))
+            if (CurCount < TotalCount && !NetUtils.instance().downloadingDic.ContainsKey(CurProjectItem._id))
             {
-                NetUtils.instance().dowingDic.Add(CurProjectItem._id, DownInfoList);
+                NetUtils.instance().downloadingDic.Add(CurProjectItem._id, DownInfoList);
             }
             //绑定数据
             Application.Current.Dispatcher.Invoke(() =>
@@ -1144,10 +1144,10 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                                  CurProjectItem.LocalStatus = null;
                                  DownSP2.Visibility = Visibility.Collapsed;
                                  //从正在下载中移除刚刚下载的
-                                 var existingModelServer = MyUtils.instance().dowingProject.FirstOrDefault(item => item.projectItem._id.Equals(CurProjectItem._id));
+                                 var existingModelServer = MyUtils.instance().downloadingProject.FirstOrDefault(item => item.projectItem._id.Equals(CurProjectItem._id));
                                  if (existingModelServer != null)
                                  {
-                                     MyUtils.instance().dowingProject.Remove(existingModelServer);
+                                     MyUtils.instance().downloadingProject.Remove(existingModelServer);
                                  }
                                  MyUtils.instance().refreshInstalled = true;
                                  refreshDownloaded();
@@ -1159,7 +1159,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
             }
             DownList.ItemsSource = _urlInfo.UrlInfoExtras;
             DownSP2.Visibility = Visibility.Visible;
-            MyUtils.instance().dowingProject.Add(new SelectDownUrl { projectItem = CurProjectItem, urlInfo = _urlInfo });
+            MyUtils.instance().downloadingProject.Add(new SelectDownUrl { projectItem = CurProjectItem, urlInfo = _urlInfo });
             CurProjectItem.LocalStatus = "下载中...";
         }
         private static bool IsWithinDirectory(string baseDirectory, string path)
@@ -1224,11 +1224,11 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                     urlInfoExtra.DownStatus = "正在取消，请稍后..";
                     NetUtils.instance().CancelAsync(urlInfoExtra.DownProcess);
                     //从正在下载中移除刚刚下载的
-                    var existingModelServer = MyUtils.instance().dowingProject.FirstOrDefault(item => item.projectItem._id.Equals(CurProjectItem._id));
+                    var existingModelServer = MyUtils.instance().downloadingProject.FirstOrDefault(item => item.projectItem._id.Equals(CurProjectItem._id));
                     if (existingModelServer != null)
                     {
                         CurProjectItem.LocalStatus = null;
-                        MyUtils.instance().dowingProject.Remove(existingModelServer);
+                        MyUtils.instance().downloadingProject.Remove(existingModelServer);
                     }
                 }
             }

@@ -1003,7 +1003,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
 
 
 
-        public List<SelectDownUrl> dowingProject = new List<SelectDownUrl>();
+        public List<SelectDownUrl> downloadingProject = new List<SelectDownUrl>();
 
         public Dictionary<string, object> RunningDic = new Dictionary<string, object>();
 

@@ -158,7 +158,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
         }
 
         // 依赖注入容器不行, 要和model、view保持唯一性
-        public Dictionary<string, object> dowingDic = new Dictionary<string, object>();
+        public Dictionary<string, object> downloadingDic = new Dictionary<string, object>();
         public async Task downFileAsync(UrlInfoExtra urlInfoExtra, string workPath, Action<double> progressCallback)
         {
             if (urlInfoExtra.DownStatus != null)
