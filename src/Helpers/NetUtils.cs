@@ -30,22 +30,22 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
         private DateTime lastUpdatedTime = DateTime.MinValue;
 
         // downurl：下载的链接，destDirectory：下载目录
-        public async Task downFile(string url, string destDirectory, string fileHash, DownInfo dowInfo, Action<DownInfo> ProgressFun)
+        public async Task downFile(string url, string destDirectory, string fileHash, DownInfo downInfo, Action<DownInfo> ProgressFun)
         {
             string fileName = MyUtils.instance().GetFileNameFromUrl(url);
             // 下载前判断本地是否已经存在该文件, 同时计算hash，确保文件完整，否则重新下载
             string localFilePath = Path.Combine(destDirectory, fileName);
             if (File.Exists(localFilePath))
             {
-                dowInfo.DownProcess = "downloader";
-                dowInfo.TextInfo = "检测到文件已下载，正在校验完整性...";
+                downInfo.DownProcess = "downloader";
+                downInfo.TextInfo = "检测到文件已下载，正在校验完整性...";
                 string hash = await MyUtils.instance().ComputeHashAsync(localFilePath);
                 if (fileHash != null && hash != null && hash.ToLower().Equals(fileHash.ToLower()))
                 {
-                    dowInfo.Status = "success";
-                    dowInfo.TextInfo = "文件已存在，无需重新下载";
-                    dowInfo.DownProcess = null;
-                    ProgressFun.Invoke(dowInfo);
+                    downInfo.Status = "success";
+                    downInfo.TextInfo = "文件已存在，无需重新下载";
+                    downInfo.DownProcess = null;
+                    ProgressFun.Invoke(downInfo);
                     return;
                 }
                 else
@@ -66,9 +66,9 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                 MaxTryAgainOnFailover = 20,
                 Timeout = 10000
             });
-            dowInfo.DownProcess = downloader;
-            dowInfo.TextInfo = "下载中...";
-            ProgressFun.Invoke(dowInfo);
+            downInfo.DownProcess = downloader;
+            downInfo.TextInfo = "下载中...";
+            ProgressFun.Invoke(downInfo);
             downloader.DownloadStarted += (sender, e) =>
             {
 
@@ -80,14 +80,14 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                 {
                     Application.Current.Dispatcher.Invoke(async () =>
                     {
-                        dowInfo.Progress = Math.Round(e.ProgressPercentage, 2, MidpointRounding.AwayFromZero);
-                        if (Convert.ToDouble(dowInfo.Progress) > 99.9)
+                        downInfo.Progress = Math.Round(e.ProgressPercentage, 2, MidpointRounding.AwayFromZero);
+                        if (Convert.ToDouble(downInfo.Progress) > 99.9)
                         {
-                            dowInfo.TextInfo = "正在校验文件...（考验磁盘性能，固态盘可加速）";
+                            downInfo.TextInfo = "正在校验文件...（考验磁盘性能，固态盘可加速）";
                         }
-                        dowInfo.Speed = await Task.Run(() => MyUtils.instance().FormatFileSize(e.BytesPerSecondSpeed) + "/秒");
-                        dowInfo.TotalProgress = await Task.Run(() => MyUtils.instance().FormatFileSize(e.ReceivedBytesSize) + "/" + MyUtils.instance().FormatFileSize(e.TotalBytesToReceive));
-                        ProgressFun.Invoke(dowInfo);
+                        downInfo.Speed = await Task.Run(() => MyUtils.instance().FormatFileSize(e.BytesPerSecondSpeed) + "/秒");
+                        downInfo.TotalProgress = await Task.Run(() => MyUtils.instance().FormatFileSize(e.ReceivedBytesSize) + "/" + MyUtils.instance().FormatFileSize(e.TotalBytesToReceive));
+                        ProgressFun.Invoke(downInfo);
 
                         lastUpdatedTime = currentTime;
                     });
@@ -95,59 +95,59 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
             };
             downloader.DownloadFileCompleted += async (sender, e) =>
             {
-                dowInfo.Progress = 0.01;
-                dowInfo.Speed = "";
-                dowInfo.TotalProgress = "";
-                dowInfo.DownProcess = null;
+                downInfo.Progress = 0.01;
+                downInfo.Speed = "";
+                downInfo.TotalProgress = "";
+                downInfo.DownProcess = null;
 
                 if (!e.Cancelled && e.Error == null)
                 {
                     var userState = e.UserState as DownloadPackage;
                     if (userState != null && userState.IsSaveComplete)
                     {
-                        dowInfo.TextInfo = "正在校验文件完整性...";
-                        ProgressFun.Invoke(dowInfo);
+                        downInfo.TextInfo = "正在校验文件完整性...";
+                        ProgressFun.Invoke(downInfo);
                         string hash = await MyUtils.instance().ComputeHashAsync(localFilePath);
                         if (hash != null && fileHash!=null && !hash.Equals(fileHash, StringComparison.OrdinalIgnoreCase))
                         {
-                            dowInfo.Status = "fail";
-                            dowInfo.TextInfo = "下载异常：文件不完整，请重新下载。";
-                            ProgressFun.Invoke(dowInfo);
+                            downInfo.Status = "fail";
+                            downInfo.TextInfo = "下载异常：文件不完整，请重新下载。";
+                            ProgressFun.Invoke(downInfo);
                         }else
                         {
-                            dowInfo.Status = "success";
-                            dowInfo.TextInfo = "下载成功";
-                            ProgressFun.Invoke(dowInfo);
+                            downInfo.Status = "success";
+                            downInfo.TextInfo = "下载成功";
+                            ProgressFun.Invoke(downInfo);
                         }
                         
                     }
                     else
                     {
-                        dowInfo.Status = "fail";
-                        dowInfo.TextInfo = "下载失败，请稍后再试";
-                        ProgressFun.Invoke(dowInfo);
+                        downInfo.Status = "fail";
+                        downInfo.TextInfo = "下载失败，请稍后再试";
+                        ProgressFun.Invoke(downInfo);
                     }
                 }
                 else if (e.Cancelled)
                 {
-                    dowInfo.Status = "cancel";
-                    dowInfo.TextInfo = "手动取消";
-                    ProgressFun.Invoke(dowInfo);
+                    downInfo.Status = "cancel";
+                    downInfo.TextInfo = "手动取消";
+                    ProgressFun.Invoke(downInfo);
                 }
                 else
                 {
                     if (e.Error.Message.Contains("space") && e.Error.Message.Contains("disk"))
                     {
-                        dowInfo.Status = "fail";
-                        dowInfo.TextInfo = "下载失败，磁盘空间不足";
-                        ProgressFun.Invoke(dowInfo);
+                        downInfo.Status = "fail";
+                        downInfo.TextInfo = "下载失败，磁盘空间不足";
+                        ProgressFun.Invoke(downInfo);
                         MessageBox.Show("请清理磁盘后再下载", "磁盘空间不足");
                     }
                     else
                     {
-                        dowInfo.Status = "fail";
-                        dowInfo.TextInfo = "下载失败：" + e.Error.Message;
-                        ProgressFun.Invoke(dowInfo);
+                        downInfo.Status = "fail";
+                        downInfo.TextInfo = "下载失败：" + e.Error.Message;
+                        ProgressFun.Invoke(downInfo);
                         MessageBox.Show(fileName + e.Error.Message, "下载失败，请稍后再试");
                     }
                 }
