@@ -255,7 +255,7 @@ namespace Wpf.Ui.Demo.Mvvm.Converter
             return localDirectory;
         }
 
-        public string ConvertAndCacheAsync(string mediaUrl)
+        public string ConvertAndCache(string mediaUrl)
         {
             try
             {

@@ -143,7 +143,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                 DownInfo Info = (DownInfo)button.CommandParameter;
                 Info.TextInfo = "已暂停";
                 //暂停
-                NetUtils.instance().PauseAsync(Info.DownProcess);
+                NetUtils.instance().Pause(Info.DownProcess);
             }
         }
 
@@ -155,7 +155,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                 DownInfo Info = (DownInfo)button.CommandParameter;
                 Info.TextInfo = "下载中...";
                 //继续
-                NetUtils.instance().ResumeAsync(Info.DownProcess);
+                NetUtils.instance().Resume(Info.DownProcess);
             }
         }
 

@@ -1237,14 +1237,14 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
         [RelayCommand]
         public void OnPauseDown(UrlInfoExtra urlInfoExtra)
         {
-            NetUtils.instance().PauseAsync(urlInfoExtra.DownProcess);
+            NetUtils.instance().Pause(urlInfoExtra.DownProcess);
             urlInfoExtra.DownStatus = "已暂停";
         }
         //继续下载
         [RelayCommand]
         public void OnResumeDown(UrlInfoExtra urlInfoExtra)
         {
-            NetUtils.instance().ResumeAsync(urlInfoExtra.DownProcess);
+            NetUtils.instance().Resume(urlInfoExtra.DownProcess);
             urlInfoExtra.DownStatus = "下载中...";
         }
 
@@ -1263,13 +1263,13 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
         public void OnPauseDown1(DownInfo downInfo)
         {
             downInfo.TextInfo = "已暂停";
-            NetUtils.instance().PauseAsync(downInfo.DownProcess);
+            NetUtils.instance().Pause(downInfo.DownProcess);
         }
         [RelayCommand]
         public void OnResumeDown1(DownInfo downInfo)
         {
             downInfo.TextInfo = "下载中...";
-            NetUtils.instance().ResumeAsync(downInfo.DownProcess);
+            NetUtils.instance().Resume(downInfo.DownProcess);
         }
         private void Image_MouseUp(object sender, MouseButtonEventArgs e)
         {

@@ -592,7 +592,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                 {
                     // 如果是 URL 格式，使用转换类来获取本地路径
                     var converter = new CachedImageConverter();
-                    var localPath = converter.ConvertAndCacheAsync(resourcePath);
+                    var localPath = converter.ConvertAndCache(resourcePath);
 
                     if (!string.IsNullOrEmpty(localPath))
                     {

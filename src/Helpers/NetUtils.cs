@@ -321,14 +321,14 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                 await ((DownloadService)downloader).CancelTaskAsync();
             }
         }
-        public void PauseAsync(object downloader)
+        public void Pause(object downloader)
         {
             if (downloader != null)
             {
                 ((DownloadService)downloader).Pause();
             }
         }
-        public void ResumeAsync(object downloader)
+        public void Resume(object downloader)
         {
             if (downloader != null)
             {

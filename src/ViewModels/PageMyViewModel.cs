@@ -568,7 +568,7 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
         [RelayCommand]
         public void OnPauseDown(UrlInfoExtra urlInfoExtra)
         {
-            NetUtils.instance().PauseAsync(urlInfoExtra.DownProcess);
+            NetUtils.instance().Pause(urlInfoExtra.DownProcess);
             urlInfoExtra.DownStatus = "已暂停";
         }
 
@@ -580,7 +580,7 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
         [RelayCommand]
         public void OnResumeDown(UrlInfoExtra urlInfoExtra)
         {
-            NetUtils.instance().ResumeAsync(urlInfoExtra.DownProcess);
+            NetUtils.instance().Resume(urlInfoExtra.DownProcess);
             urlInfoExtra.DownStatus = "下载中...";
         }
 
