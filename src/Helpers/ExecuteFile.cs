@@ -83,7 +83,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
         /// <summary>
         /// 启动 ComfyUI（comfyui/ComfyUI/main.py），用 comfyui 下的 python 环境和 CUDA 版本，就绪后打开页面；cuda 为显卡序号
         /// </summary>
-        public void RunComfyUI(Action<dynamic> callback, string python, string CUDA, string cuda, string port)
+        public void RunComfyUI(Action<dynamic> callback, string python, string cudaVersion, string cuda, string port)
         {
             string comfyDir = Path.Combine(MyUtils.instance().getAiPath(), "comfyui");
             string pythonDir = Path.Combine(comfyDir, python ?? "");
@@ -93,8 +93,8 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                 WorkingDirectory = Path.Combine(comfyDir, "ComfyUI")
             };
             string path = pythonDir + Path.PathSeparator + Path.Combine(pythonDir, "Scripts");
-            string cudaDir = Path.Combine(comfyDir, "CUDA", CUDA ?? "");
-            if (!string.IsNullOrEmpty(CUDA) && Directory.Exists(cudaDir))
+            string cudaDir = Path.Combine(comfyDir, "CUDA", cudaVersion ?? "");
+            if (!string.IsNullOrEmpty(cudaVersion) && Directory.Exists(cudaDir))
             {
                 psi.Environment["CUDA_PATH"] = cudaDir;
                 path += Path.PathSeparator + Path.Combine(cudaDir, "bin");
