@@ -75,13 +75,13 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                         {
                             httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser.token);
                         }
-                        var response =url;
-                        if (response.Equals(GlobalData.PublishProjectUrl))
+                        var requestUrl =url;
+                        if (requestUrl.Equals(GlobalData.PublishProjectUrl))
                         {
-                            response = GlobalData.PublishProjectUrlsAliyun;
+                            requestUrl = GlobalData.PublishProjectUrlsAliyun;
                         }
 
-                            string responseBody = await httpClient.GetStringAsync(response);
+                            string responseBody = await httpClient.GetStringAsync(requestUrl);
                             var responseObject =
                                 JsonConvert.DeserializeObject<Dictionary<string, string>>(responseBody);
                             if (responseObject != null && responseObject.TryGetValue("data", out string data))

@@ -167,14 +167,14 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
             }
             string fileName = MyUtils.instance().GetFileNameFromUrl(urlInfoExtra.DownUrl);
             // 下载前判断本地是否已经存在该文件, 同时计算hash，确保文件完整，否则重新下载
-            var localFilePath = MyUtils.instance().getDownLoadPath(workPath);
+            var localDirectory = MyUtils.instance().getDownLoadPath(workPath);
 
 
 
 
             // 保持实例当progressCallback对象的实例没丢失，因为除了下载进度，还有解压缩的进度
 
-            string downPath = Path.Combine(localFilePath, fileName);
+            string downPath = Path.Combine(localDirectory, fileName);
 
             if (File.Exists(downPath))
             {
@@ -311,7 +311,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
 
             };
 
-            downloader.DownloadFileTaskAsync(urlInfoExtra.DownUrl, new DirectoryInfo(localFilePath));
+            downloader.DownloadFileTaskAsync(urlInfoExtra.DownUrl, new DirectoryInfo(localDirectory));
 
         }
         public async void CancelAsync(object downloader)
