@@ -162,8 +162,8 @@ public partial class App
 
     private void GetProjectIdFromUri(string uri)
     {
-        Uri uri1= new Uri(uri);
-        var queryParams = System.Web.HttpUtility.ParseQueryString(uri1.Query);
+        Uri parsedUri= new Uri(uri);
+        var queryParams = System.Web.HttpUtility.ParseQueryString(parsedUri.Query);
 
         // 从查询参数中获取所需的值
         string projectid = queryParams["projectid"];

@@ -15,9 +15,9 @@ namespace Wpf.Ui.Demo.Mvvm.Converter
         {
             // 获取绑定的ID
             string id = (string)value;
-            var p = string.IsNullOrEmpty(id) ? null : MyUtils.instance().downloadingProject.FirstOrDefault(item => item.projectItem._id.Equals(id));
+            var selectDownUrl = string.IsNullOrEmpty(id) ? null : MyUtils.instance().downloadingProject.FirstOrDefault(item => item.projectItem._id.Equals(id));
             // 判断是否是正在下载的ID，返回对应的显示状态
-            if (p!=null)
+            if (selectDownUrl!=null)
             {
                 return Visibility.Visible;
             }

@@ -575,9 +575,9 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                                 if (response.IsSuccessStatusCode)
                                 {
                                     dynamic res = JsonConvert.DeserializeObject<dynamic>(body);
-                                    string s= res.fileUrl;
-                                    string sr = res.compressedFileUrl;
-                                    return (true, s, sr);
+                                    string fileUrl= res.fileUrl;
+                                    string compressedFileUrl = res.compressedFileUrl;
+                                    return (true, fileUrl, compressedFileUrl);
                                 }
                                 else
                                 {

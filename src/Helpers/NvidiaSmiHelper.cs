@@ -55,23 +55,23 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
             var gpus = new List<GpuInfo>();
             foreach (var line in (output ?? "").Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
             {
-                var f = line.Split(',').Select(s => s.Trim()).ToArray();
-                if (f.Length != 9 || !double.TryParse(f[2].Split(' ')[0], NumberStyles.Float, CultureInfo.InvariantCulture, out double mib))
+                var fields = line.Split(',').Select(s => s.Trim()).ToArray();
+                if (fields.Length != 9 || !double.TryParse(fields[2].Split(' ')[0], NumberStyles.Float, CultureInfo.InvariantCulture, out double mib))
                 {
                     continue;
                 }
                 gpus.Add(new GpuInfo
                 {
-                    name = f[0],
-                    driver_version = f[1],
-                    memory_total = f[2],
+                    name = fields[0],
+                    driver_version = fields[1],
+                    memory_total = fields[2],
                     memory_total_num = Math.Round(mib / 1024, 1),
-                    memory_used = f[3],
-                    memory_free = f[4],
-                    temperature_gpu = f[5],
-                    clocks_current_sm = f[6],
-                    power_draw = f[7],
-                    compute_mode = f[8]
+                    memory_used = fields[3],
+                    memory_free = fields[4],
+                    temperature_gpu = fields[5],
+                    clocks_current_sm = fields[6],
+                    power_draw = fields[7],
+                    compute_mode = fields[8]
                 });
             }
             return gpus;
