@@ -784,12 +784,11 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                         handler.InnerHandler = clientHandler;
                         using (var httpClient = new HttpClient(handler))
                         {
-                            var response =GlobalData.ProjectsNumUser+"/"+uid;
-                            HttpResponseMessage responses = await httpClient.GetAsync(response);
-                            if (responses.IsSuccessStatusCode)
+                            HttpResponseMessage response = await httpClient.GetAsync(GlobalData.ProjectsNumUser+"/"+uid);
+                            if (response.IsSuccessStatusCode)
                             {
                                 var responseObject =
-                                    JsonConvert.DeserializeObject<Dictionary<string, string>>(await responses.Content.ReadAsStringAsync());
+                                    JsonConvert.DeserializeObject<Dictionary<string, string>>(await response.Content.ReadAsStringAsync());
                                 if (responseObject != null && responseObject.TryGetValue("data", out string data))
                                 {
                                     return int.Parse(data);
@@ -936,8 +935,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                                     JsonConvert.DeserializeObject<Dictionary<string, string>>(body);
                                 if (responseObject != null && responseObject.TryGetValue("data", out string data))
                                 {
-                                    var datas = CacheManager.instance().DecryptString(data);
-                                    modelsRep = JsonConvert.DeserializeObject<List<Model>>(datas);
+                                    modelsRep = JsonConvert.DeserializeObject<List<Model>>(CacheManager.instance().DecryptString(data));
                                     CacheManager.instance().SaveToCache("ModelsRep",JsonConvert.SerializeObject(modelsRep));
                                 }
                             }
@@ -1308,8 +1306,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                                     JsonConvert.DeserializeObject<Dictionary<string, string>>(body);
                                 if (responseObject != null && responseObject.TryGetValue("data", out string data))
                                 {
-                                    var datas=CacheManager.instance().DecryptString(data);
-                                    _comfyUIs= JsonConvert.DeserializeObject<List<ComfyUI>>(datas);
+                                    _comfyUIs= JsonConvert.DeserializeObject<List<ComfyUI>>(CacheManager.instance().DecryptString(data));
                                     CacheManager.instance().SaveToCache("ComfyUIEnvs",JsonConvert.SerializeObject(_comfyUIs));
                                 }
                             }
