@@ -81,7 +81,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                     Application.Current.Dispatcher.Invoke(async () =>
                     {
                         downInfo.Progress = Math.Round(e.ProgressPercentage, 2, MidpointRounding.AwayFromZero);
-                        if (Convert.ToDouble(downInfo.Progress) > 99.9)
+                        if (downInfo.Progress > 99.9)
                         {
                             downInfo.TextInfo = "正在校验文件...（考验磁盘性能，固态盘可加速）";
                         }
