@@ -45,8 +45,8 @@ public static class ProcessExtensions
 	{
 		try
 		{
-			IntPtr intPtr = NativeMethods.OpenProcess(ProcessAccessRights.QueryLimitedInformation, bInheritHandle: false, process.Id);
-			if (intPtr == IntPtr.Zero)
+			IntPtr processHandle = NativeMethods.OpenProcess(ProcessAccessRights.QueryLimitedInformation, bInheritHandle: false, process.Id);
+			if (processHandle == IntPtr.Zero)
 			{
 				throw new Win32Exception();
 			}
@@ -54,7 +54,7 @@ public static class ProcessExtensions
 			{
 				PROCESS_BASIC_INFORMATION processInformation = default(PROCESS_BASIC_INFORMATION);
 
-				if (NtQueryInformationProcess(intPtr, 0, ref processInformation, Marshal.SizeOf(processInformation), out var _) != 0)
+				if (NtQueryInformationProcess(processHandle, 0, ref processInformation, Marshal.SizeOf(processInformation), out var _) != 0)
 				{
 					throw new Win32Exception();
 				}
@@ -62,7 +62,7 @@ public static class ProcessExtensions
 			}
 			finally
 			{
-				NativeMethods.CloseHandle(intPtr);
+				NativeMethods.CloseHandle(processHandle);
 			}
 		}
 		catch
