@@ -75,13 +75,13 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                         {
                             httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", instance().CurUser.token);
                         }
-                        var response =url;
-                        if (response.Equals(GlobalData.PublishProjectUrl))
+                        var requestUrl =url;
+                        if (requestUrl.Equals(GlobalData.PublishProjectUrl))
                         {
-                            response = GlobalData.PublishProjectUrlsAliyun;
+                            requestUrl = GlobalData.PublishProjectUrlsAliyun;
                         }
 
-                            string responseBody = await httpClient.GetStringAsync(response);
+                            string responseBody = await httpClient.GetStringAsync(requestUrl);
                             var responseObject =
                                 JsonConvert.DeserializeObject<Dictionary<string, string>>(responseBody);
                             if (responseObject != null && responseObject.TryGetValue("data", out string data))
@@ -115,7 +115,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
             }
             catch (Exception e)
             {
-                CacheManager.cleaCache();
+                CacheManager.clearCache();
             }
             return ProjectListMap.ContainsKey(url) ? ProjectListMap[url] : null;
             
@@ -575,9 +575,9 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                                 if (response.IsSuccessStatusCode)
                                 {
                                     dynamic res = JsonConvert.DeserializeObject<dynamic>(body);
-                                    string s= res.fileUrl;
-                                    string sr = res.compressedFileUrl;
-                                    return (true, s, sr);
+                                    string fileUrl= res.fileUrl;
+                                    string compressedFileUrl = res.compressedFileUrl;
+                                    return (true, fileUrl, compressedFileUrl);
                                 }
                                 else
                                 {
@@ -784,12 +784,11 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                         handler.InnerHandler = clientHandler;
                         using (var httpClient = new HttpClient(handler))
                         {
-                            var response =GlobalData.ProjectsNumUser+"/"+uid;
-                            HttpResponseMessage responses = await httpClient.GetAsync(response);
-                            if (responses.IsSuccessStatusCode)
+                            HttpResponseMessage response = await httpClient.GetAsync(GlobalData.ProjectsNumUser+"/"+uid);
+                            if (response.IsSuccessStatusCode)
                             {
                                 var responseObject =
-                                    JsonConvert.DeserializeObject<Dictionary<string, string>>(await responses.Content.ReadAsStringAsync());
+                                    JsonConvert.DeserializeObject<Dictionary<string, string>>(await response.Content.ReadAsStringAsync());
                                 if (responseObject != null && responseObject.TryGetValue("data", out string data))
                                 {
                                     return int.Parse(data);
@@ -936,8 +935,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                                     JsonConvert.DeserializeObject<Dictionary<string, string>>(body);
                                 if (responseObject != null && responseObject.TryGetValue("data", out string data))
                                 {
-                                    var datas = CacheManager.instance().DecryptString(data);
-                                    modelsRep = JsonConvert.DeserializeObject<List<Model>>(datas);
+                                    modelsRep = JsonConvert.DeserializeObject<List<Model>>(CacheManager.instance().DecryptString(data));
                                     CacheManager.instance().SaveToCache("ModelsRep",JsonConvert.SerializeObject(modelsRep));
                                 }
                             }
@@ -1308,8 +1306,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                                     JsonConvert.DeserializeObject<Dictionary<string, string>>(body);
                                 if (responseObject != null && responseObject.TryGetValue("data", out string data))
                                 {
-                                    var datas=CacheManager.instance().DecryptString(data);
-                                    _comfyUIs= JsonConvert.DeserializeObject<List<ComfyUI>>(datas);
+                                    _comfyUIs= JsonConvert.DeserializeObject<List<ComfyUI>>(CacheManager.instance().DecryptString(data));
                                     CacheManager.instance().SaveToCache("ComfyUIEnvs",JsonConvert.SerializeObject(_comfyUIs));
                                 }
                             }

@@ -592,7 +592,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                 {
                     // 如果是 URL 格式，使用转换类来获取本地路径
                     var converter = new CachedImageConverter();
-                    var localPath = converter.ConvertAndCacheAsync(resourcePath);
+                    var localPath = converter.ConvertAndCache(resourcePath);
 
                     if (!string.IsNullOrEmpty(localPath))
                     {
@@ -846,7 +846,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
                     }
 
 
-                    ExcuteFile.instance.RunComfyUI(new Action<dynamic>((myProcess) =>
+                    ExecuteFile.instance.RunComfyUI(new Action<dynamic>((myProcess) =>
                     {
                         // 进程结束时执行的方法
                         engineItem.process = myProcess;
@@ -882,7 +882,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
             {
                 if (btnInfo.RunProcess == null)
                 {
-                    ExcuteFile.RunScriptOrBatchFileAsync(CurProjectItem, btnInfo, new Action<dynamic>(async (myProcess) =>
+                    ExecuteFile.RunScriptOrBatchFileAsync(CurProjectItem, btnInfo, new Action<dynamic>(async (myProcess) =>
                     {
                         // 进程结束时执行的方法
                         btnInfo.RunProcess = myProcess;
@@ -1003,7 +1003,7 @@ namespace Wpf.Ui.Demo.Mvvm.Helpers
 
 
 
-        public List<SelectDownUrl> dowingProject = new List<SelectDownUrl>();
+        public List<SelectDownUrl> downloadingProject = new List<SelectDownUrl>();
 
         public Dictionary<string, object> RunningDic = new Dictionary<string, object>();
 

@@ -515,7 +515,7 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
             //如果没有运行过，则执行执行
             if (btnInfo.RunProcess == null)
             {
-                ExcuteFile.RunScriptOrBatchFileAsync(itemData, btnInfo, _myProcess =>
+                ExecuteFile.RunScriptOrBatchFileAsync(itemData, btnInfo, _myProcess =>
                 //在代码中启动一个新的进程并执行外部命令 
                 {
                     btnInfo.RunProcess = _myProcess;
@@ -567,7 +567,7 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
         [RelayCommand]
         public void OnPauseDown(UrlInfoExtra urlInfoExtra)
         {
-            NetUtils.instance().PauseAsync(urlInfoExtra.DownProcess);
+            NetUtils.instance().Pause(urlInfoExtra.DownProcess);
             urlInfoExtra.DownStatus = "已暂停";
         }
 
@@ -579,7 +579,7 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
         [RelayCommand]
         public void OnResumeDown(UrlInfoExtra urlInfoExtra)
         {
-            NetUtils.instance().ResumeAsync(urlInfoExtra.DownProcess);
+            NetUtils.instance().Resume(urlInfoExtra.DownProcess);
             urlInfoExtra.DownStatus = "下载中...";
         }
 
@@ -680,7 +680,7 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
                 {
                 }
 
-                ExcuteFile.instance.RunComfyUI(myProcess =>
+                ExecuteFile.instance.RunComfyUI(myProcess =>
                   {
                       _myProcess = (System.Diagnostics.Process)myProcess;
                   }, "0", "8188", "0", "8188");
