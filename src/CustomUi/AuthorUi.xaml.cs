@@ -187,7 +187,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
         #region qr upload
 
         //文件类型检查
-        private bool IsCompressedFile(string filePath)
+        private bool IsImageFile(string filePath)
         {
             string extension = System.IO.Path.GetExtension(filePath).ToLower();
             return extension == ".jpg" || extension == ".jpeg" || extension == ".png" || extension == ".webp";
@@ -203,7 +203,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
             if (e.Data.GetDataPresent(System.Windows.DataFormats.FileDrop))
             {
                 string[] files = e.Data.GetData(System.Windows.DataFormats.FileDrop) as string[];
-                if (files != null && files.Any(IsCompressedFile))
+                if (files != null && files.Any(IsImageFile))
                 {
                     e.Effects = System.Windows.DragDropEffects.Copy;
                     PosterTips.Text = "松开上传图片";
@@ -228,7 +228,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                 if (files != null)
                 {
                     // 只上传第一张图片
-                    foreach (string file in files.Where(IsCompressedFile).Take(1))
+                    foreach (string file in files.Where(IsImageFile).Take(1))
                     {
                         HandleFile(file);
                     }
@@ -246,7 +246,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                 if (openFileDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                 {
                     string filePath = openFileDialog.FileName;
-                    if (IsCompressedFile(filePath))
+                    if (IsImageFile(filePath))
                     {
                         HandleFile(filePath);
                     }

@@ -76,7 +76,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
         }
 
         // 检查压缩文件格式
-        private bool IsCompressedFile(string filePath)
+        private bool IsImageFile(string filePath)
         {
             var extension = System.IO.Path.GetExtension(filePath).ToLower();
             return extension == ".jpg" || extension == ".jpeg" ||extension == ".png"|| extension == ".webp";
@@ -93,7 +93,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
             if (e.Data.GetDataPresent(System.Windows.DataFormats.FileDrop))
             {
                 var files = e.Data.GetData(System.Windows.DataFormats.FileDrop) as string[];
-                if (files != null && files.Any(IsCompressedFile))
+                if (files != null && files.Any(IsImageFile))
                 {
                     // 如果拖动的文件中包含压缩文件，则显示复制指示符
                     e.Effects = System.Windows.DragDropEffects.Copy;
@@ -120,7 +120,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                 if (files != null)
                 {
                     // 只上传第一张图片
-                    foreach (var file in files.Where(IsCompressedFile).Take(1))
+                    foreach (var file in files.Where(IsImageFile).Take(1))
                     {
                         HandleFile(file);
                     }
@@ -137,7 +137,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                 if (openFileDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                 {
                     var filePath = openFileDialog.FileName;
-                    if (IsCompressedFile(filePath))
+                    if (IsImageFile(filePath))
                     {
                         HandleFile(filePath);
                     }

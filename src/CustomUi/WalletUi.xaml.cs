@@ -56,7 +56,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
             base.OnButtonClick(button);
         }
 
-        private bool IsCompressedFile(string filePath)
+        private bool IsImageFile(string filePath)
         {
             var extension = Path.GetExtension(filePath).ToLower();
             return extension == ".jpg" || extension == ".jpeg" || extension == ".png" || extension == ".webp";
@@ -72,7 +72,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
             if (e.Data.GetDataPresent(DataFormats.FileDrop))
             {
                 var files = e.Data.GetData(DataFormats.FileDrop) as string[];
-                if (files != null && files.Any(file => IsCompressedFile(file)))
+                if (files != null && files.Any(file => IsImageFile(file)))
                 {
                     e.Effects = DragDropEffects.Copy;
                     PosterTips.Text = "松开上传图片";
@@ -97,7 +97,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                 if (files != null)
                 {
                     // 只上传第一张图片
-                    foreach (var file in files.Where(IsCompressedFile).Take(1))
+                    foreach (var file in files.Where(IsImageFile).Take(1))
                     {
                         HandleFile(file);
                     }
@@ -114,7 +114,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                 if (openFileDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                 {
                     var filePath = openFileDialog.FileName;
-                    if (IsCompressedFile(filePath))
+                    if (IsImageFile(filePath))
                     {
                         HandleFile(filePath);
                     }
