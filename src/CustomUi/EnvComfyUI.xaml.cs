@@ -92,24 +92,24 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
             {
                 string  downDirectory = Path.Combine(MyUtils.instance().getDownLoadPath(null), "comfyui");
                 string   fileName = MyUtils.instance().GetFileNameFromUrl(ComfyUIBean.url);
-                DownInfo currentDowInfo = new DownInfo() { TextInfo = "", Name = "环境包", Progress = 0, Speed = "", TotalProgress = "", DownProcess = null };
-                ComfyUIBean.downInfo = currentDowInfo;
-                NetUtils.instance().downFile(ComfyUIBean.url, downDirectory, ComfyUIBean.hash, currentDowInfo, async (DownInfo info) =>
+                DownInfo currentDownInfo = new DownInfo() { TextInfo = "", Name = "环境包", Progress = 0, Speed = "", TotalProgress = "", DownProcess = null };
+                ComfyUIBean.downInfo = currentDownInfo;
+                NetUtils.instance().downFile(ComfyUIBean.url, downDirectory, ComfyUIBean.hash, currentDownInfo, async (DownInfo info) =>
                 {
-                    currentDowInfo = info;
+                    currentDownInfo = info;
                     if (info.Status == "success" || info.Status == "fail" || info.Status == "cancel")
                     {
                         if (info.Status == "success")
                         {
-                            currentDowInfo.TextInfo = "解压中...";
+                            currentDownInfo.TextInfo = "解压中...";
                             string ToPath = Path.Combine(MyUtils.instance().getAiPath(), "comfyui");
                             string zipFile = Path.Combine(downDirectory, fileName);
                             await DeleteComfyUIEnv(ComfyUIBean.name);
                             NetUtils.instance().decompression(zipFile, ToPath, (zipProgress) =>
                             {
                                 CacheManager.instance().SaveToCache("comfyui_" + ComfyUIBean.name, ComfyUIBean.version);
-                                currentDowInfo.TextInfo = "解压完成";
-                                currentDowInfo.DownProcess = null;
+                                currentDownInfo.TextInfo = "解压完成";
+                                currentDownInfo.DownProcess = null;
                                 ComfyUIBean.downInfo = null;
                                 ComfyUIBean.newest = true;
                                 ComfyUIBean.LocalVersion = "";

@@ -638,7 +638,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                 }
 
                 string fileName = MyUtils.instance().GetFileNameFromUrl(modeItem.url);
-                DownInfo currentDowInfo = new DownInfo
+                DownInfo currentDownInfo = new DownInfo
                 {
                     TextInfo = "",
                     Name = fileName,
@@ -649,9 +649,9 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                 };
                 try
                 {
-                    NetUtils.instance().downFile(modeItem.url, modelTargetDirectory, modeItem.hash, currentDowInfo, (info) =>
+                    NetUtils.instance().downFile(modeItem.url, modelTargetDirectory, modeItem.hash, currentDownInfo, (info) =>
                         {
-                            currentDowInfo = info;
+                            currentDownInfo = info;
                             if (info.Status == "success" || info.Status == "fail" || info.Status == "cancel")
                             {
                                 if (info.Status == "cancel")
@@ -669,7 +669,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                 Application.Current.Dispatcher.Invoke(() =>
                 {
                     DownText.Text = "模型下载剩余：" + downStack.Count;
-                    DownInfoList.Add(currentDowInfo);
+                    DownInfoList.Add(currentDownInfo);
                     DownList1.ItemsSource = DownInfoList;
                 });
             }
@@ -714,7 +714,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                     finish();
                     continue;
                 }
-                DownInfo currentDowInfo = new DownInfo
+                DownInfo currentDownInfo = new DownInfo
                 {
                     TextInfo = "",
                     Name = currentPath,
@@ -723,27 +723,27 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                     TotalProgress = "",
                     DownProcess = null
                 };
-                DownInfoList.Add(currentDowInfo);
+                DownInfoList.Add(currentDownInfo);
 
                 try
                 {
                     string downDirectory = Path.Combine(MyUtils.instance().getDownLoadPath(null), "comfyui");
-                    NetUtils.instance().downFile(modeItem.url, downDirectory, modeItem.hash, currentDowInfo, (info) =>
+                    NetUtils.instance().downFile(modeItem.url, downDirectory, modeItem.hash, currentDownInfo, (info) =>
                         {
-                            currentDowInfo = info;
+                            currentDownInfo = info;
                             if (info.Status == "success" || info.Status == "fail" || info.Status == "cancel")
                             {
                                 if (info.Status == "success")
                                 {
-                                    currentDowInfo.TextInfo = "解压中...";
+                                    currentDownInfo.TextInfo = "解压中...";
                                     string fileName = MyUtils.instance().GetFileNameFromUrl(modeItem.url);
                                     string zipFileNameWithoutExt = Path.GetFileNameWithoutExtension(fileName);
                                     string ExtractDir = Path.Combine(MyUtils.instance().getAiPath(), "comfyui", "ComfyUI", "custom_nodes");
                                     var zipPath = Path.Combine(downDirectory, fileName);
                                     NetUtils.instance().decompression(zipPath, Path.Combine(ExtractDir, zipFileNameWithoutExt), (zipProgress) =>
                                     {
-                                        currentDowInfo.TextInfo = "解压完成";
-                                        currentDowInfo.DownProcess = null;
+                                        currentDownInfo.TextInfo = "解压完成";
+                                        currentDownInfo.DownProcess = null;
                                         //完成处理
                                         finish();
                                     });
@@ -806,7 +806,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
             foreach (string currentPath in lines)
             {
 
-                DownInfo currentDowInfo = new DownInfo
+                DownInfo currentDownInfo = new DownInfo
                 {
                     TextInfo = "",
                     Name = "工作流",
@@ -815,7 +815,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                     TotalProgress = "",
                     DownProcess = null
                 };
-                DownInfoList.Add(currentDowInfo);
+                DownInfoList.Add(currentDownInfo);
 
                 try
                 {
@@ -826,21 +826,21 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                         finish();
                         continue;
                     }
-                    NetUtils.instance().downFile(modeItem.url, workflowDirectory, modeItem.hash, currentDowInfo, (info) =>
+                    NetUtils.instance().downFile(modeItem.url, workflowDirectory, modeItem.hash, currentDownInfo, (info) =>
                         {
-                            currentDowInfo = info;
+                            currentDownInfo = info;
                             if (info.Status == "success" || info.Status == "fail" || info.Status == "cancel")
                             {
                                 if (info.Status == "success")
                                 {
-                                    currentDowInfo.TextInfo = "解压中...";
+                                    currentDownInfo.TextInfo = "解压中...";
                                     string fileName = MyUtils.instance().GetFileNameFromUrl(modeItem.url);
                                     string zipFileNameWithoutExt = Path.GetFileNameWithoutExtension(fileName);
                                     var zipPath = Path.Combine(workflowDirectory, fileName);
                                     NetUtils.instance().decompression(zipPath, workflowDirectory, (zipProgress) =>
                                     {
-                                        currentDowInfo.TextInfo = "解压完成";
-                                        currentDowInfo.DownProcess = null;
+                                        currentDownInfo.TextInfo = "解压完成";
+                                        currentDownInfo.DownProcess = null;
                                         // 删除压缩文件
                                         File.Delete(zipPath);
                                         //完成处理
@@ -903,7 +903,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                     finish();
                     continue;
                 }
-                DownInfo currentDowInfo = new DownInfo
+                DownInfo currentDownInfo = new DownInfo
                 {
                     TextInfo = "",
                     Name = currentPath,
@@ -912,26 +912,26 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                     TotalProgress = "",
                     DownProcess = null
                 };
-                DownInfoList.Add(currentDowInfo);
+                DownInfoList.Add(currentDownInfo);
                 try
                 {
                     string downDirectory = Path.Combine(MyUtils.instance().getDownLoadPath(null), "comfyui");
-                    NetUtils.instance().downFile(modeItem.url, downDirectory, modeItem.hash, currentDowInfo, (info) =>
+                    NetUtils.instance().downFile(modeItem.url, downDirectory, modeItem.hash, currentDownInfo, (info) =>
                         {
-                            currentDowInfo = info;
+                            currentDownInfo = info;
                             if (info.Status == "success" || info.Status == "fail" || info.Status == "cancel")
                             {
                                 if (info.Status == "success")
                                 {
-                                    currentDowInfo.TextInfo = "解压中...";
+                                    currentDownInfo.TextInfo = "解压中...";
                                     string fileName = MyUtils.instance().GetFileNameFromUrl(modeItem.url);
                                     string zipFileNameWithoutExt = Path.GetFileNameWithoutExtension(fileName);
                                     string ExtractDir = Path.Combine(MyUtils.instance().getAiPath(), "comfyui");
                                     var zipPath = Path.Combine(downDirectory, fileName);
                                     NetUtils.instance().decompression(zipPath, ExtractDir, (zipProgress) =>
                                     {
-                                        currentDowInfo.TextInfo = "解压完成";
-                                        currentDowInfo.DownProcess = null;
+                                        currentDownInfo.TextInfo = "解压完成";
+                                        currentDownInfo.DownProcess = null;
                                         //完成处理
                                         finish();
                                     });
