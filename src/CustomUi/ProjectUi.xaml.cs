@@ -622,8 +622,8 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                     });
                     return;
                 }
-                Model? modeItem = modelList.Find(item => item.path.Equals(currentPath));
-                if (modeItem == null)
+                Model? modelItem = modelList.Find(item => item.path.Equals(currentPath));
+                if (modelItem == null)
                 {
                     MessageBox.Show("请联系客服解决", currentPath + "模型丢失");
                     updateDown();
@@ -637,7 +637,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                     return;
                 }
 
-                string fileName = MyUtils.instance().GetFileNameFromUrl(modeItem.url);
+                string fileName = MyUtils.instance().GetFileNameFromUrl(modelItem.url);
                 DownInfo currentDownInfo = new DownInfo
                 {
                     TextInfo = "",
@@ -649,7 +649,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                 };
                 try
                 {
-                    NetUtils.instance().downFile(modeItem.url, modelTargetDirectory, modeItem.hash, currentDownInfo, (info) =>
+                    NetUtils.instance().downFile(modelItem.url, modelTargetDirectory, modelItem.hash, currentDownInfo, (info) =>
                         {
                             currentDownInfo = info;
                             if (info.Status == "success" || info.Status == "fail" || info.Status == "cancel")
@@ -707,8 +707,8 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
             };
             foreach (string currentPath in lines)
             {
-                Model? modeItem = modelList.Find(item => item.path.Equals(currentPath));
-                if (modeItem == null)
+                Model? modelItem = modelList.Find(item => item.path.Equals(currentPath));
+                if (modelItem == null)
                 {
                     MessageBox.Show("请联系客服解决", currentPath + "节点丢失");
                     finish();
@@ -728,7 +728,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                 try
                 {
                     string downDirectory = Path.Combine(MyUtils.instance().getDownLoadPath(null), "comfyui");
-                    NetUtils.instance().downFile(modeItem.url, downDirectory, modeItem.hash, currentDownInfo, (info) =>
+                    NetUtils.instance().downFile(modelItem.url, downDirectory, modelItem.hash, currentDownInfo, (info) =>
                         {
                             currentDownInfo = info;
                             if (info.Status == "success" || info.Status == "fail" || info.Status == "cancel")
@@ -736,7 +736,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                                 if (info.Status == "success")
                                 {
                                     currentDownInfo.TextInfo = "解压中...";
-                                    string fileName = MyUtils.instance().GetFileNameFromUrl(modeItem.url);
+                                    string fileName = MyUtils.instance().GetFileNameFromUrl(modelItem.url);
                                     string zipFileNameWithoutExt = Path.GetFileNameWithoutExtension(fileName);
                                     string ExtractDir = Path.Combine(MyUtils.instance().getAiPath(), "comfyui", "ComfyUI", "custom_nodes");
                                     var zipPath = Path.Combine(downDirectory, fileName);
@@ -819,14 +819,14 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
 
                 try
                 {
-                    Model? modeItem = modelList.Find(item => item.path.Equals(currentPath));
-                    if (modeItem == null)
+                    Model? modelItem = modelList.Find(item => item.path.Equals(currentPath));
+                    if (modelItem == null)
                     {
                         MessageBox.Show(currentPath, "工作流未上传");
                         finish();
                         continue;
                     }
-                    NetUtils.instance().downFile(modeItem.url, workflowDirectory, modeItem.hash, currentDownInfo, (info) =>
+                    NetUtils.instance().downFile(modelItem.url, workflowDirectory, modelItem.hash, currentDownInfo, (info) =>
                         {
                             currentDownInfo = info;
                             if (info.Status == "success" || info.Status == "fail" || info.Status == "cancel")
@@ -834,7 +834,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                                 if (info.Status == "success")
                                 {
                                     currentDownInfo.TextInfo = "解压中...";
-                                    string fileName = MyUtils.instance().GetFileNameFromUrl(modeItem.url);
+                                    string fileName = MyUtils.instance().GetFileNameFromUrl(modelItem.url);
                                     string zipFileNameWithoutExt = Path.GetFileNameWithoutExtension(fileName);
                                     var zipPath = Path.Combine(workflowDirectory, fileName);
                                     NetUtils.instance().decompression(zipPath, workflowDirectory, (zipProgress) =>
@@ -896,8 +896,8 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
             };
             foreach (string currentPath in lines)
             {
-                Model? modeItem = modelList.Find(item => item.path.Equals(currentPath));
-                if (modeItem == null)
+                Model? modelItem = modelList.Find(item => item.path.Equals(currentPath));
+                if (modelItem == null)
                 {
                     MessageBox.Show("请联系客服解决", currentPath + "模型丢失");
                     finish();
@@ -916,7 +916,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                 try
                 {
                     string downDirectory = Path.Combine(MyUtils.instance().getDownLoadPath(null), "comfyui");
-                    NetUtils.instance().downFile(modeItem.url, downDirectory, modeItem.hash, currentDownInfo, (info) =>
+                    NetUtils.instance().downFile(modelItem.url, downDirectory, modelItem.hash, currentDownInfo, (info) =>
                         {
                             currentDownInfo = info;
                             if (info.Status == "success" || info.Status == "fail" || info.Status == "cancel")
@@ -924,7 +924,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                                 if (info.Status == "success")
                                 {
                                     currentDownInfo.TextInfo = "解压中...";
-                                    string fileName = MyUtils.instance().GetFileNameFromUrl(modeItem.url);
+                                    string fileName = MyUtils.instance().GetFileNameFromUrl(modelItem.url);
                                     string zipFileNameWithoutExt = Path.GetFileNameWithoutExtension(fileName);
                                     string ExtractDir = Path.Combine(MyUtils.instance().getAiPath(), "comfyui");
                                     var zipPath = Path.Combine(downDirectory, fileName);
