@@ -684,11 +684,11 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
 
         private void downNodes(string Url)
         {
-            int finisCount = 0;
+            int finishCount = 0;
             string[] lines = Url.Split(Environment.NewLine);
             Action finish = () =>
             {
-                if (Interlocked.Increment(ref finisCount) == lines.Length)
+                if (Interlocked.Increment(ref finishCount) == lines.Length)
                 {
                     if (Interlocked.Increment(ref CurCount) >= TotalCount)
                     {
@@ -774,7 +774,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
         //下载工作流json文件
         private void downWorkflow(string Url)
         {
-            int finisCount = 0;
+            int finishCount = 0;
             string[] lines = Url.Split(Environment.NewLine);
             string workflowBaseDirectory = Path.Combine(MyUtils.instance().getAiPath(), "comfyui", "workflow");
             string workflowDirectory = Path.Combine(workflowBaseDirectory, CurProjectItem.WorkPath);
@@ -786,7 +786,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
             Action finish = () =>
             {
                 //增加已下载数量
-                if (Interlocked.Increment(ref finisCount) == lines.Length)
+                if (Interlocked.Increment(ref finishCount) == lines.Length)
                 {
                     if (Interlocked.Increment(ref CurCount) >= TotalCount)
                     {
@@ -873,11 +873,11 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
         // 下载hf模型
         private void downHF(string Url)
         {
-            int finisCount = 0;
+            int finishCount = 0;
             string[] lines = Url.Split(Environment.NewLine);
             Action finish = () =>
             {
-                if (Interlocked.Increment(ref finisCount) == lines.Length)
+                if (Interlocked.Increment(ref finishCount) == lines.Length)
                 {
                     if (Interlocked.Increment(ref CurCount) >= TotalCount)
                     {
@@ -1120,7 +1120,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
             {
                 _urlInfo.UrlInfoExtras.Add(new UrlInfoExtra { Name = _urlInfo.Name, DownUrl = _urlInfo.Url });
             }
-            int finisCount = 0;
+            int finishCount = 0;
             bool failed = false;
             for (int i = 0; i < _urlInfo.UrlInfoExtras.Count; i++)
             {
@@ -1135,7 +1135,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                      urlInfoExtraItem.DownProcess = null;
                      urlInfoExtraItem.DownStatus = null;
                      //增加已下载数量，全部结束才完成处理
-                     if (Interlocked.Increment(ref finisCount) >= _urlInfo.UrlInfoExtras.Count)
+                     if (Interlocked.Increment(ref finishCount) >= _urlInfo.UrlInfoExtras.Count)
                      {
                          // 成功与否都移出下载中；任一部分失败即为安装失败
                          {
