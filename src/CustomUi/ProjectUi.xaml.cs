@@ -1057,8 +1057,8 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
         {
             if (CurProjectItem.IsComfyui)
             {
-                string komfyPath = Path.Combine(MyUtils.instance().getAiPath(), "comfyui", "workflow", CurProjectItem.WorkPath);
-                System.Diagnostics.Process.Start("explorer.exe", komfyPath);
+                string comfyPath = Path.Combine(MyUtils.instance().getAiPath(), "comfyui", "workflow", CurProjectItem.WorkPath);
+                System.Diagnostics.Process.Start("explorer.exe", comfyPath);
             }
             else
             {
