@@ -1394,11 +1394,11 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                     return;
                 }
                 //不存在，启动一个
-                var (comfyClouflaredProcess, port) = await WorkflowHttpServer.instance.StartFrpcProcessAsync(existingEngine.port, OnProjectshareProcessEnded);
+                var (frpcProcess, port) = await WorkflowHttpServer.instance.StartFrpcProcessAsync(existingEngine.port, OnProjectshareProcessEnded);
 
-                if (comfyClouflaredProcess != null)
+                if (frpcProcess != null)
                 {
-                    existingEngine.shareProcess = comfyClouflaredProcess;
+                    existingEngine.shareProcess = frpcProcess;
                     existingEngine.sharePort = port;
                     OnProjectShareStateChanged();
                 }
@@ -1476,11 +1476,11 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                 myProgressBar.Visibility = Visibility.Visible; // 显示进度条
 
                 //查找可用端口，并创建新进程启动frpc映射
-                var (comfyClouflaredProcess, port) = await WorkflowHttpServer.instance.StartFrpcProcessAsync(serverAddress, OnshareProcessEnded);
+                var (frpcProcess, port) = await WorkflowHttpServer.instance.StartFrpcProcessAsync(serverAddress, OnshareProcessEnded);
 
-                if (comfyClouflaredProcess != null)
+                if (frpcProcess != null)
                 {
-                    btnInfo.shareProcess = comfyClouflaredProcess;
+                    btnInfo.shareProcess = frpcProcess;
                     btnInfo.sharePort = port;
                     OnShareStateChanged(btnInfo.sharePort);
                 }
