@@ -1144,10 +1144,10 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                                  CurProjectItem.LocalStatus = null;
                                  DownSP2.Visibility = Visibility.Collapsed;
                                  //从正在下载中移除刚刚下载的
-                                 var existingModelServer = MyUtils.instance().dowingProject.FirstOrDefault(item => item.projectItem._id.Equals(CurProjectItem._id));
-                                 if (existingModelServer != null)
+                                 var selectDownUrl = MyUtils.instance().dowingProject.FirstOrDefault(item => item.projectItem._id.Equals(CurProjectItem._id));
+                                 if (selectDownUrl != null)
                                  {
-                                     MyUtils.instance().dowingProject.Remove(existingModelServer);
+                                     MyUtils.instance().dowingProject.Remove(selectDownUrl);
                                  }
                                  MyUtils.instance().refreshInstalled = true;
                                  refreshDownloaded();
@@ -1224,11 +1224,11 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                     urlInfoExtra.DownStatus = "正在取消，请稍后..";
                     NetUtils.instance().CancelAsync(urlInfoExtra.DownProcess);
                     //从正在下载中移除刚刚下载的
-                    var existingModelServer = MyUtils.instance().dowingProject.FirstOrDefault(item => item.projectItem._id.Equals(CurProjectItem._id));
-                    if (existingModelServer != null)
+                    var selectDownUrl = MyUtils.instance().dowingProject.FirstOrDefault(item => item.projectItem._id.Equals(CurProjectItem._id));
+                    if (selectDownUrl != null)
                     {
                         CurProjectItem.LocalStatus = null;
-                        MyUtils.instance().dowingProject.Remove(existingModelServer);
+                        MyUtils.instance().dowingProject.Remove(selectDownUrl);
                     }
                 }
             }
