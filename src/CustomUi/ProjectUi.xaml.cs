@@ -380,8 +380,8 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
             shouldContinue = true;
             while (shouldContinue)
             {
-                User? is_login = await HttpUtils.instance().GetUser();
-                if (is_login != null)
+                User? user = await HttpUtils.instance().GetUser();
+                if (user != null)
                 {
                     shouldContinue = false;
                     Hide(ContentDialogResult.None);

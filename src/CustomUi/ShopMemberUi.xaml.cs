@@ -307,9 +307,9 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
 
         private async void OpenServiceQr(object sender, RoutedEventArgs e)
         {
-            var europeUser = await HttpUtils.instance().OpenLoginUi(MyUtils.instance().contentDialogService
+            var user = await HttpUtils.instance().OpenLoginUi(MyUtils.instance().contentDialogService
                 .GetContentPresenter());
-            if (europeUser == null)
+            if (user == null)
             {
                 MessageBox.Show("请先登录");
                 return;
