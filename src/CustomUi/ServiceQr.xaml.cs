@@ -70,8 +70,8 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                 var _ = MessageBox.Show("请先登录");
                 return;
             }
-            var _loginUi = new ShopMemberUi(MyUtils.instance().contentDialogService.GetContentPresenter());
-            await _loginUi.ShowAsync();
+            var shopMemberUi = new ShopMemberUi(MyUtils.instance().contentDialogService.GetContentPresenter());
+            await shopMemberUi.ShowAsync();
 
         }
 

@@ -35,8 +35,8 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
 
         private async Task OpenPrivacyCommandAsync(object sender, RoutedEventArgs e)
         {
-            var _loginUi = new TermsOfUseContentDialog(MyUtils.instance().contentDialogService.GetContentPresenter());
-            await _loginUi.ShowAsync();
+            var termsDialog = new TermsOfUseContentDialog(MyUtils.instance().contentDialogService.GetContentPresenter());
+            await termsDialog.ShowAsync();
         }
 
         private void ClearCacheCommand(object sender, RoutedEventArgs e){
@@ -120,8 +120,8 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
         }
 
         private void OpenPrivacy(object sender, RoutedEventArgs e){
-            var _loginUi = new TermsOfUseContentDialog(MyUtils.instance().contentDialogService.GetContentPresenter());
-            _=  _loginUi.ShowAsync();
+            var termsDialog = new TermsOfUseContentDialog(MyUtils.instance().contentDialogService.GetContentPresenter());
+            _=  termsDialog.ShowAsync();
         }
 
         private void CopyDeviceID(object sender, RoutedEventArgs e){
