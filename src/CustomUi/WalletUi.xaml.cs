@@ -185,8 +185,8 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
             tips2.Visibility = Visibility.Collapsed;
             var withdrawal = new Withdrawal();
             withdrawal.amount = money;
-            var withdarwalRes = await HttpUtils.instance().UploadWithdrawal(withdrawal);
-            if(withdarwalRes != null)
+            var withdrawalRes = await HttpUtils.instance().UploadWithdrawal(withdrawal);
+            if(withdrawalRes != null)
             {
                 InputMoney.Text = "0";
                 CurUser.money -= money;
