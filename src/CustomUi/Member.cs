@@ -9,7 +9,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
         public int Money { get; set; }
         public string Percent { get; set; }
         public string? Benefit { get; set; }
-        public string? ProjectCount { get; set; }
+        public string? VipShop { get; set; }
         public string? ServiceQr { get; set; }
     }
 }

@@ -100,7 +100,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                     Money = money[i],
                     Percent = percents[i],
                     Benefit = benefits[i],
-                    ProjectCount = vipShops[i],
+                    VipShop = vipShops[i],
                     ServiceQr = serviceQr[i]
                 });
             }
