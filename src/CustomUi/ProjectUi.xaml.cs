@@ -1048,9 +1048,9 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
         [RelayCommand]
         private async void OpenPageMy(string? Name = null)
         {
-            var item = GPUS_ComboBox.SelectedIndex.ToString();
+            var selectedGpu = GPUS_ComboBox.SelectedIndex.ToString();
             var boot = BootPort.Text.Trim();
-            await MyUtils.instance().BootProjectAsync(this.CurProjectItem, this.CurUser, Name, item, boot);
+            await MyUtils.instance().BootProjectAsync(this.CurProjectItem, this.CurUser, Name, selectedGpu, boot);
 
         }
         private void OpenAIPath(object sender, RoutedEventArgs e)
