@@ -182,8 +182,8 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
             if (CurProjectItem.PosterVideo != null)
             {
                 await Task.Delay(300);
-                CachedImageConverter c = new CachedImageConverter();
-                this.mediaElement.Source = c.Convert(CurProjectItem.PosterVideo, typeof(Uri), null, System.Globalization.CultureInfo.InvariantCulture) as Uri ?? null;
+                CachedImageConverter converter = new CachedImageConverter();
+                this.mediaElement.Source = converter.Convert(CurProjectItem.PosterVideo, typeof(Uri), null, System.Globalization.CultureInfo.InvariantCulture) as Uri ?? null;
                 this.mediaElement.Play();
             }
 
@@ -415,13 +415,13 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
             dialog.Content = panel;
 
             // 按钮样式共用
-            Style bs = CreateButtonStyle();
+            Style buttonStyle = CreateButtonStyle();
 
             // 创建选项按钮
             for (int i = 0; i < UrlList.Count; i++)
             {
                 UrlInfo? option = UrlList[i];
-                Button buttonOption = CreateStyledButton(UrlList[i].Name, bs, (sender, e) =>
+                Button buttonOption = CreateStyledButton(UrlList[i].Name, buttonStyle, (sender, e) =>
                 {
                     userSelection = option;
                     dialog.Close();
