@@ -333,8 +333,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
             myProgressRing.Visibility = Visibility.Visible;
             FileInfo fileInfo = new FileInfo(localFilePath);
             //设置hash值
-            string hashValue = await MyUtils.instance().ComputeHashAsync(localFilePath);
-            comfyUI.hash = hashValue;
+            comfyUI.hash = await MyUtils.instance().ComputeHashAsync(localFilePath);
             comfyUI.size = fileInfo.Length;
             int version;
             if (int.TryParse(DialogHelper.ShowInputDialog(Application.Current.Windows.OfType<MainWindow>().FirstOrDefault(), "请输入版本号", "上个版本：" + comfyUI.version.ToString()), out version))

@@ -132,8 +132,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
             var result = await HttpUtils.instance().UploadFile(filePath);
             if(result.success)
             {
-                var url = result.url;
-                CurUser.WalletQr = url;
+                CurUser.WalletQr = result.url;
                 var res = await HttpUtils.instance().UpdateUser(CurUser);
                 if(res != null)
                 {
