@@ -1469,7 +1469,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
             }
             else
             {
-                serverAddress = DialogHelper.ShowValidatedInputDialog(System.Windows.Application.Current.Windows.OfType<MainWindow>().FirstOrDefault(), "请输入启动成功弹出的网址", "示例：http://127.0.0.1:7860")?.ToString();
+                serverAddress = DialogHelper.ShowValidatedInputDialog(System.Windows.Application.Current.Windows.OfType<MainWindow>().FirstOrDefault(), "请输入启动成功弹出的网址", "示例：http://127.0.0.1:7860");
             }
             if (serverAddress != null)
             {
