@@ -182,8 +182,8 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
             if (CurProjectItem.PosterVideo != null)
             {
                 await Task.Delay(300);
-                CachedImageConverter c = new CachedImageConverter();
-                this.mediaElement.Source = c.Convert(CurProjectItem.PosterVideo, typeof(Uri), null, System.Globalization.CultureInfo.InvariantCulture) as Uri ?? null;
+                CachedImageConverter converter = new CachedImageConverter();
+                this.mediaElement.Source = converter.Convert(CurProjectItem.PosterVideo, typeof(Uri), null, System.Globalization.CultureInfo.InvariantCulture) as Uri ?? null;
                 this.mediaElement.Play();
             }
 
@@ -380,8 +380,8 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
             shouldContinue = true;
             while (shouldContinue)
             {
-                User? is_login = await HttpUtils.instance().GetUser();
-                if (is_login != null)
+                User? user = await HttpUtils.instance().GetUser();
+                if (user != null)
                 {
                     shouldContinue = false;
                     Hide(ContentDialogResult.None);
@@ -415,13 +415,13 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
             dialog.Content = panel;
 
             // 按钮样式共用
-            Style bs = CreateButtonStyle();
+            Style buttonStyle = CreateButtonStyle();
 
             // 创建选项按钮
             for (int i = 0; i < UrlList.Count; i++)
             {
                 UrlInfo? option = UrlList[i];
-                Button buttonOption = CreateStyledButton(UrlList[i].Name, bs, (sender, e) =>
+                Button buttonOption = CreateStyledButton(UrlList[i].Name, buttonStyle, (sender, e) =>
                 {
                     userSelection = option;
                     dialog.Close();
@@ -622,8 +622,8 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                     });
                     return;
                 }
-                Model? modeItem = modelList.Find(item => item.path.Equals(currentPath));
-                if (modeItem == null)
+                Model? modelItem = modelList.Find(item => item.path.Equals(currentPath));
+                if (modelItem == null)
                 {
                     MessageBox.Show("请联系客服解决", currentPath + "模型丢失");
                     updateDown();
@@ -637,8 +637,8 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                     return;
                 }
 
-                string fileName = MyUtils.instance().GetFileNameFromUrl(modeItem.url);
-                DownInfo currentDowInfo = new DownInfo
+                string fileName = MyUtils.instance().GetFileNameFromUrl(modelItem.url);
+                DownInfo currentDownInfo = new DownInfo
                 {
                     TextInfo = "",
                     Name = fileName,
@@ -649,9 +649,9 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                 };
                 try
                 {
-                    NetUtils.instance().downFile(modeItem.url, modelTargetDirectory, modeItem.hash, currentDowInfo, (info) =>
+                    NetUtils.instance().downFile(modelItem.url, modelTargetDirectory, modelItem.hash, currentDownInfo, (info) =>
                         {
-                            currentDowInfo = info;
+                            currentDownInfo = info;
                             if (info.Status == "success" || info.Status == "fail" || info.Status == "cancel")
                             {
                                 if (info.Status == "cancel")
@@ -669,7 +669,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                 Application.Current.Dispatcher.Invoke(() =>
                 {
                     DownText.Text = "模型下载剩余：" + downStack.Count;
-                    DownInfoList.Add(currentDowInfo);
+                    DownInfoList.Add(currentDownInfo);
                     DownList1.ItemsSource = DownInfoList;
                 });
             }
@@ -684,11 +684,11 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
 
         private void downNodes(string Url)
         {
-            int finisCount = 0;
+            int finishCount = 0;
             string[] lines = Url.Split(Environment.NewLine);
             Action finish = () =>
             {
-                if (Interlocked.Increment(ref finisCount) == lines.Length)
+                if (Interlocked.Increment(ref finishCount) == lines.Length)
                 {
                     if (Interlocked.Increment(ref CurCount) >= TotalCount)
                     {
@@ -707,14 +707,14 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
             };
             foreach (string currentPath in lines)
             {
-                Model? modeItem = modelList.Find(item => item.path.Equals(currentPath));
-                if (modeItem == null)
+                Model? modelItem = modelList.Find(item => item.path.Equals(currentPath));
+                if (modelItem == null)
                 {
                     MessageBox.Show("请联系客服解决", currentPath + "节点丢失");
                     finish();
                     continue;
                 }
-                DownInfo currentDowInfo = new DownInfo
+                DownInfo currentDownInfo = new DownInfo
                 {
                     TextInfo = "",
                     Name = currentPath,
@@ -723,27 +723,27 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                     TotalProgress = "",
                     DownProcess = null
                 };
-                DownInfoList.Add(currentDowInfo);
+                DownInfoList.Add(currentDownInfo);
 
                 try
                 {
                     string downDirectory = Path.Combine(MyUtils.instance().getDownLoadPath(null), "comfyui");
-                    NetUtils.instance().downFile(modeItem.url, downDirectory, modeItem.hash, currentDowInfo, (info) =>
+                    NetUtils.instance().downFile(modelItem.url, downDirectory, modelItem.hash, currentDownInfo, (info) =>
                         {
-                            currentDowInfo = info;
+                            currentDownInfo = info;
                             if (info.Status == "success" || info.Status == "fail" || info.Status == "cancel")
                             {
                                 if (info.Status == "success")
                                 {
-                                    currentDowInfo.TextInfo = "解压中...";
-                                    string fileName = MyUtils.instance().GetFileNameFromUrl(modeItem.url);
+                                    currentDownInfo.TextInfo = "解压中...";
+                                    string fileName = MyUtils.instance().GetFileNameFromUrl(modelItem.url);
                                     string zipFileNameWithoutExt = Path.GetFileNameWithoutExtension(fileName);
                                     string ExtractDir = Path.Combine(MyUtils.instance().getAiPath(), "comfyui", "ComfyUI", "custom_nodes");
                                     var zipPath = Path.Combine(downDirectory, fileName);
                                     NetUtils.instance().decompression(zipPath, Path.Combine(ExtractDir, zipFileNameWithoutExt), (zipProgress) =>
                                     {
-                                        currentDowInfo.TextInfo = "解压完成";
-                                        currentDowInfo.DownProcess = null;
+                                        currentDownInfo.TextInfo = "解压完成";
+                                        currentDownInfo.DownProcess = null;
                                         //完成处理
                                         finish();
                                     });
@@ -774,7 +774,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
         //下载工作流json文件
         private void downWorkflow(string Url)
         {
-            int finisCount = 0;
+            int finishCount = 0;
             string[] lines = Url.Split(Environment.NewLine);
             string workflowBaseDirectory = Path.Combine(MyUtils.instance().getAiPath(), "comfyui", "workflow");
             string workflowDirectory = Path.Combine(workflowBaseDirectory, CurProjectItem.WorkPath);
@@ -786,7 +786,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
             Action finish = () =>
             {
                 //增加已下载数量
-                if (Interlocked.Increment(ref finisCount) == lines.Length)
+                if (Interlocked.Increment(ref finishCount) == lines.Length)
                 {
                     if (Interlocked.Increment(ref CurCount) >= TotalCount)
                     {
@@ -806,7 +806,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
             foreach (string currentPath in lines)
             {
 
-                DownInfo currentDowInfo = new DownInfo
+                DownInfo currentDownInfo = new DownInfo
                 {
                     TextInfo = "",
                     Name = "工作流",
@@ -815,32 +815,32 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                     TotalProgress = "",
                     DownProcess = null
                 };
-                DownInfoList.Add(currentDowInfo);
+                DownInfoList.Add(currentDownInfo);
 
                 try
                 {
-                    Model? modeItem = modelList.Find(item => item.path.Equals(currentPath));
-                    if (modeItem == null)
+                    Model? modelItem = modelList.Find(item => item.path.Equals(currentPath));
+                    if (modelItem == null)
                     {
                         MessageBox.Show(currentPath, "工作流未上传");
                         finish();
                         continue;
                     }
-                    NetUtils.instance().downFile(modeItem.url, workflowDirectory, modeItem.hash, currentDowInfo, (info) =>
+                    NetUtils.instance().downFile(modelItem.url, workflowDirectory, modelItem.hash, currentDownInfo, (info) =>
                         {
-                            currentDowInfo = info;
+                            currentDownInfo = info;
                             if (info.Status == "success" || info.Status == "fail" || info.Status == "cancel")
                             {
                                 if (info.Status == "success")
                                 {
-                                    currentDowInfo.TextInfo = "解压中...";
-                                    string fileName = MyUtils.instance().GetFileNameFromUrl(modeItem.url);
+                                    currentDownInfo.TextInfo = "解压中...";
+                                    string fileName = MyUtils.instance().GetFileNameFromUrl(modelItem.url);
                                     string zipFileNameWithoutExt = Path.GetFileNameWithoutExtension(fileName);
                                     var zipPath = Path.Combine(workflowDirectory, fileName);
                                     NetUtils.instance().decompression(zipPath, workflowDirectory, (zipProgress) =>
                                     {
-                                        currentDowInfo.TextInfo = "解压完成";
-                                        currentDowInfo.DownProcess = null;
+                                        currentDownInfo.TextInfo = "解压完成";
+                                        currentDownInfo.DownProcess = null;
                                         // 删除压缩文件
                                         File.Delete(zipPath);
                                         //完成处理
@@ -873,11 +873,11 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
         // 下载hf模型
         private void downHF(string Url)
         {
-            int finisCount = 0;
+            int finishCount = 0;
             string[] lines = Url.Split(Environment.NewLine);
             Action finish = () =>
             {
-                if (Interlocked.Increment(ref finisCount) == lines.Length)
+                if (Interlocked.Increment(ref finishCount) == lines.Length)
                 {
                     if (Interlocked.Increment(ref CurCount) >= TotalCount)
                     {
@@ -896,14 +896,14 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
             };
             foreach (string currentPath in lines)
             {
-                Model? modeItem = modelList.Find(item => item.path.Equals(currentPath));
-                if (modeItem == null)
+                Model? modelItem = modelList.Find(item => item.path.Equals(currentPath));
+                if (modelItem == null)
                 {
                     MessageBox.Show("请联系客服解决", currentPath + "模型丢失");
                     finish();
                     continue;
                 }
-                DownInfo currentDowInfo = new DownInfo
+                DownInfo currentDownInfo = new DownInfo
                 {
                     TextInfo = "",
                     Name = currentPath,
@@ -912,26 +912,26 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                     TotalProgress = "",
                     DownProcess = null
                 };
-                DownInfoList.Add(currentDowInfo);
+                DownInfoList.Add(currentDownInfo);
                 try
                 {
                     string downDirectory = Path.Combine(MyUtils.instance().getDownLoadPath(null), "comfyui");
-                    NetUtils.instance().downFile(modeItem.url, downDirectory, modeItem.hash, currentDowInfo, (info) =>
+                    NetUtils.instance().downFile(modelItem.url, downDirectory, modelItem.hash, currentDownInfo, (info) =>
                         {
-                            currentDowInfo = info;
+                            currentDownInfo = info;
                             if (info.Status == "success" || info.Status == "fail" || info.Status == "cancel")
                             {
                                 if (info.Status == "success")
                                 {
-                                    currentDowInfo.TextInfo = "解压中...";
-                                    string fileName = MyUtils.instance().GetFileNameFromUrl(modeItem.url);
+                                    currentDownInfo.TextInfo = "解压中...";
+                                    string fileName = MyUtils.instance().GetFileNameFromUrl(modelItem.url);
                                     string zipFileNameWithoutExt = Path.GetFileNameWithoutExtension(fileName);
                                     string ExtractDir = Path.Combine(MyUtils.instance().getAiPath(), "comfyui");
                                     var zipPath = Path.Combine(downDirectory, fileName);
                                     NetUtils.instance().decompression(zipPath, ExtractDir, (zipProgress) =>
                                     {
-                                        currentDowInfo.TextInfo = "解压完成";
-                                        currentDowInfo.DownProcess = null;
+                                        currentDownInfo.TextInfo = "解压完成";
+                                        currentDownInfo.DownProcess = null;
                                         //完成处理
                                         finish();
                                     });
@@ -1048,17 +1048,17 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
         [RelayCommand]
         private async void OpenPageMy(string? Name = null)
         {
-            var item = GPUS_ComboBox.SelectedIndex.ToString();
+            var selectedGpu = GPUS_ComboBox.SelectedIndex.ToString();
             var boot = BootPort.Text.Trim();
-            await MyUtils.instance().BootProjectAsync(this.CurProjectItem, this.CurUser, Name, item, boot);
+            await MyUtils.instance().BootProjectAsync(this.CurProjectItem, this.CurUser, Name, selectedGpu, boot);
 
         }
         private void OpenAIPath(object sender, RoutedEventArgs e)
         {
             if (CurProjectItem.IsComfyui)
             {
-                string komfyPath = Path.Combine(MyUtils.instance().getAiPath(), "comfyui", "workflow", CurProjectItem.WorkPath);
-                System.Diagnostics.Process.Start("explorer.exe", komfyPath);
+                string comfyPath = Path.Combine(MyUtils.instance().getAiPath(), "comfyui", "workflow", CurProjectItem.WorkPath);
+                System.Diagnostics.Process.Start("explorer.exe", comfyPath);
             }
             else
             {
@@ -1120,7 +1120,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
             {
                 _urlInfo.UrlInfoExtras.Add(new UrlInfoExtra { Name = _urlInfo.Name, DownUrl = _urlInfo.Url });
             }
-            int finisCount = 0;
+            int finishCount = 0;
             bool failed = false;
             for (int i = 0; i < _urlInfo.UrlInfoExtras.Count; i++)
             {
@@ -1135,7 +1135,7 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                      urlInfoExtraItem.DownProcess = null;
                      urlInfoExtraItem.DownStatus = null;
                      //增加已下载数量，全部结束才完成处理
-                     if (Interlocked.Increment(ref finisCount) >= _urlInfo.UrlInfoExtras.Count)
+                     if (Interlocked.Increment(ref finishCount) >= _urlInfo.UrlInfoExtras.Count)
                      {
                          // 成功与否都移出下载中；任一部分失败即为安装失败
                          {
@@ -1144,10 +1144,10 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                                  CurProjectItem.LocalStatus = null;
                                  DownSP2.Visibility = Visibility.Collapsed;
                                  //从正在下载中移除刚刚下载的
-                                 var existingModelServer = MyUtils.instance().downloadingProject.FirstOrDefault(item => item.projectItem._id.Equals(CurProjectItem._id));
-                                 if (existingModelServer != null)
+                                 var selectDownUrl = MyUtils.instance().downloadingProject.FirstOrDefault(item => item.projectItem._id.Equals(CurProjectItem._id));
+                                 if (selectDownUrl != null)
                                  {
-                                     MyUtils.instance().downloadingProject.Remove(existingModelServer);
+                                     MyUtils.instance().downloadingProject.Remove(selectDownUrl);
                                  }
                                  MyUtils.instance().refreshInstalled = true;
                                  refreshDownloaded();
@@ -1224,11 +1224,11 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                     urlInfoExtra.DownStatus = "正在取消，请稍后..";
                     NetUtils.instance().CancelAsync(urlInfoExtra.DownProcess);
                     //从正在下载中移除刚刚下载的
-                    var existingModelServer = MyUtils.instance().downloadingProject.FirstOrDefault(item => item.projectItem._id.Equals(CurProjectItem._id));
-                    if (existingModelServer != null)
+                    var selectDownUrl = MyUtils.instance().downloadingProject.FirstOrDefault(item => item.projectItem._id.Equals(CurProjectItem._id));
+                    if (selectDownUrl != null)
                     {
                         CurProjectItem.LocalStatus = null;
-                        MyUtils.instance().downloadingProject.Remove(existingModelServer);
+                        MyUtils.instance().downloadingProject.Remove(selectDownUrl);
                     }
                 }
             }
@@ -1394,11 +1394,11 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                     return;
                 }
                 //不存在，启动一个
-                var (comfyClouflaredProcess, port) = await WorkflowHttpServer.instance.StartFrpcProcessAsync(existingEngine.port, OnProjectshareProcessEnded);
+                var (frpcProcess, port) = await WorkflowHttpServer.instance.StartFrpcProcessAsync(existingEngine.port, OnProjectshareProcessEnded);
 
-                if (comfyClouflaredProcess != null)
+                if (frpcProcess != null)
                 {
-                    existingEngine.shareProcess = comfyClouflaredProcess;
+                    existingEngine.shareProcess = frpcProcess;
                     existingEngine.sharePort = port;
                     OnProjectShareStateChanged();
                 }
@@ -1469,18 +1469,18 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
             }
             else
             {
-                serverAddress = DialogHelper.ShowValidatedInputDialog(System.Windows.Application.Current.Windows.OfType<MainWindow>().FirstOrDefault(), "请输入启动成功弹出的网址", "示例：http://127.0.0.1:7860")?.ToString();
+                serverAddress = DialogHelper.ShowValidatedInputDialog(System.Windows.Application.Current.Windows.OfType<MainWindow>().FirstOrDefault(), "请输入启动成功弹出的网址", "示例：http://127.0.0.1:7860");
             }
             if (serverAddress != null)
             {
                 myProgressBar.Visibility = Visibility.Visible; // 显示进度条
 
                 //查找可用端口，并创建新进程启动frpc映射
-                var (comfyClouflaredProcess, port) = await WorkflowHttpServer.instance.StartFrpcProcessAsync(serverAddress, OnshareProcessEnded);
+                var (frpcProcess, port) = await WorkflowHttpServer.instance.StartFrpcProcessAsync(serverAddress, OnshareProcessEnded);
 
-                if (comfyClouflaredProcess != null)
+                if (frpcProcess != null)
                 {
-                    btnInfo.shareProcess = comfyClouflaredProcess;
+                    btnInfo.shareProcess = frpcProcess;
                     btnInfo.sharePort = port;
                     OnShareStateChanged(btnInfo.sharePort);
                 }
