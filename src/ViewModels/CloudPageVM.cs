@@ -6,6 +6,7 @@ using Wpf.Ui.Demo.Mvvm.Helpers;
 using CommunityToolkit.Mvvm.Input;
 using Wpf.Ui.Demo.Mvvm.Services;
 using Wpf.Ui.Demo.Mvvm.Views.Pages;
+using Wpf.Ui.Demo.Mvvm.Views.Windows;
 using Wpf.Ui.Appearance;
 using Wpf.Ui.Controls;
 using System.Collections.ObjectModel;

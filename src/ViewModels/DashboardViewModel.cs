@@ -18,6 +18,7 @@ using Wpf.Ui.Demo.Mvvm.Helpers;
 using Wpf.Ui.Demo.Mvvm.Models;
 using Wpf.Ui.Demo.Mvvm.Services;
 using Wpf.Ui.Demo.Mvvm.Views.Pages;
+using Wpf.Ui.Demo.Mvvm.Views.Windows;
 
 namespace Wpf.Ui.Demo.Mvvm.ViewModels
 {

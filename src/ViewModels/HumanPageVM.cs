@@ -7,6 +7,7 @@ using System.Windows;
 using Wpf.Ui.Demo.Mvvm.CustomUi;
 using Wpf.Ui.Demo.Mvvm.Helpers;
 using Wpf.Ui.Demo.Mvvm.Views.Pages;
+using Wpf.Ui.Demo.Mvvm.Views.Windows;
 using Wpf.Ui.Demo.Mvvm.Models;
 using System.Collections.Generic;
 using Wpf.Ui.Demo.Mvvm.Services;

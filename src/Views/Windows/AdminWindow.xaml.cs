@@ -4,7 +4,7 @@ using Wpf.Ui.Demo.Mvvm.Models;
 using Wpf.Ui.Demo.Mvvm.ViewModels;
 using Wpf.Ui.Demo.Mvvm.Views.Pages;
 
-namespace Wpf.Ui.Demo.Mvvm.Views.Pages;
+namespace Wpf.Ui.Demo.Mvvm.Views.Windows;
 
 /// <summary>
 /// AdminWindow.xaml 的交互逻辑
