@@ -1138,22 +1138,20 @@ namespace Wpf.Ui.Demo.Mvvm.CustomUi
                      if (Interlocked.Increment(ref finishCount) >= _urlInfo.UrlInfoExtras.Count)
                      {
                          // 成功与否都移出下载中；任一部分失败即为安装失败
+                         Dispatcher.Invoke(() =>
                          {
-                             Dispatcher.Invoke(() =>
+                             CurProjectItem.LocalStatus = null;
+                             DownSP2.Visibility = Visibility.Collapsed;
+                             //从正在下载中移除刚刚下载的
+                             var selectDownUrl = MyUtils.instance().downloadingProject.FirstOrDefault(item => item.projectItem._id.Equals(CurProjectItem._id));
+                             if (selectDownUrl != null)
                              {
-                                 CurProjectItem.LocalStatus = null;
-                                 DownSP2.Visibility = Visibility.Collapsed;
-                                 //从正在下载中移除刚刚下载的
-                                 var selectDownUrl = MyUtils.instance().downloadingProject.FirstOrDefault(item => item.projectItem._id.Equals(CurProjectItem._id));
-                                 if (selectDownUrl != null)
-                                 {
-                                     MyUtils.instance().downloadingProject.Remove(selectDownUrl);
-                                 }
-                                 MyUtils.instance().refreshInstalled = true;
-                                 refreshDownloaded();
-                                 MessageBox.Show(CurProjectItem.Name + (failed ? "安装失败，请重新下载" : "安装完成"), failed ? "安装失败" : "安装完成");
-                             });
-                         }
+                                 MyUtils.instance().downloadingProject.Remove(selectDownUrl);
+                             }
+                             MyUtils.instance().refreshInstalled = true;
+                             refreshDownloaded();
+                             MessageBox.Show(CurProjectItem.Name + (failed ? "安装失败，请重新下载" : "安装完成"), failed ? "安装失败" : "安装完成");
+                         });
                      }
                  });
             }
