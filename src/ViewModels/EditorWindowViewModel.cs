@@ -104,8 +104,11 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
             if (string.IsNullOrEmpty(command))
                 return;
             _persistentPowershellProcess.StandardInput.WriteLine(command);
-            lock (outputBuilder) outputBuilder.AppendLine($"> {command}");
-            lock (outputBuilder) OutText = outputBuilder.ToString(); // 立即更新显示
+            lock (outputBuilder)
+            {
+                outputBuilder.AppendLine($"> {command}");
+                OutText = outputBuilder.ToString(); // 立即更新显示
+            }
         }
         public void OnWindowLoaded()
         {
@@ -122,8 +125,11 @@ namespace Wpf.Ui.Demo.Mvvm.ViewModels
                 _persistentPowershellProcess.Kill();
                 _persistentPowershellProcess.Dispose();
                 _persistentPowershellProcess = null;
-                lock (outputBuilder) outputBuilder.Clear();
-                lock (outputBuilder) OutText = outputBuilder.ToString();
+                lock (outputBuilder)
+                {
+                    outputBuilder.Clear();
+                    OutText = outputBuilder.ToString();
+                }
             }
         }
     }
